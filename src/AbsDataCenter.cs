@@ -1,4 +1,3 @@
-using BC.InterfaceLib.Helpers;
 using BC.InterfaceLib.Repositories;
 using BC.SDKLog;
 using FacPUB;

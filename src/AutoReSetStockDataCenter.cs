@@ -1,5 +1,4 @@
 using BC.InterfaceLib.Repositories;
-using BC.InterfaceLib.Services;
 using FrmBCApi;
 using FrmBCApi.DBInfo;
 using System;

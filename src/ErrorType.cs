@@ -1,6 +1,5 @@
 using FacPUB;
 using FrmBCApi.DBInfo;
-using FrmBC.Bcconst;
 
 namespace DordaNia
 {

@@ -1,5 +1,4 @@
-using BC.InterfaceLib.Models;
-using FacPUB.Database;
+using FacPUB;
 using System;
 using System.Collections.Generic;
 using System.Data;

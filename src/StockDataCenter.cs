@@ -4,7 +4,6 @@ using System.Data;
 using System.Threading;
 using FrmBCApi;
 using System.Windows.Forms;
-using GalneRoSDK;
 
 namespace DordaNia
 {
@@ -107,7 +106,7 @@ namespace DordaNia
             try
             {
                 string sql = " execute  dbo.spBC_WriteUpdateTimeToDb '{0}','{1}','{2}' ";
-                DataTable dt=FacPUB.Wordbook.ExecutSql(string.Format(sql, SqlQuote(companyid), SqlQuote(shopid), SqlQuote(billno)));
+                FacPUB.Wordbook.ExecutSql(string.Format(sql, SqlQuote(companyid), SqlQuote(shopid), SqlQuote(billno)));
             }
             catch (Exception ex)
             {

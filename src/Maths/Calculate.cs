@@ -34,9 +34,9 @@ namespace DordaNia.Maths
                 }
                 //保留小数最多为小数点后10位
                 if (digist < 0 || digist > 10) digist = 10;
-                // Format "0." padded to twelve characters gives ten fraction digits, e.g. 3.14159
-                // becomes "3.1415900000".
-                SP = "0.".PadRight(12, '0');
+                // Format "0." padded to fourteen characters gives twelve fraction digits, so the
+                // digit after the tenth kept one can still be checked.
+                SP = "0.".PadRight(14, '0');
                 ip = result.ToString(SP); //取得12位小数
                 string iTmp = "0";
                 string iTmp2 = "0";
@@ -147,7 +147,7 @@ namespace DordaNia.Maths
                 if (digist < 0 || digist > 10) digist = 10;
                 string ip = string.Empty;
                 string SP = string.Empty;
-                SP = "0.".PadRight(12, '0');
+                SP = "0.".PadRight(14, '0');
                 ip = result.ToString(SP); //取得12位小数
                 string iTmp = "0";
                 string iTmp2 = "0";
@@ -248,7 +248,7 @@ namespace DordaNia.Maths
                 }
                 //保留小数最多为小数点后10位
                 if (digist < 0 || digist > 10) digist = 10;
-                SP = "0.".PadRight(12, '0');
+                SP = "0.".PadRight(14, '0');
                 ip = result.ToString(SP); //取得12位小数
                 string iTmp = "0";
                 string iTmp2 = "0";
@@ -350,7 +350,7 @@ namespace DordaNia.Maths
                 if (digist < 0 || digist > 10) digist = 10;
                 string ip = string.Empty;
                 string SP = string.Empty;
-                SP = "0.".PadRight(12, '0');
+                SP = "0.".PadRight(14, '0');
                 ip = result.ToString(SP); //取得12位小数
                 string iTmp = "0";
                 string iTmp2 = "0";

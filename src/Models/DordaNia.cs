@@ -1,5 +1,3 @@
-using BC.InterfaceLib.Models;
-using FacPUB.Database;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;

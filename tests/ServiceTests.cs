@@ -1,0 +1,97 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.ServiceProcess;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DordaNia.Tests
+{
+    public class ServiceTests
+    {
+        static string ExeDir { get { return Path.GetDirectoryName(typeof(Service1).Assembly.Location); } }
+
+        static string TodayLog()
+        {
+            var f = Path.Combine(ExeDir, "DordaNiaLog" + DateTime.Now.ToString("yyyyMMdd") + ".log");
+            if (!File.Exists(f)) return "";
+            using (var s = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                return new StreamReader(s).ReadToEnd();
+        }
+
+        static bool WaitFor(Func<bool> done, int seconds)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
+            while (!done() && DateTime.Now < until) Thread.Sleep(200);
+            return done();
+        }
+
+        // J0: mono-service 启动服务，OnStart 写日志并启动各作业线程；SIGTERM 经 OnStop 停止。
+        [Fact]
+        public void ServiceStartsWorkersAndStopsOnSigterm()
+        {
+            var stdout = new StringBuilder();
+            var psi = new ProcessStartInfo("mono-service",
+                "--no-daemon -l:" + Path.Combine(Path.GetTempPath(), "dordania-test.lock") + " -d:" + ExeDir + " DordaNia.exe")
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8
+            };
+            psi.EnvironmentVariables["LANG"] = "zh_CN.UTF-8";
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            var before = TodayLog().Length;
+            using (var p = Process.Start(psi))
+            {
+                p.OutputDataReceived += (s, e) => { lock (stdout) stdout.AppendLine(e.Data); };
+                p.BeginOutputReadLine();
+                p.ErrorDataReceived += (s, e) => { lock (stdout) stdout.AppendLine(e.Data); };
+                p.BeginErrorReadLine();
+                try
+                {
+                    Func<string> output = () => { lock (stdout) return stdout.ToString(); };
+                    Assert.True(WaitFor(() => output().Contains("同步库存线程已经启动！"), 30), output());
+                    Assert.Contains("Service Started", TodayLog().Substring(before));
+                }
+                finally
+                {
+                    Process.Start("kill", "-TERM " + p.Id).WaitForExit();
+                    Assert.True(p.WaitForExit(30000));
+                }
+            }
+            Assert.Contains("Service Stop", TodayLog().Substring(before));
+        }
+
+        // J18: 安装程序的服务名称取自 exe 配置的 appSettings，缺省时用默认值。
+        [Fact]
+        public void InstallerNamesComeFromAppSettingsElseDefaults()
+        {
+            var config = typeof(Service1).Assembly.Location + ".config";
+            var original = File.ReadAllText(config);
+            try
+            {
+                File.WriteAllText(config, original.Replace("</configuration>",
+                    "<appSettings><add key=\"ServiceName\" value=\"BC.Test\" /><add key=\"DisplayName\" value=\"测试服务\" /></appSettings></configuration>"));
+                var named = Names();
+                Assert.Equal(new[] { "BC.Test", "测试服务", "恒康ERP电商自动下载订单及自动同步库存模块" }, named);
+
+                File.WriteAllText(config, original);
+                Assert.Equal(new[] { "BC.Service", "恒康ERP[电商自动同步服务]", "恒康ERP电商自动下载订单及自动同步库存模块" }, Names());
+            }
+            finally
+            {
+                File.WriteAllText(config, original);
+                typeof(BCServiceConfiger).TypeInitializer.Invoke(null, null);
+            }
+        }
+
+        static string[] Names()
+        {
+            typeof(BCServiceConfiger).TypeInitializer.Invoke(null, null);
+            var installer = new ProjectInstaller().Installers.OfType<ServiceInstaller>().Single();
+            return new[] { installer.ServiceName, installer.DisplayName, installer.Description };
+        }
+    }
+}

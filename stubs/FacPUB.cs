@@ -2,6 +2,9 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.Common;
+using System.Linq;
+using MySqlConnector;
 
 namespace FacPUB
 {
@@ -40,30 +43,119 @@ namespace FacPUB
         }
     }
 
+    /// <summary>
+    /// ERP 的静态数据访问层：每次调用开一个连接，把 T-SQL 改写后在 MariaDB 上执行。
+    /// </summary>
     public static class Wordbook
     {
         public static DataTable ExecutQuery(string sql) { return ExecutQuery(SelectDataTypeEnum.Other, sql); }
-        public static DataTable ExecutQuery(SelectDataTypeEnum db, string sql) { throw new NotSupportedException("ERP 数据库不可用"); }
+        public static DataTable ExecutQuery(SelectDataTypeEnum db, string sql) { return First(Run(db, sql)); }
         public static DataSet ExecutQueryForDS(string sql) { return ExecutQueryForDS(SelectDataTypeEnum.Other, sql); }
-        public static DataSet ExecutQueryForDS(SelectDataTypeEnum db, string sql) { throw new NotSupportedException("ERP 数据库不可用"); }
+        public static DataSet ExecutQueryForDS(SelectDataTypeEnum db, string sql) { return Run(db, sql); }
         public static string ExecutSql(string sql) { return ExecutSql(SelectDataTypeEnum.Other, sql); }
-        public static string ExecutSql(SelectDataTypeEnum db, string sql) { throw new NotSupportedException("ERP 数据库不可用"); }
+        public static string ExecutSql(SelectDataTypeEnum db, string sql) { Run(db, sql); return string.Empty; }
         public static object ExecuteScalar(string sql) { return ExecuteScalar<object>(sql); }
-        public static T ExecuteScalar<T>(string sql) { throw new NotSupportedException("ERP 数据库不可用"); }
+
+        /// <summary>
+        /// 第一个结果集第一行第一列；没有行时为 null。
+        /// </summary>
+        public static T ExecuteScalar<T>(string sql)
+        {
+            DataTable dt = First(Run(SelectDataTypeEnum.Other, sql));
+            return dt.Rows.Count == 0 ? default(T) : (T)dt.Rows[0][0];
+        }
+
         public static object PostImportDataBit(DataTable[] insertDataDs, string declareTableSql, string executeSql, IDbDataParameter[] executePara, string selectSql, IDbDataParameter[] selectPara)
         {
-            throw new NotSupportedException("ERP 数据库不可用");
+            throw new NotSupportedException("ERP 数据库不支持 PostImportDataBit");
+        }
+
+        internal static DataSet Run(SelectDataTypeEnum db, params string[] batches)
+        {
+            using (var conn = new MySqlConnection(MySqlConnString(SysParam.GetConnString(db))))
+            {
+                conn.Open();
+                var ds = new DataSet();
+                ds.EnforceConstraints = false;
+                foreach (string sql in batches)
+                {
+                    string text = TSql.Rewrite(sql, proc => ProcParams(conn, proc));
+                    if (text.Length == 0) continue;
+                    using (var cmd = new MySqlCommand(text, conn))
+                    using (var reader = cmd.ExecuteReader())
+                    {
+                        do
+                        {
+                            if (reader.FieldCount == 0) continue;
+                            var dt = new DataTable();
+                            for (int i = 0; i < reader.FieldCount; i++)
+                            {
+                                string name = reader.GetName(i), unique = name;
+                                for (int n = 1; dt.Columns.Contains(unique); n++) unique = name + n;
+                                dt.Columns.Add(unique, reader.GetFieldType(i) ?? typeof(object));
+                            }
+                            var values = new object[reader.FieldCount];
+                            while (reader.Read())
+                            {
+                                reader.GetValues(values);
+                                dt.Rows.Add(values);
+                            }
+                            ds.Tables.Add(dt);
+                        } while (reader.NextResult());
+                    }
+                }
+                return ds;
+            }
+        }
+
+        private static DataTable First(DataSet ds)
+        {
+            return ds.Tables.Count > 0 ? ds.Tables[0] : new DataTable();
+        }
+
+        private static IList<string> ProcParams(MySqlConnection conn, string proc)
+        {
+            using (var cmd = new MySqlCommand("SELECT PARAMETER_NAME FROM information_schema.PARAMETERS WHERE SPECIFIC_SCHEMA = DATABASE() AND SPECIFIC_NAME = @p AND ORDINAL_POSITION > 0 ORDER BY ORDINAL_POSITION", conn))
+            {
+                cmd.Parameters.AddWithValue("@p", proc);
+                var names = new List<string>();
+                using (var reader = cmd.ExecuteReader())
+                    while (reader.Read()) names.Add(reader.GetString(0));
+                return names;
+            }
+        }
+
+        /// <summary>
+        /// SQL Server 形式的连接串（Data Source=主机,端口;Initial Catalog=库;User ID=…;Password=…）换成 MariaDB 的。
+        /// </summary>
+        private static string MySqlConnString(string sqlServer)
+        {
+            var src = new DbConnectionStringBuilder { ConnectionString = sqlServer ?? string.Empty };
+            Func<string, string> get = key => src.ContainsKey(key) ? Convert.ToString(src[key]) : null;
+            string[] server = (get("Data Source") ?? string.Empty).Split(',');
+            var b = new MySqlConnectionStringBuilder
+            {
+                Server = server[0],
+                Database = get("Initial Catalog"),
+                UserID = get("User ID"),
+                Password = get("Password"),
+                AllowUserVariables = true,
+                NoBackslashEscapes = true,
+                CharacterSet = "utf8mb4"
+            };
+            if (server.Length > 1) b.Port = uint.Parse(server[1].Trim());
+            return b.ConnectionString;
         }
     }
 
     public static class PUBEspecial
     {
         /// <summary>
-        /// 在同一连接上依次执行 listSave，再执行 returnSql，返回其结果集。
+        /// 在同一连接上依次执行 listSave，再执行 returnSql，按顺序返回全部结果集。
         /// </summary>
         public static DataSet PostImportData(IList<string> listSave, string returnSql)
         {
-            throw new NotSupportedException("ERP 数据库不可用");
+            return Wordbook.Run(SelectDataTypeEnum.Other, listSave.Concat(new[] { returnSql }).ToArray());
         }
     }
 

@@ -30,10 +30,14 @@ namespace DordaNia.Tests
             return done();
         }
 
-        // J0: mono-service 启动服务，OnStart 写日志并启动各作业线程；SIGTERM 经 OnStop 停止。
+        // J0: mono-service 启动服务，OnStart 写日志并启动各作业线程，作业用 ERP 库；SIGTERM 经 OnStop 停止。
         [Fact]
-        public void ServiceStartsWorkersAndStopsOnSigterm()
+        public void ServiceStartsWorkersOnTheDatabaseAndStopsOnSigterm()
         {
+            ErpDb.Clear("SD_Inv_PickUp_ToCreatePos", "SD_Inv_PickUpMaster", "SD_Pos_SaleMaster", "BC_Sal_OrderMaster");
+            ErpDb.Exec("INSERT INTO BC_Sal_OrderMaster (CompanyID, BillNo) VALUES ('C1', 'SO1')");
+            ErpDb.Exec("INSERT INTO SD_Inv_PickUpMaster (CompanyID, BillNo, SourceBillNo) VALUES ('C1', 'PK1', 'SO1')");
+            ErpDb.Exec("INSERT INTO SD_Inv_PickUp_ToCreatePos (CompanyID, BillNo, UserID, isCreate) VALUES ('C1', 'PK1', 'U1', 0)");
             var stdout = new StringBuilder();
             var psi = new ProcessStartInfo("mono-service",
                 "--no-daemon -l:" + Path.Combine(Path.GetTempPath(), "dordania-test.lock") + " -d:" + ExeDir + " DordaNia.exe")
@@ -54,6 +58,7 @@ namespace DordaNia.Tests
                     Func<string> output = () => { lock (stdout) return stdout.ToString(); };
                     Assert.True(WaitFor(() => output().Contains("同步库存线程已经启动！"), 30), output());
                     Assert.Contains("Service Started", TodayLog().Substring(before));
+                    Assert.True(ErpDb.Until(() => Convert.ToInt32(ErpDb.Scalar("SELECT isCreate FROM SD_Inv_PickUp_ToCreatePos")) == 1));
                 }
                 finally
                 {

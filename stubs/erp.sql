@@ -1,0 +1,193 @@
+-- 替身：ERP 数据库（SQL Server）在 MariaDB 上的最简可用形式：本程序各作业用到的表、函数与存储过程。
+-- 由 erpdb.sh 每次启动时重新载入。
+
+-- 定时作业的设置（各 *Para 过程读它）：CompanyID 为空串表示全局作业。
+CREATE TABLE BC_Bas_JobSetting (
+  JobName VARCHAR(50) NOT NULL,
+  CompanyID VARCHAR(10) NOT NULL DEFAULT '',
+  IsRun TINYINT(1) NOT NULL DEFAULT 1,
+  MINUTE INT NOT NULL DEFAULT 0,
+  UserID VARCHAR(20) NULL,
+  LastUpdateDTM DATETIME NULL,
+  PRIMARY KEY (JobName, CompanyID)
+);
+
+CREATE TABLE Sys_ParameterDetail (
+  CompanyID VARCHAR(10) NOT NULL,
+  SysParaID VARCHAR(10) NULL,
+  SysParaCode VARCHAR(20) NULL,
+  SysParaName NVARCHAR(100) NULL,
+  SysParaValue NVARCHAR(500) NULL
+);
+
+CREATE TABLE Sys_User (
+  UserID VARCHAR(20) NOT NULL PRIMARY KEY,
+  UserCode VARCHAR(20) NULL,
+  UserName NVARCHAR(50) NULL
+);
+
+-- 公司的查询库（cxk）连接；服务器为空时用主库。
+CREATE TABLE Sys_Too_AccountMaster (
+  CompanyID VARCHAR(10) NOT NULL PRIMARY KEY,
+  cxkSrvName VARCHAR(100) NULL,
+  CxkDBName VARCHAR(100) NULL,
+  cxkUserName VARCHAR(50) NULL,
+  CxkUserPwd VARCHAR(200) NULL
+);
+
+-- 网单（订单）主表
+CREATE TABLE BC_Sal_OrderMaster (
+  CompanyID VARCHAR(10) NOT NULL,
+  BillNo VARCHAR(40) NOT NULL,
+  ShopID VARCHAR(20) NULL,
+  ShopBillNo VARCHAR(100) NULL,
+  BuyerCode NVARCHAR(100) NULL,
+  BillDate DATETIME NULL,
+  BillStatus INT NOT NULL DEFAULT 0,
+  SaleType INT NOT NULL DEFAULT 0,
+  StockID VARCHAR(20) NULL,
+  CheckDate DATETIME NULL,
+  PayAmount DECIMAL(18,2) NULL,
+  LabelName NVARCHAR(500) NULL,
+  OutBillNo VARCHAR(40) NULL,
+  ModifyDTM DATETIME NULL,
+  PRIMARY KEY (CompanyID, BillNo)
+);
+
+CREATE TABLE BC_Sal_OrderReceipt (
+  CompanyID VARCHAR(10) NOT NULL,
+  BillNo VARCHAR(40) NOT NULL,
+  UseAmount DECIMAL(18,2) NOT NULL DEFAULT 0
+);
+
+-- 订单的库存标签（RuleType 2 为退换货生效后待刷新的可用库存标签）
+CREATE TABLE BC_Sal_OrderLabel (
+  CompanyID VARCHAR(10) NOT NULL,
+  BillNo VARCHAR(40) NOT NULL,
+  RuleType INT NOT NULL,
+  LabelName NVARCHAR(50) NOT NULL
+);
+
+-- 平台下载的原始订单，待批量转换为网单
+CREATE TABLE BC_Sal_OrderDownd (
+  ID INT AUTO_INCREMENT PRIMARY KEY,
+  CompanyID VARCHAR(10) NOT NULL,
+  ShopID VARCHAR(20) NULL,
+  ShopBillNo VARCHAR(100) NOT NULL,
+  BuyerCode NVARCHAR(100) NULL,
+  PayAmount DECIMAL(18,2) NULL,
+  DowndDTM DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  BillNo VARCHAR(40) NULL
+);
+
+-- 订单下载日志
+CREATE TABLE BC_Log_SalDownd (
+  CompanyID VARCHAR(10) NOT NULL,
+  ShopID VARCHAR(20) NOT NULL,
+  AddDTM DATETIME NOT NULL
+);
+
+-- 提货单与待生成 POS 销售的提货单
+CREATE TABLE SD_Inv_PickUpMaster (
+  CompanyID VARCHAR(10) NOT NULL,
+  BillNo VARCHAR(40) NOT NULL,
+  SourceBillNo VARCHAR(40) NULL,
+  PRIMARY KEY (CompanyID, BillNo)
+);
+
+CREATE TABLE SD_Inv_PickUp_ToCreatePos (
+  CompanyID VARCHAR(10) NOT NULL,
+  BillNo VARCHAR(40) NOT NULL,
+  UserID VARCHAR(20) NULL,
+  isCreate TINYINT(1) NULL DEFAULT 0,
+  ModifyDTM DATETIME NULL,
+  OutBillNo VARCHAR(40) NULL,
+  Remark NVARCHAR(2000) NULL,
+  PRIMARY KEY (CompanyID, BillNo)
+);
+
+-- POS 销售单
+CREATE TABLE SD_Pos_SaleMaster (
+  CompanyID VARCHAR(10) NOT NULL,
+  BillNo VARCHAR(40) NOT NULL,
+  SourceBillNo VARCHAR(40) NULL,
+  UserID VARCHAR(20) NULL,
+  BillDate DATETIME NULL,
+  PayAmount DECIMAL(18,2) NULL,
+  PRIMARY KEY (CompanyID, BillNo)
+);
+
+DELIMITER //
+
+-- 提货单生成 POS 销售单，网单记下 OutBillNo；失败时报错。
+CREATE PROCEDURE spBC_NetOrderToPosSale(OUT RetVal INT, IN CompanyID VARCHAR(10), IN BillNo VARCHAR(40), IN UserID VARCHAR(20), IN FormLang VARCHAR(2))
+BEGIN
+  DECLARE src VARCHAR(40);
+  DECLARE posno VARCHAR(40) DEFAULT CONCAT('POS', BillNo);
+  SELECT p.SourceBillNo INTO src FROM SD_Inv_PickUpMaster p WHERE p.CompanyID = CompanyID AND p.BillNo = BillNo;
+  IF src IS NULL THEN
+    SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = '提货单不存在！';
+  END IF;
+  IF NOT EXISTS (SELECT 1 FROM BC_Sal_OrderMaster o WHERE o.CompanyID = CompanyID AND o.BillNo = src) THEN
+    SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = '提货单的网单不存在！';
+  END IF;
+  INSERT INTO SD_Pos_SaleMaster (CompanyID, BillNo, SourceBillNo, UserID, BillDate) VALUES (CompanyID, posno, src, UserID, NOW());
+  UPDATE BC_Sal_OrderMaster o SET o.OutBillNo = posno WHERE o.CompanyID = CompanyID AND o.BillNo = src;
+  SET RetVal = 0;
+END //
+
+-- 订单的标签名：其各标签名按规则类型连起来。
+CREATE FUNCTION fn_BC_GetOrderLabelName(CompanyID VARCHAR(10), BillNo VARCHAR(40)) RETURNS NVARCHAR(500)
+READS SQL DATA
+BEGIN
+  RETURN (SELECT IFNULL(GROUP_CONCAT(l.LabelName ORDER BY l.RuleType SEPARATOR ','), '')
+          FROM BC_Sal_OrderLabel l WHERE l.CompanyID = CompanyID AND l.BillNo = BillNo);
+END //
+
+-- 退换货订单生效后刷新可用库存：无结果集为成功，有行为错误信息。
+CREATE PROCEDURE spBC_RefreshOrderLabel(IN CompanyID VARCHAR(20), IN BillNo VARCHAR(40), IN StockID VARCHAR(20))
+BEGIN
+  IF NOT EXISTS (SELECT 1 FROM BC_Sal_OrderMaster o WHERE o.CompanyID = CompanyID AND o.BillNo = BillNo
+                 AND o.StockID = StockID AND o.BillStatus = 4) THEN
+    SELECT '订单不存在或未生效！' AS msg;
+  END IF;
+END //
+
+CREATE PROCEDURE spBC_SalOrderConvertPara()
+BEGIN
+  SELECT j.IsRun, j.MINUTE FROM BC_Bas_JobSetting j WHERE j.JobName = 'SalOrderConvert' AND j.CompanyID = '';
+END //
+
+-- 下载的平台订单批量转换为网单。
+CREATE PROCEDURE spBC_SalOrderMasterBitConvertSalAotuo()
+BEGIN
+  UPDATE BC_Sal_OrderDownd d SET d.BillNo = CONCAT('NS', LPAD(d.ID, 8, '0')) WHERE d.BillNo IS NULL;
+  INSERT INTO BC_Sal_OrderMaster (CompanyID, BillNo, ShopID, ShopBillNo, BuyerCode, BillDate, BillStatus, PayAmount, ModifyDTM)
+  SELECT d.CompanyID, d.BillNo, d.ShopID, d.ShopBillNo, d.BuyerCode, d.DowndDTM, 0, d.PayAmount, NOW()
+  FROM BC_Sal_OrderDownd d
+  WHERE NOT EXISTS (SELECT 1 FROM BC_Sal_OrderMaster o WHERE o.CompanyID = d.CompanyID AND o.BillNo = d.BillNo);
+END //
+
+CREATE PROCEDURE spBC_LogClearSalDownd()
+BEGIN
+  DELETE FROM BC_Log_SalDownd WHERE AddDTM < NOW() - INTERVAL 30 DAY;
+END //
+
+CREATE PROCEDURE spBC_RefAmountOrderToPosSaleAutuoPara()
+BEGIN
+  SELECT j.IsRun, j.MINUTE, j.LastUpdateDTM FROM BC_Bas_JobSetting j WHERE j.JobName = 'RefAmountOrderToPosSaleAutuo' AND j.CompanyID = '';
+END //
+
+-- 自动冲账：网单的收款冲抵其 POS 销售单，并记下本次时间。
+CREATE PROCEDURE spBC_RefAmountOrderToPosSaleAutuo()
+BEGIN
+  UPDATE SD_Pos_SaleMaster p
+    JOIN BC_Sal_OrderMaster o ON o.CompanyID = p.CompanyID AND o.OutBillNo = p.BillNo
+    JOIN (SELECT r.CompanyID, r.BillNo, SUM(r.UseAmount) AS Amount FROM BC_Sal_OrderReceipt r GROUP BY r.CompanyID, r.BillNo) r
+      ON r.CompanyID = o.CompanyID AND r.BillNo = o.BillNo
+  SET p.PayAmount = r.Amount
+  WHERE p.PayAmount IS NULL;
+  UPDATE BC_Bas_JobSetting j SET j.LastUpdateDTM = NOW() WHERE j.JobName = 'RefAmountOrderToPosSaleAutuo' AND j.CompanyID = '';
+END //
+
+DELIMITER ;

@@ -50,8 +50,48 @@ CREATE TABLE BC_Sal_OrderMaster (
   PayAmount DECIMAL(18,2) NULL,
   LabelName NVARCHAR(500) NULL,
   OutBillNo VARCHAR(40) NULL,
+  IsConsign TINYINT(1) NOT NULL DEFAULT 0,
+  PickStatus INT NULL,
   ModifyDTM DATETIME NULL,
   PRIMARY KEY (CompanyID, BillNo)
+);
+
+-- 订单的尺码明细
+CREATE TABLE BC_Sal_OrderSize (
+  CompanyID VARCHAR(10) NOT NULL,
+  BillNo VARCHAR(40) NOT NULL,
+  Sequence INT NOT NULL DEFAULT 1,
+  MaterialID VARCHAR(20) NULL,
+  SizeID VARCHAR(20) NULL,
+  Qty INT NOT NULL DEFAULT 0
+);
+
+-- 退货单与其原订单
+CREATE TABLE BC_Sal_Returninfo (
+  CompanyID VARCHAR(10) NOT NULL,
+  BillNo VARCHAR(40) NOT NULL,
+  SourceBillNo VARCHAR(40) NULL
+);
+
+-- 仓库库存
+CREATE TABLE SD_Inv_Stock (
+  CompanyID VARCHAR(10) NOT NULL,
+  StockID VARCHAR(20) NOT NULL,
+  MaterialID VARCHAR(20) NOT NULL,
+  SizeID VARCHAR(20) NOT NULL,
+  Qty INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (CompanyID, StockID, MaterialID, SizeID)
+);
+
+-- 订单处理日志
+CREATE TABLE BC_Log_Order (
+  ID INT AUTO_INCREMENT PRIMARY KEY,
+  CompanyID VARCHAR(10) NULL,
+  UserID VARCHAR(20) NULL,
+  BillNo VARCHAR(40) NULL,
+  Msg NVARCHAR(4000) NULL,
+  BillType INT NULL,
+  AddDTM DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
 );
 
 CREATE TABLE BC_Sal_OrderReceipt (
@@ -188,6 +228,86 @@ BEGIN
   SET p.PayAmount = r.Amount
   WHERE p.PayAmount IS NULL;
   UPDATE BC_Bas_JobSetting j SET j.LastUpdateDTM = NOW() WHERE j.JobName = 'RefAmountOrderToPosSaleAutuo' AND j.CompanyID = '';
+END //
+
+CREATE PROCEDURE spBC_WriteOrderLog(IN CompanyID VARCHAR(10), IN UserID VARCHAR(20), IN BillNo VARCHAR(40), IN Msg NVARCHAR(4000), IN BillType INT)
+BEGIN
+  INSERT INTO BC_Log_Order (CompanyID, UserID, BillNo, Msg, BillType, AddDTM) VALUES (CompanyID, UserID, BillNo, Msg, BillType, NOW());
+END //
+
+CREATE PROCEDURE spBC_SalForAutoPosSettingPara()
+BEGIN
+  SELECT j.CompanyID AS companyid, j.UserID, j.IsRun, j.MINUTE FROM BC_Bas_JobSetting j WHERE j.JobName = 'SalForAutoPos' AND j.CompanyID <> '';
+END //
+
+-- 已审核、未出库的代销订单
+CREATE PROCEDURE spBC_GetSalForAutoPos(IN CompanyID VARCHAR(10))
+BEGIN
+  SELECT o.CompanyID AS companyid, o.BillNo AS billno FROM BC_Sal_OrderMaster o
+  WHERE o.CompanyID = CompanyID AND o.IsConsign = 1 AND o.SaleType = 0 AND o.BillStatus = 1 AND o.OutBillNo IS NULL
+  ORDER BY o.BillNo;
+END //
+
+-- 代销订单出库到 POS：扣仓库库存，生成 POS 销售单，拣货状态为已完成。
+-- 返回 flag 表（BillNo, PickStatus）与 RetVal 表；不能出库时只返回原因。
+CREATE PROCEDURE spBC_SalToPos(IN companyid VARCHAR(10), IN billno VARCHAR(40), IN UserID VARCHAR(20), IN FormLang VARCHAR(2))
+proc: BEGIN
+  DECLARE stock VARCHAR(20);
+  DECLARE posno VARCHAR(40) DEFAULT CONCAT('POS', billno);
+  SELECT o.StockID INTO stock FROM BC_Sal_OrderMaster o
+  WHERE o.CompanyID = companyid AND o.BillNo = billno AND o.OutBillNo IS NULL;
+  IF stock IS NULL THEN
+    SELECT '订单不存在、没有仓库或已出库！' AS RetVal;
+    LEAVE proc;
+  END IF;
+  IF EXISTS (SELECT 1 FROM BC_Sal_OrderSize s
+             LEFT JOIN SD_Inv_Stock k ON k.CompanyID = s.CompanyID AND k.StockID = stock AND k.MaterialID = s.MaterialID AND k.SizeID = s.SizeID
+             WHERE s.CompanyID = companyid AND s.BillNo = billno AND IFNULL(k.Qty, 0) < s.Qty) THEN
+    SELECT '库存不足，不能出库！' AS RetVal;
+    LEAVE proc;
+  END IF;
+  UPDATE SD_Inv_Stock k JOIN BC_Sal_OrderSize s ON k.CompanyID = s.CompanyID AND k.MaterialID = s.MaterialID AND k.SizeID = s.SizeID
+  SET k.Qty = k.Qty - s.Qty
+  WHERE s.CompanyID = companyid AND s.BillNo = billno AND k.StockID = stock;
+  INSERT INTO SD_Pos_SaleMaster (CompanyID, BillNo, SourceBillNo, UserID, BillDate) VALUES (companyid, posno, billno, UserID, NOW());
+  UPDATE BC_Sal_OrderMaster o SET o.OutBillNo = posno, o.PickStatus = 7, o.ModifyDTM = NOW() WHERE o.CompanyID = companyid AND o.BillNo = billno;
+  SELECT o.BillNo, o.PickStatus, 1 AS flag FROM BC_Sal_OrderMaster o WHERE o.CompanyID = companyid AND o.BillNo = billno;
+  SELECT '0' AS RetVal;
+END //
+
+CREATE PROCEDURE spBC_AutoRetOrderToPosSaleSettingPara()
+BEGIN
+  SELECT j.CompanyID AS companyid, j.UserID, j.IsRun, j.MINUTE FROM BC_Bas_JobSetting j WHERE j.JobName = 'AutoRetOrderToPosSale' AND j.CompanyID <> '';
+END //
+
+-- 已审核、未入库的代销退货单
+CREATE PROCEDURE spBC_AutoRetOrderToPosSaleSearch(IN CompanyID VARCHAR(10))
+BEGIN
+  SELECT o.CompanyID AS companyid, o.BillNo AS billno FROM BC_Sal_OrderMaster o
+  WHERE o.CompanyID = CompanyID AND o.IsConsign = 1 AND o.SaleType = 1 AND o.BillStatus = 1 AND o.OutBillNo IS NULL
+  ORDER BY o.BillNo;
+END //
+
+-- 代销退货入库到 POS：原订单须已出库；加回仓库库存，生成 POS 退货单。选出一格："0" 或原因。
+CREATE PROCEDURE spBC_RetSalToPos(OUT RetVal INT, IN CompanyID VARCHAR(10), IN BillNo VARCHAR(40), IN UserID VARCHAR(20), IN FormLang VARCHAR(2))
+proc: BEGIN
+  DECLARE stock VARCHAR(20);
+  DECLARE posno VARCHAR(40) DEFAULT CONCAT('POS', BillNo);
+  SET RetVal = -1;
+  IF NOT EXISTS (SELECT 1 FROM BC_Sal_Returninfo r JOIN BC_Sal_OrderMaster s ON s.CompanyID = r.CompanyID AND s.BillNo = r.SourceBillNo
+                 WHERE r.CompanyID = CompanyID AND r.BillNo = BillNo AND s.OutBillNo IS NOT NULL) THEN
+    SELECT '原订单未出库，不能入库！';
+    LEAVE proc;
+  END IF;
+  SELECT o.StockID INTO stock FROM BC_Sal_OrderMaster o WHERE o.CompanyID = CompanyID AND o.BillNo = BillNo;
+  INSERT INTO SD_Inv_Stock (CompanyID, StockID, MaterialID, SizeID, Qty)
+  SELECT s.CompanyID, stock, s.MaterialID, s.SizeID, SUM(s.Qty) FROM BC_Sal_OrderSize s
+  WHERE s.CompanyID = CompanyID AND s.BillNo = BillNo GROUP BY s.CompanyID, s.MaterialID, s.SizeID
+  ON DUPLICATE KEY UPDATE Qty = SD_Inv_Stock.Qty + VALUES(Qty);
+  INSERT INTO SD_Pos_SaleMaster (CompanyID, BillNo, SourceBillNo, UserID, BillDate) VALUES (CompanyID, posno, BillNo, UserID, NOW());
+  UPDATE BC_Sal_OrderMaster o SET o.OutBillNo = posno, o.ModifyDTM = NOW() WHERE o.CompanyID = CompanyID AND o.BillNo = BillNo;
+  SET RetVal = 0;
+  SELECT '0';
 END //
 
 DELIMITER ;

@@ -50,10 +50,23 @@ CREATE TABLE BC_Sal_OrderMaster (
   PayAmount DECIMAL(18,2) NULL,
   LabelName NVARCHAR(500) NULL,
   OutBillNo VARCHAR(40) NULL,
+  OnlineType INT NOT NULL DEFAULT 0,
+  SourceType INT NOT NULL DEFAULT 0,
   IsConsign TINYINT(1) NOT NULL DEFAULT 0,
   PickStatus INT NULL,
   ModifyDTM DATETIME NULL,
   PRIMARY KEY (CompanyID, BillNo)
+);
+
+-- 订单明细
+CREATE TABLE BC_Sal_OrderDetail (
+  CompanyID VARCHAR(10) NOT NULL,
+  BillNo VARCHAR(40) NOT NULL,
+  Sequence INT NOT NULL DEFAULT 1,
+  MaterialID VARCHAR(20) NULL,
+  MaterialCode VARCHAR(40) NULL,
+  MaterialShortName NVARCHAR(100) NULL,
+  Qty INT NOT NULL DEFAULT 0
 );
 
 -- 订单的尺码明细
@@ -81,6 +94,29 @@ CREATE TABLE SD_Inv_Stock (
   SizeID VARCHAR(20) NOT NULL,
   Qty INT NOT NULL DEFAULT 0,
   PRIMARY KEY (CompanyID, StockID, MaterialID, SizeID)
+);
+
+-- 分仓规则：每条规则的各仓按 sequence 分组，组内按 Priority 先后；StockID 为空的规则没有仓。
+CREATE TABLE BC_Bas_StockRuleSetting (
+  CompanyID VARCHAR(10) NOT NULL,
+  RuleID VARCHAR(20) NOT NULL,
+  ShopID VARCHAR(20) NULL,
+  sequence VARCHAR(5) NOT NULL DEFAULT '1',
+  StockID VARCHAR(20) NULL,
+  Priority INT NOT NULL DEFAULT 1,
+  allowused TINYINT(1) NOT NULL DEFAULT 1,
+  CheckState TINYINT(1) NOT NULL DEFAULT 1
+);
+
+-- 分仓日志
+CREATE TABLE BC_Log_SalStockRule (
+  ID INT AUTO_INCREMENT PRIMARY KEY,
+  CompanyID VARCHAR(10) NULL,
+  BillNo VARCHAR(40) NULL,
+  RuleID VARCHAR(20) NULL,
+  StockID VARCHAR(20) NULL,
+  Msg NVARCHAR(4000) NULL,
+  AddDTM DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
 );
 
 -- 订单处理日志
@@ -308,6 +344,103 @@ proc: BEGIN
   UPDATE BC_Sal_OrderMaster o SET o.OutBillNo = posno, o.ModifyDTM = NOW() WHERE o.CompanyID = CompanyID AND o.BillNo = BillNo;
   SET RetVal = 0;
   SELECT '0';
+END //
+
+CREATE PROCEDURE spBC_StockRuleSettingForCheckInvPara()
+BEGIN
+  SELECT DISTINCT j.CompanyID AS companyid, j.IsRun, j.MINUTE FROM BC_Bas_JobSetting j
+  JOIN BC_Bas_StockRuleSetting g ON g.CompanyID = j.CompanyID AND g.allowused = 1 AND g.CheckState = 1
+  WHERE j.JobName = 'StockRuleSettingForCheckInv';
+END //
+
+-- 未审核、还没有仓的订单配上其店铺（或全部店铺）的启用规则与规则的第一组；第二个结果集是各规则各组的仓，按优先顺序。
+CREATE PROCEDURE spBC_SetSalOrderStockIDByAreaForCheckInv(IN CompanyID VARCHAR(10), IN sourceInv VARCHAR(40))
+BEGIN
+  DROP TEMPORARY TABLE IF EXISTS stockrule_orders;
+  CREATE TEMPORARY TABLE stockrule_orders (companyid VARCHAR(10), billno VARCHAR(40), stockid VARCHAR(20), oldstockid VARCHAR(20),
+    billstockid VARCHAR(20), flag TINYINT(1), msg VARCHAR(4000), ruleid VARCHAR(20), sequence VARCHAR(5), sourcetype VARCHAR(20), onlinetype INT);
+  INSERT INTO stockrule_orders
+  SELECT o.CompanyID, o.BillNo, o.StockID, o.StockID, o.StockID, 0, '',
+    (SELECT g.RuleID FROM BC_Bas_StockRuleSetting g WHERE g.CompanyID = o.CompanyID AND g.allowused = 1 AND g.CheckState = 1
+       AND (g.ShopID = o.ShopID OR g.ShopID IS NULL) ORDER BY g.ShopID IS NULL, g.RuleID LIMIT 1), NULL, o.SourceType, o.OnlineType
+  FROM BC_Sal_OrderMaster o
+  WHERE o.CompanyID = CompanyID AND o.BillStatus = 0 AND IFNULL(o.StockID, '') = '';
+  DELETE FROM stockrule_orders WHERE ruleid IS NULL;
+  UPDATE stockrule_orders t SET t.sequence = (SELECT MIN(g.sequence) FROM BC_Bas_StockRuleSetting g WHERE g.CompanyID = t.companyid AND g.RuleID = t.ruleid);
+  SELECT * FROM stockrule_orders ORDER BY billno;
+  SELECT g.RuleID AS ruleid, g.sequence, g.StockID AS stockid FROM BC_Bas_StockRuleSetting g
+  WHERE g.CompanyID = CompanyID AND IFNULL(g.StockID, '') <> '' ORDER BY g.RuleID, g.sequence, g.Priority;
+END //
+
+-- 订单在各候选仓（逗号分隔）的库存检查数据：[尺码合计][明细][尺码][各仓库存][各仓信息]。
+CREATE PROCEDURE spBC_StockRuleCheckInv(IN CompanyID VARCHAR(10), IN BillNo VARCHAR(40), IN StockIDs VARCHAR(4000))
+BEGIN
+  DECLARE message NVARCHAR(200) DEFAULT '';
+  IF NOT EXISTS (SELECT 1 FROM BC_Sal_OrderMaster o WHERE o.CompanyID = CompanyID AND o.BillNo = BillNo AND o.BillStatus = 0) THEN
+    SET message = '订单不存在或已审核！';
+  END IF;
+  SELECT s.BillNo, s.MaterialID, s.SizeID, SUM(s.Qty) AS Qty, '' AS `#sizessum` FROM BC_Sal_OrderSize s
+  WHERE s.CompanyID = CompanyID AND s.BillNo = BillNo GROUP BY s.BillNo, s.MaterialID, s.SizeID;
+  SELECT d.CompanyID, d.BillNo, d.Sequence, d.MaterialID, d.MaterialCode, d.MaterialShortName, d.Qty, '' AS `#details` FROM BC_Sal_OrderDetail d
+  WHERE d.CompanyID = CompanyID AND d.BillNo = BillNo ORDER BY d.Sequence;
+  SELECT s.CompanyID, s.BillNo, s.Sequence, s.MaterialID, s.SizeID, s.Qty, '' AS `#sizes` FROM BC_Sal_OrderSize s
+  WHERE s.CompanyID = CompanyID AND s.BillNo = BillNo ORDER BY s.Sequence;
+  SELECT k.MaterialID, k.SizeID, k.Qty, k.StockID FROM SD_Inv_Stock k
+  WHERE k.CompanyID = CompanyID AND FIND_IN_SET(k.StockID, StockIDs) > 0
+    AND EXISTS (SELECT 1 FROM BC_Sal_OrderSize s WHERE s.CompanyID = CompanyID AND s.BillNo = BillNo AND s.MaterialID = k.MaterialID AND s.SizeID = k.SizeID);
+  SELECT j.StockID, message AS RetMessage
+  FROM JSON_TABLE(CONCAT('["', REPLACE(StockIDs, ',', '","'), '"]'), '$[*]' COLUMNS (StockID VARCHAR(20) PATH '$')) j;
+END //
+
+-- 提交分仓结果：flag 为 0 的订单用选中的仓，为 1 的记下原因。
+CREATE PROCEDURE spBC_SetStockRuleSettingComit()
+BEGIN
+  UPDATE BC_Sal_OrderMaster o JOIN tmp_editbillno e ON e.companyid = o.CompanyID AND e.billno = o.BillNo
+  SET o.StockID = e.StockID, o.ModifyDTM = NOW()
+  WHERE IFNULL(e.flag, 0) = 0 AND IFNULL(e.StockID, '') <> '';
+  INSERT INTO BC_Log_SalStockRule (CompanyID, BillNo, RuleID, StockID, Msg, AddDTM)
+  SELECT e.companyid, e.billno, e.RuleID, e.StockID, e.msg, NOW() FROM tmp_editbillno e WHERE e.flag = 1;
+END //
+
+CREATE PROCEDURE spBC_LogClearSalStockRule()
+BEGIN
+  DELETE FROM BC_Log_SalStockRule WHERE AddDTM < NOW() - INTERVAL 30 DAY;
+END //
+
+-- 拆单：执行 Sql 中写入 #Temp… 表的语句，右单的明细行移到新订单，RetBillNo 为新单号。
+CREATE PROCEDURE spBC_SplitOrder(OUT RetVal INT, IN CompanyID VARCHAR(10), IN `Sql` LONGTEXT, IN UserID VARCHAR(20), IN FormLang NVARCHAR(30),
+  IN ischeck INT, OUT RetBillNo VARCHAR(40))
+BEGIN
+  DECLARE rest LONGTEXT DEFAULT REPLACE(`Sql`, '#Temp', 'tmp_Temp');
+  DECLARE pos INT;
+  DECLARE billno VARCHAR(40);
+  SET RetVal = -1, RetBillNo = '';
+  DROP TEMPORARY TABLE IF EXISTS tmp_TempLeftOrder, tmp_TempRightOrder, tmp_TempLeftSize, tmp_TempRightSize, split_master;
+  CREATE TEMPORARY TABLE tmp_TempLeftOrder (CompanyID VARCHAR(10), BillNo VARCHAR(40), Sequence INT, MaterialID VARCHAR(20), MaterialCode VARCHAR(40), MaterialShortName NVARCHAR(100), Qty INT);
+  CREATE TEMPORARY TABLE tmp_TempRightOrder LIKE tmp_TempLeftOrder;
+  CREATE TEMPORARY TABLE tmp_TempLeftSize (CompanyID VARCHAR(10), BillNo VARCHAR(40), Sequence INT, MaterialID VARCHAR(20), SizeID VARCHAR(20), Qty INT);
+  CREATE TEMPORARY TABLE tmp_TempRightSize LIKE tmp_TempLeftSize;
+  WHILE TRIM(rest) <> '' DO
+    SET rest = TRIM(rest), pos = LOCATE('Insert into', rest, 2);
+    IF pos = 0 THEN SET pos = LENGTH(rest) + 1; END IF;
+    EXECUTE IMMEDIATE LEFT(rest, pos - 1);
+    SET rest = SUBSTRING(rest, pos);
+  END WHILE;
+  SELECT MIN(r.BillNo) INTO billno FROM tmp_TempRightOrder r
+  WHERE r.CompanyID = CompanyID AND r.Sequence NOT IN (SELECT l.Sequence FROM tmp_TempLeftOrder l);
+  IF billno IS NOT NULL THEN
+    SET RetBillNo = CONCAT(billno, '-', 1 + (SELECT COUNT(*) FROM BC_Sal_OrderMaster o WHERE o.CompanyID = CompanyID AND o.BillNo LIKE CONCAT(billno, '-%')));
+    CREATE TEMPORARY TABLE split_master AS SELECT * FROM BC_Sal_OrderMaster o WHERE o.CompanyID = CompanyID AND o.BillNo = billno;
+    UPDATE split_master m SET m.BillNo = RetBillNo, m.StockID = NULL, m.ModifyDTM = NOW();
+    INSERT INTO BC_Sal_OrderMaster SELECT * FROM split_master;
+    UPDATE BC_Sal_OrderDetail d SET d.BillNo = RetBillNo
+    WHERE d.CompanyID = CompanyID AND d.BillNo = billno AND d.Sequence IN (SELECT r.Sequence FROM tmp_TempRightOrder r)
+      AND d.Sequence NOT IN (SELECT l.Sequence FROM tmp_TempLeftOrder l);
+    UPDATE BC_Sal_OrderSize s SET s.BillNo = RetBillNo
+    WHERE s.CompanyID = CompanyID AND s.BillNo = billno AND s.Sequence IN (SELECT r.Sequence FROM tmp_TempRightOrder r)
+      AND s.Sequence NOT IN (SELECT l.Sequence FROM tmp_TempLeftOrder l);
+    SET RetVal = 0;
+  END IF;
 END //
 
 DELIMITER ;

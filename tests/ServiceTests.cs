@@ -63,10 +63,11 @@ namespace DordaNia.Tests
                 finally
                 {
                     Process.Start("kill", "-TERM " + p.Id).WaitForExit();
-                    Assert.True(p.WaitForExit(30000));
                 }
+                Assert.True(WaitFor(() => TodayLog().Substring(before).Contains("Service Stop"), 30));
+                // 作业线程在 catch 里最长睡 1 分钟，线程中止要等它睡完，进程才退出。
+                Assert.True(p.WaitForExit(90000));
             }
-            Assert.Contains("Service Stop", TodayLog().Substring(before));
         }
 
         // J18: 安装程序的服务名称取自 exe 配置的 appSettings，缺省时用默认值。

@@ -9,6 +9,7 @@ using BC.InterfaceLib.Maths;
 using FrmBCApi.DBInfo;
 using FrmBCApi.Event;
 using FrmBCApi.TaoBaoAPI.Model;
+using FacPUB;
 
 namespace BC.InterfaceLib
 {
@@ -220,17 +221,48 @@ namespace BC.InterfaceLib.Repositories
         }
     }
 
+    /// <summary>
+    /// 审核时按平台（Platform_Trade、Platform_Refund）重查订单：平台已关闭的作废（BillStatus 8），明细的退款状态跟平台。
+    /// </summary>
     public class CheckOrderStatus
     {
+        private readonly string companyId;
+        private readonly string billnos;
+
         public CheckOrderStatus(string companyId, string billnos, object owner, BcDbHelper db, CalculateBase calc)
         {
+            this.companyId = companyId;
+            this.billnos = billnos;
         }
 
         public string Msg { get; set; }
 
         public bool Check()
         {
-            throw new NotSupportedException("电商平台不可用");
+            var msgs = new List<string>();
+            foreach (string quoted in billnos.Split(','))
+            {
+                string billNo = quoted.Trim().Trim('\'').Replace("''", "'");
+                DataTable order = Wordbook.Query("SELECT o.ShopBillNo, s.SellCode FROM BC_Sal_OrderMaster o LEFT JOIN Bas_Shop s ON s.CompanyID = o.CompanyID AND s.ShopID = o.ShopID WHERE o.CompanyID = @p0 AND o.BillNo = @p1", companyId, billNo);
+                if (order.Rows.Count == 0) continue;
+                string nick = order.Rows[0]["SellCode"].ToString(), tid = order.Rows[0]["ShopBillNo"].ToString();
+                DataTable trade = Wordbook.Query("SELECT Status FROM Platform_Trade WHERE Nick = @p0 AND Tid = @p1", nick, tid);
+                if (trade.Rows.Count == 0)
+                {
+                    msgs.Add("线上订单[" + tid + "]不存在！");
+                    continue;
+                }
+                Wordbook.Query("UPDATE BC_Sal_OrderDetail d SET d.RefundStatus = (SELECT r.Status FROM Platform_Refund r WHERE r.Nick = @p2 AND r.Tid = @p3 ORDER BY r.Modified DESC LIMIT 1) WHERE d.CompanyID = @p0 AND d.BillNo = @p1",
+                    companyId, billNo, nick, tid);
+                string status = trade.Rows[0]["Status"].ToString();
+                if (status == "TRADE_CLOSED" || status == "TRADE_CLOSED_BY_TAOBAO")
+                {
+                    Wordbook.Query("UPDATE BC_Sal_OrderMaster SET BillStatus = 8, ModifyDTM = NOW() WHERE CompanyID = @p0 AND BillNo = @p1", companyId, billNo);
+                    msgs.Add("线上订单[" + tid + "]已关闭！");
+                }
+            }
+            Msg = string.Join(";", msgs);
+            return msgs.Count == 0;
         }
     }
 
@@ -240,10 +272,16 @@ namespace BC.InterfaceLib.Repositories
         Failure = 1
     }
 
+    /// <summary>
+    /// 线上订单的状态查询与处理轨迹回传；平台由 Platform_* 表代替，回传的轨迹记在 Platform_Post。
+    /// </summary>
     public class OfficeLineSendRepositories
     {
+        private readonly string sellCode;
+
         public OfficeLineSendRepositories(object owner, string sellCode, string onlineType, string companyId, string shopId)
         {
+            this.sellCode = sellCode;
         }
 
         public string Msg { get; set; }
@@ -252,20 +290,43 @@ namespace BC.InterfaceLib.Repositories
 
         public bool JdsTradeTracesPost(string shopBillNo, string orderIds, string action, string time, string operatorName, string remark, string nick)
         {
-            throw new NotSupportedException("电商平台不可用");
+            if (Wordbook.Query("SELECT 1 FROM Platform_Trade WHERE Nick = @p0 AND Tid = @p1", nick, shopBillNo).Rows.Count == 0) return false;
+            Wordbook.Query("INSERT INTO Platform_Post (Nick, Kind, No, Action, Body) VALUES (@p0, 'trace', @p1, @p2, @p3)",
+                nick, shopBillNo, action, orderIds + ";" + time + ";" + operatorName + ";" + remark);
+            return true;
         }
 
         public ExecuteState CheckedOrderStatus(string shopBillNo, string userId)
         {
-            throw new NotSupportedException("电商平台不可用");
+            DataTable trade = Wordbook.Query("SELECT Status FROM Platform_Trade WHERE Nick = @p0 AND Tid = @p1", sellCode, shopBillNo);
+            if (trade.Rows.Count == 0)
+            {
+                Msg = "线上订单[" + shopBillNo + "]不存在！";
+                return ExecuteState.Failure;
+            }
+            CurrentTranStates = new List<string> { trade.Rows[0]["Status"].ToString() };
+            CurrentRefundStatus = Wordbook.Query("SELECT Status FROM Platform_Refund WHERE Nick = @p0 AND Tid = @p1", sellCode, shopBillNo)
+                .Rows.Cast<DataRow>().Select(r => r["Status"].ToString()).ToList();
+            return ExecuteState.Success;
         }
     }
 
     public static class EnumConverts
     {
+        private static readonly Dictionary<string, string> OperStatus = new Dictionary<string, string>
+        {
+            { "TRADE_NO_CREATE_PAY", "0" }, { "WAIT_BUYER_PAY", "1" }, { "PAY_PENDING", "2" }, { "WAIT_SELLER_SEND_GOODS", "3" },
+            { "SELLER_CONSIGNED_PART", "4" }, { "WAIT_BUYER_CONFIRM_GOODS", "5" }, { "TRADE_BUYER_SIGNED", "6" }, { "TRADE_FINISHED", "7" },
+            { "TRADE_CLOSED", "8" }, { "TRADE_CLOSED_BY_TAOBAO", "9" }
+        };
+
+        /// <summary>
+        /// 平台交易状态对应 ERP 的 OperStatus；"0"、"1"、"2" 为未付款，不认识的状态为空串。
+        /// </summary>
         public static string GetOperStatus(string platformTradeState)
         {
-            throw new NotSupportedException("电商平台不可用");
+            string code;
+            return platformTradeState != null && OperStatus.TryGetValue(platformTradeState, out code) ? code : string.Empty;
         }
     }
 }

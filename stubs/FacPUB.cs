@@ -82,29 +82,51 @@ namespace FacPUB
                     string text = TSql.Rewrite(sql, proc => ProcParams(conn, proc));
                     if (text.Length == 0) continue;
                     using (var cmd = new MySqlCommand(text, conn))
-                    using (var reader = cmd.ExecuteReader())
-                    {
-                        do
-                        {
-                            if (reader.FieldCount == 0) continue;
-                            var dt = new DataTable();
-                            for (int i = 0; i < reader.FieldCount; i++)
-                            {
-                                string name = reader.GetName(i), unique = name;
-                                for (int n = 1; dt.Columns.Contains(unique); n++) unique = name + n;
-                                dt.Columns.Add(unique, reader.GetFieldType(i) ?? typeof(object));
-                            }
-                            var values = new object[reader.FieldCount];
-                            while (reader.Read())
-                            {
-                                reader.GetValues(values);
-                                dt.Rows.Add(values);
-                            }
-                            ds.Tables.Add(dt);
-                        } while (reader.NextResult());
-                    }
+                        Load(cmd, ds);
                 }
                 return ds;
+            }
+        }
+
+        /// <summary>
+        /// 替身内部用：在主库上执行一条 MariaDB 语句，值用参数 @p0、@p1…，返回第一个结果集。
+        /// </summary>
+        internal static DataTable Query(string sql, params object[] values)
+        {
+            using (var conn = new MySqlConnection(MySqlConnString(SysParam.ConnectionString)))
+            using (var cmd = new MySqlCommand(sql, conn))
+            {
+                conn.Open();
+                for (int i = 0; i < values.Length; i++) cmd.Parameters.AddWithValue("@p" + i, values[i]);
+                var ds = new DataSet();
+                ds.EnforceConstraints = false;
+                Load(cmd, ds);
+                return First(ds);
+            }
+        }
+
+        private static void Load(MySqlCommand cmd, DataSet ds)
+        {
+            using (var reader = cmd.ExecuteReader())
+            {
+                do
+                {
+                    if (reader.FieldCount == 0) continue;
+                    var dt = new DataTable();
+                    for (int i = 0; i < reader.FieldCount; i++)
+                    {
+                        string name = reader.GetName(i), unique = name;
+                        for (int n = 1; dt.Columns.Contains(unique); n++) unique = name + n;
+                        dt.Columns.Add(unique, reader.GetFieldType(i) ?? typeof(object));
+                    }
+                    var values = new object[reader.FieldCount];
+                    while (reader.Read())
+                    {
+                        reader.GetValues(values);
+                        dt.Rows.Add(values);
+                    }
+                    ds.Tables.Add(dt);
+                } while (reader.NextResult());
             }
         }
 

@@ -8,11 +8,16 @@ namespace FrmBCApi
     public abstract class AbsAPI
     {
         /// <summary>
-        /// 全局更新平台会话（SessionKey、AccessToken）缓存。
+        /// 各店铺的平台会话（SessionKey、AccessToken），由 UpdateSessionsStatic 刷新。
+        /// </summary>
+        internal static DataTable Sessions = new DataTable();
+
+        /// <summary>
+        /// 全局更新平台会话缓存。
         /// </summary>
         public static void UpdateSessionsStatic()
         {
-            throw new NotSupportedException("平台会话不可用");
+            Sessions = FacPUB.Wordbook.Query("SELECT * FROM BC_Bas_Session");
         }
     }
 
@@ -105,17 +110,25 @@ namespace FrmBCApi.BaoShengAPI
     }
 
     /// <summary>
-    /// 宝胜官网（OnlineType 13）订单接口。
+    /// 宝胜官网（OnlineType 13）订单接口：官网由 Platform_* 表代替，回传的退款状态记在 Platform_Post。
     /// </summary>
     public class OrderBaoShenAPI
     {
+        private readonly string sellCode;
+
         public OrderBaoShenAPI(string companyId, string sellCode, string shopId)
         {
+            this.sellCode = sellCode;
         }
 
         public BaoShengResponse updateRefundStatus(BaoShengSDK.Request.updateRefundStatusRequestBody body)
         {
-            throw new NotSupportedException("宝胜官网不可用");
+            if (FacPUB.Wordbook.Query("SELECT 1 FROM Platform_Refund WHERE Nick = @p0 AND RefundNo = @p1", sellCode, body.refundNo).Rows.Count == 0)
+                return new BaoShengResponse { IsError = true, head = new BaoShengResponseHead { message = "退单[" + body.refundNo + "]不存在！" } };
+            string items = string.Join(",", Array.ConvertAll(body.refundItems ?? new BaoShengSDK.Request.RefundItem[0], i => i.erpCode + ":" + i.itemStatus));
+            FacPUB.Wordbook.Query("INSERT INTO Platform_Post (Nick, Kind, No, Action, Body) VALUES (@p0, 'refundStatus', @p1, @p2, @p3)",
+                sellCode, body.refundNo, body.refundStatus, body.amounts.ToString("0.00") + ";" + items);
+            return new BaoShengResponse();
         }
     }
 }

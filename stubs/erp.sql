@@ -54,6 +54,29 @@ CREATE TABLE BC_Sal_OrderMaster (
   SourceType INT NOT NULL DEFAULT 0,
   IsConsign TINYINT(1) NOT NULL DEFAULT 0,
   PickStatus INT NULL,
+  BuyerMobileTel NVARCHAR(60) NULL,
+  BuyerTel NVARCHAR(60) NULL,
+  ConsigneeName NVARCHAR(60) NULL,
+  Address NVARCHAR(250) NULL,
+  Province NVARCHAR(60) NULL,
+  City NVARCHAR(60) NULL,
+  Area NVARCHAR(60) NULL,
+  ReturnStockID VARCHAR(20) NULL,
+  IsReturnOrder TINYINT(1) NOT NULL DEFAULT 0,
+  IsLock TINYINT(1) NOT NULL DEFAULT 0,
+  SendEdiLock TINYINT(1) NOT NULL DEFAULT 0,
+  PersonnelID VARCHAR(20) NULL,
+  VendCustID VARCHAR(20) NULL,
+  SellRemark NVARCHAR(1000) NULL,
+  SendContact_ID VARCHAR(20) NULL,
+  CancelContact_ID VARCHAR(20) NULL,
+  TranType INT NOT NULL DEFAULT 0,
+  PayAmountBakUp DECIMAL(18,2) NULL,
+  OperStatus INT NOT NULL DEFAULT 0,
+  ExpressType VARCHAR(20) NULL,
+  O2OShopID VARCHAR(20) NULL,
+  AuditResult NVARCHAR(1000) NULL,
+  Warning NVARCHAR(1000) NULL,
   ModifyDTM DATETIME NULL,
   PRIMARY KEY (CompanyID, BillNo)
 );
@@ -66,7 +89,16 @@ CREATE TABLE BC_Sal_OrderDetail (
   MaterialID VARCHAR(20) NULL,
   MaterialCode VARCHAR(40) NULL,
   MaterialShortName NVARCHAR(100) NULL,
-  Qty INT NOT NULL DEFAULT 0
+  Qty INT NOT NULL DEFAULT 0,
+  Discount DECIMAL(9,4) NULL,
+  RetailPrice DECIMAL(18,2) NULL,
+  Amount DECIMAL(18,2) NULL,
+  IsPresentGood TINYINT(1) NOT NULL DEFAULT 0,
+  RefundStatus VARCHAR(40) NULL,
+  RefundNo VARCHAR(40) NULL,
+  OrderRefundFlgID VARCHAR(20) NULL,
+  SourceBillNo VARCHAR(40) NULL,
+  ShopBillNo VARCHAR(100) NULL
 );
 
 -- 订单的尺码明细
@@ -116,6 +148,118 @@ CREATE TABLE BC_Log_SalStockRule (
   RuleID VARCHAR(20) NULL,
   StockID VARCHAR(20) NULL,
   Msg NVARCHAR(4000) NULL,
+  AddDTM DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+);
+
+-- 店铺、公司与平台会话
+CREATE TABLE Bas_Shop (
+  CompanyID VARCHAR(10) NOT NULL,
+  ShopID VARCHAR(20) NOT NULL,
+  ShopName NVARCHAR(100) NULL,
+  SellCode NVARCHAR(100) NULL,
+  OnlineType INT NOT NULL DEFAULT 0,
+  StockID VARCHAR(20) NULL,
+  ShopType VARCHAR(5) NOT NULL DEFAULT '1',
+  AllowUsed TINYINT(1) NOT NULL DEFAULT 1,
+  CheckState TINYINT(1) NOT NULL DEFAULT 1,
+  lan INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (CompanyID, ShopID)
+);
+
+CREATE TABLE Bas_Company (
+  CompanyID VARCHAR(10) NOT NULL PRIMARY KEY,
+  CompanyCode VARCHAR(20) NULL
+);
+
+CREATE TABLE BC_Bas_Session (
+  CompanyID VARCHAR(10) NOT NULL,
+  ShopID VARCHAR(20) NOT NULL,
+  Appkey VARCHAR(50) NULL,
+  AppSecret VARCHAR(100) NULL,
+  APIUrl VARCHAR(200) NULL,
+  Nick NVARCHAR(100) NULL,
+  SessionKey VARCHAR(200) NULL,
+  ShopType VARCHAR(5) NULL,
+  EtsCustomerCode VARCHAR(50) NULL,
+  OnLineTypeDesc VARCHAR(5) NULL,
+  PRIMARY KEY (CompanyID, ShopID)
+);
+
+-- 货品与货品价格
+CREATE TABLE SD_Mat_Material (
+  MaterialID VARCHAR(20) NOT NULL PRIMARY KEY,
+  MaterialCode VARCHAR(40) NOT NULL
+);
+
+CREATE TABLE SD_Mat_MaterialParam (
+  CompanyID VARCHAR(10) NOT NULL,
+  MaterialID VARCHAR(20) NOT NULL,
+  RetailPrice DECIMAL(18,2) NULL
+);
+
+-- 按省份的默认物流公司；Province 为空的是全公司默认。
+CREATE TABLE BC_Bas_ExpressArea (
+  CompanyID VARCHAR(10) NOT NULL,
+  Province NVARCHAR(60) NULL,
+  VendCustID VARCHAR(20) NOT NULL
+);
+
+-- 自动审核规则：按线上平台类型匹配订单；Act* 为限购设置。
+CREATE TABLE BC_Bas_AuditRule (
+  CompanyID VARCHAR(10) NOT NULL,
+  RuleID VARCHAR(20) NOT NULL,
+  OnlineType INT NOT NULL,
+  AuditUserID VARCHAR(20) NULL,
+  isNotUpdate VARCHAR(1) NOT NULL DEFAULT '0',
+  allowused TINYINT(1) NOT NULL DEFAULT 1,
+  ActBegin VARCHAR(20) NULL,
+  ActEnd VARCHAR(20) NULL,
+  ActNum INT NULL,
+  NearDay INT NULL,
+  PRIMARY KEY (CompanyID, RuleID)
+);
+
+-- 自动审核日志
+CREATE TABLE BC_Log_AuditSal (
+  CompanyID VARCHAR(10) NULL,
+  BillNo VARCHAR(40) NULL,
+  ShopID VARCHAR(20) NULL,
+  AuditResult NVARCHAR(1000) NULL,
+  ErrorType INT NULL,
+  Warning NVARCHAR(1000) NULL,
+  AddDtm DATETIME NULL,
+  CurrentID CHAR(36) NULL,
+  RuleID VARCHAR(20) NULL,
+  StartDTM DATETIME NULL,
+  EndDTM DATETIME NULL,
+  AuditUserID VARCHAR(20) NULL,
+  SalModifyDTM DATETIME NULL
+);
+
+-- 电商平台的替身：平台上的交易与退款，以及回传给平台的内容
+CREATE TABLE Platform_Trade (
+  Nick NVARCHAR(100) NOT NULL,
+  Tid VARCHAR(100) NOT NULL,
+  Status VARCHAR(40) NOT NULL,
+  PRIMARY KEY (Nick, Tid)
+);
+
+CREATE TABLE Platform_Refund (
+  Nick NVARCHAR(100) NOT NULL,
+  RefundNo VARCHAR(40) NOT NULL,
+  Tid VARCHAR(100) NULL,
+  Status VARCHAR(40) NOT NULL,
+  Modified DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (Nick, RefundNo)
+);
+
+CREATE TABLE Platform_Post (
+  ID INT AUTO_INCREMENT PRIMARY KEY,
+  Nick NVARCHAR(100) NULL,
+  Kind VARCHAR(20) NOT NULL,
+  No VARCHAR(100) NULL,
+  Action VARCHAR(40) NULL,
+  Body NVARCHAR(2000) NULL,
   AddDTM DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
 );
 
@@ -441,6 +585,159 @@ BEGIN
       AND s.Sequence NOT IN (SELECT l.Sequence FROM tmp_TempLeftOrder l);
     SET RetVal = 0;
   END IF;
+END //
+
+CREATE PROCEDURE spBC_SalOrderOtherPara()
+BEGIN
+  SELECT j.CompanyID AS companyid, j.IsRun, j.MINUTE FROM BC_Bas_JobSetting j WHERE j.JobName = 'SalOrderOther' AND j.CompanyID <> '';
+END //
+
+-- 自动合并订单：同店铺、同买家、同收货人与地址的未审核订单并入单号最小的一张，其余删除；并成的订单 SourceType 为 1。
+CREATE PROCEDURE spBC_AutoMergeOrder(IN CompanyID VARCHAR(10))
+BEGIN
+  DROP TEMPORARY TABLE IF EXISTS merge_map;
+  CREATE TEMPORARY TABLE merge_map AS
+  SELECT o.BillNo, t.Target, 100 * ROW_NUMBER() OVER (PARTITION BY t.Target ORDER BY o.BillNo) AS Shift
+  FROM BC_Sal_OrderMaster o
+  JOIN (SELECT MIN(m.BillNo) AS Target, m.ShopID, m.BuyerCode, m.ConsigneeName, m.Address FROM BC_Sal_OrderMaster m
+        WHERE m.CompanyID = CompanyID AND m.BillStatus = 0 AND m.IsLock = 0 AND m.SaleType = 0 AND m.BuyerCode > ''
+        GROUP BY m.ShopID, m.BuyerCode, m.ConsigneeName, m.Address HAVING COUNT(*) > 1) t
+    ON t.ShopID <=> o.ShopID AND t.BuyerCode = o.BuyerCode AND t.ConsigneeName <=> o.ConsigneeName AND t.Address <=> o.Address
+  WHERE o.CompanyID = CompanyID AND o.BillStatus = 0 AND o.IsLock = 0 AND o.SaleType = 0 AND o.BillNo <> t.Target;
+  UPDATE BC_Sal_OrderDetail d JOIN merge_map x ON x.BillNo = d.BillNo SET d.BillNo = x.Target, d.Sequence = d.Sequence + x.Shift WHERE d.CompanyID = CompanyID;
+  UPDATE BC_Sal_OrderSize s JOIN merge_map x ON x.BillNo = s.BillNo SET s.BillNo = x.Target, s.Sequence = s.Sequence + x.Shift WHERE s.CompanyID = CompanyID;
+  UPDATE BC_Sal_OrderReceipt r JOIN merge_map x ON x.BillNo = r.BillNo SET r.BillNo = x.Target WHERE r.CompanyID = CompanyID;
+  UPDATE BC_Sal_OrderMaster o
+    JOIN (SELECT x.Target, SUM(m.PayAmount) AS Pay, SUM(m.PayAmountBakUp) AS Bak FROM merge_map x
+          JOIN BC_Sal_OrderMaster m ON m.CompanyID = CompanyID AND m.BillNo = x.BillNo GROUP BY x.Target) a ON a.Target = o.BillNo
+  SET o.PayAmount = o.PayAmount + a.Pay, o.PayAmountBakUp = o.PayAmountBakUp + a.Bak, o.SourceType = 1, o.ModifyDTM = NOW()
+  WHERE o.CompanyID = CompanyID;
+  DELETE o FROM BC_Sal_OrderMaster o JOIN merge_map x ON x.BillNo = o.BillNo WHERE o.CompanyID = CompanyID;
+END //
+
+-- 未审核、没有物流公司的订单按省份设默认物流公司，没有省份的用公司默认。
+CREATE PROCEDURE spBC_SetSalOrderExpressIDByArea(IN CompanyID VARCHAR(10))
+BEGIN
+  UPDATE BC_Sal_OrderMaster o JOIN BC_Bas_ExpressArea e ON e.CompanyID = o.CompanyID AND e.Province = o.Province
+  SET o.VendCustID = e.VendCustID, o.ModifyDTM = NOW()
+  WHERE o.CompanyID = CompanyID AND o.BillStatus = 0 AND IFNULL(o.VendCustID, '') = '';
+  UPDATE BC_Sal_OrderMaster o JOIN BC_Bas_ExpressArea e ON e.CompanyID = o.CompanyID AND IFNULL(e.Province, '') = ''
+  SET o.VendCustID = e.VendCustID, o.ModifyDTM = NOW()
+  WHERE o.CompanyID = CompanyID AND o.BillStatus = 0 AND IFNULL(o.VendCustID, '') = '';
+END //
+
+CREATE PROCEDURE spBC_AuditRuleSettings()
+BEGIN
+  SELECT r.CompanyID, r.RuleID, r.AuditUserID, u.UserName, r.isNotUpdate, r.OnlineType
+  FROM BC_Bas_AuditRule r LEFT JOIN Sys_User u ON u.UserID = r.AuditUserID
+  WHERE r.allowused = 1 ORDER BY r.CompanyID, r.RuleID;
+END //
+
+-- 公司里没有启用规则的平台类型的未审核订单，记下不自动审核的原因。
+CREATE PROCEDURE spBC_NoBitAuditSalOrder(IN companyid VARCHAR(10), IN ruleid VARCHAR(20))
+BEGIN
+  UPDATE BC_Sal_OrderMaster o SET o.AuditResult = '没有匹配的自动审核规则！'
+  WHERE o.CompanyID = companyid AND o.BillStatus = 0
+    AND NOT EXISTS (SELECT 1 FROM BC_Bas_AuditRule r WHERE r.CompanyID = o.CompanyID AND r.OnlineType = o.OnlineType AND r.allowused = 1);
+END //
+
+-- 规则的未审核订单与规则的限购设置
+CREATE PROCEDURE spBC_BitAuditSalOrder(IN companyid VARCHAR(10), IN ruleid VARCHAR(20))
+BEGIN
+  SELECT o.CompanyID, o.BillNo, o.SaleType, '' AS AuditResult, 0 AS ErrorType, '' AS Warning, s.SellCode, o.ShopID, o.ModifyDTM,
+    o.OnlineType, o.BuyerMobileTel, o.BuyerTel, o.ConsigneeName, o.Address, o.Province, o.City, o.Area, o.BillDate, o.ReturnStockID,
+    o.IsReturnOrder, o.BillStatus, o.IsLock, o.SendEdiLock, o.StockID, o.PersonnelID, o.VendCustID, o.SellRemark, o.SendContact_ID,
+    o.CancelContact_ID, o.BuyerCode, o.ShopBillNo, o.SourceType, o.TranType, o.PayAmount, o.PayAmountBakUp, o.OperStatus,
+    'BC_NetSalOrder' AS BillTypeID
+  FROM BC_Sal_OrderMaster o
+  JOIN BC_Bas_AuditRule r ON r.CompanyID = o.CompanyID AND r.RuleID = ruleid AND r.OnlineType = o.OnlineType
+  LEFT JOIN Bas_Shop s ON s.CompanyID = o.CompanyID AND s.ShopID = o.ShopID
+  WHERE o.CompanyID = companyid AND o.BillStatus = 0
+  ORDER BY o.BillNo;
+  SELECT r.ActBegin, r.ActEnd, r.ActNum, r.NearDay FROM BC_Bas_AuditRule r WHERE r.CompanyID = companyid AND r.RuleID = ruleid;
+END //
+
+-- 订单库存检查：库存不够的尺码行；公司参数 WF_StockWarn 为 1 时库存不足只警告（ParamValue）。
+CREATE PROCEDURE spBC_CheckBill_WF(OUT RetVal INT, OUT ParamValue VARCHAR(10), IN CompanyID VARCHAR(10), IN BillNo VARCHAR(4000),
+  IN BillTypeID VARCHAR(40), IN StockID VARCHAR(20), IN AuditType INT, IN FormLang VARCHAR(10))
+BEGIN
+  SET RetVal = 0;
+  SET ParamValue = IFNULL((SELECT d.SysParaValue FROM Sys_ParameterDetail d WHERE d.CompanyID = CompanyID AND d.SysParaCode = 'WF_StockWarn' LIMIT 1), '0');
+  SELECT z.BillNo AS billno, z.MaterialID, z.SizeID AS SizeName, IFNULL(k.Qty, 0) AS StockQty
+  FROM (SELECT s.BillNo, s.MaterialID, s.SizeID, SUM(s.Qty) AS Qty FROM BC_Sal_OrderSize s
+        WHERE s.CompanyID = CompanyID AND FIND_IN_SET(s.BillNo, BillNo) > 0 GROUP BY s.BillNo, s.MaterialID, s.SizeID) z
+  LEFT JOIN SD_Inv_Stock k ON k.CompanyID = CompanyID AND k.StockID = StockID AND k.MaterialID = z.MaterialID AND k.SizeID = z.SizeID
+  WHERE IFNULL(k.Qty, 0) < z.Qty;
+END //
+
+-- 限购：同一买家在活动期间（或近 NearDay 天）的其它订单数达到 ActNum 时不通过。
+CREATE PROCEDURE spBC_AuditRuleCheckByActi(IN companyid VARCHAR(20), IN billno VARCHAR(40), IN ruleid VARCHAR(20), IN userid VARCHAR(20),
+  IN ActBegin VARCHAR(20), IN ActEnd VARCHAR(20), IN ActNum INT, IN NearDay INT, IN BuyerMobileTel NVARCHAR(60), IN BuyerTel NVARCHAR(60),
+  IN ConsigneeName NVARCHAR(60), IN Address NVARCHAR(250), IN Province NVARCHAR(60), IN City NVARCHAR(60), IN Area NVARCHAR(60), IN billdate DATETIME)
+BEGIN
+  DECLARE n INT;
+  SELECT COUNT(*) INTO n FROM BC_Sal_OrderMaster o
+  WHERE o.CompanyID = companyid AND o.BillNo <> billno AND o.BillStatus <> 8
+    AND (o.BuyerMobileTel = BuyerMobileTel OR (o.ConsigneeName = ConsigneeName AND o.Address = Address))
+    AND (NearDay IS NULL OR o.BillDate >= NOW() - INTERVAL NearDay DAY)
+    AND (IFNULL(ActBegin, '') = '' OR o.BillDate >= ActBegin) AND (IFNULL(ActEnd, '') = '' OR o.BillDate <= ActEnd);
+  IF n >= ActNum THEN
+    SELECT '1' AS code, CONCAT('超过限购次数', ActNum, '！') AS msg;
+  ELSE
+    SELECT '0' AS code, '' AS msg;
+  END IF;
+END //
+
+-- 同一买家的其它未审核订单
+CREATE PROCEDURE spBC_AuditBillCheck(IN companyid VARCHAR(10), IN billno VARCHAR(40), IN BuyerCode NVARCHAR(100))
+BEGIN
+  SELECT o.BillNo AS billno FROM BC_Sal_OrderMaster o
+  WHERE o.CompanyID = companyid AND o.BuyerCode = BuyerCode AND o.BillNo <> billno AND o.BillStatus = 0;
+END //
+
+-- 审核（AuditType 4 为生效）：订单的修改时间须与读出时相同，否则报错。
+CREATE PROCEDURE spBC_AudiBitByService(OUT RetVal INT, IN CompanyID VARCHAR(10), IN BillNo VARCHAR(40), IN BillTypeID VARCHAR(40), IN UserID VARCHAR(20),
+  IN StockID VARCHAR(20), IN AuditType INT, IN FormLang VARCHAR(10), IN ModifyDTM DATETIME)
+BEGIN
+  IF NOT EXISTS (SELECT 1 FROM BC_Sal_OrderMaster o WHERE o.CompanyID = CompanyID AND o.BillNo = BillNo AND o.ModifyDTM = ModifyDTM) THEN
+    SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = '订单已被修改，请重新审核！';
+  END IF;
+  UPDATE BC_Sal_OrderMaster o SET o.BillStatus = IF(AuditType = 4, 4, 1), o.CheckDate = NOW(), o.ModifyDTM = NOW()
+  WHERE o.CompanyID = CompanyID AND o.BillNo = BillNo;
+  SET RetVal = 0;
+END //
+
+CREATE PROCEDURE SP_BC_GetShopBillNoInfo(IN companyid VARCHAR(10), IN billno VARCHAR(40))
+BEGIN
+  SELECT o.ShopBillNo, s.SellCode, o.OnlineType, o.ShopID, o.ShopBillNo AS OrderIds
+  FROM BC_Sal_OrderMaster o JOIN Bas_Shop s ON s.CompanyID = o.CompanyID AND s.ShopID = o.ShopID
+  WHERE o.CompanyID = companyid AND o.BillNo = billno;
+END //
+
+-- 退货单的退款行
+CREATE PROCEDURE spBC_GetRefundInfo(IN companyid VARCHAR(10), IN billno VARCHAR(40))
+BEGIN
+  SELECT d.RefundNo AS refundNo, s.SellCode, o.ShopID, d.Amount AS PayAmount, d.MaterialCode AS erpCode
+  FROM BC_Sal_OrderDetail d
+  JOIN BC_Sal_OrderMaster o ON o.CompanyID = d.CompanyID AND o.BillNo = d.BillNo
+  JOIN Bas_Shop s ON s.CompanyID = o.CompanyID AND s.ShopID = o.ShopID
+  WHERE d.CompanyID = companyid AND d.BillNo = billno;
+END //
+
+-- 批量审核的订单日志（#SalOrderMaster）
+CREATE PROCEDURE spBC_WriteOrderLogBatch(IN auditBitMode VARCHAR(100), IN UserID VARCHAR(400))
+BEGIN
+  INSERT INTO BC_Log_Order (CompanyID, UserID, BillNo, Msg, BillType, AddDTM)
+  SELECT t.CompanyID, UserID, t.BillNo, t.AuditResult, 0, NOW() FROM tmp_SalOrderMaster t;
+END //
+
+-- 审核日志入库（#BC_Log_AuditSal），没审核通过的订单记下原因。
+CREATE PROCEDURE spBC_UpdateNotAuditReason()
+BEGIN
+  INSERT INTO BC_Log_AuditSal SELECT * FROM tmp_BC_Log_AuditSal;
+  UPDATE BC_Sal_OrderMaster o JOIN tmp_BC_Log_AuditSal l ON l.CompanyID = o.CompanyID AND l.BillNo = o.BillNo
+  SET o.AuditResult = l.AuditResult, o.Warning = l.Warning
+  WHERE l.ErrorType <> 3;
 END //
 
 DELIMITER ;

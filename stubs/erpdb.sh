@@ -40,7 +40,7 @@ test)
   if { { [ "$dow" = 3 ] || [ "$dow" = 7 ]; } && [ "$hour" -le 8 ]; } || [ "$hour" = 2 ] || [ "$hour" = 3 ]; then offset=-10h; fi
   stop; start
   dotnet build "$here/../DordaNia.sln"
-  rc=0; faketime -f "$offset" dotnet test "$here/../DordaNia.sln" --no-build || rc=$?
+  rc=0; LANG=zh_CN.UTF-8 DOTNET_CLI_UI_LANGUAGE=en faketime -f "$offset" dotnet test "$here/../DordaNia.sln" --no-build || rc=$?
   stop
   exit $rc
   ;;

@@ -57,6 +57,14 @@ namespace BC.InterfaceLib.Repositories
         }
 
         /// <summary>
+        /// 进度经 CallBack 报给调用方。
+        /// </summary>
+        protected void Report(string msg)
+        {
+            if (CallBack != null) CallBack(this, new JobCallBackEventArgs { Msg = msg });
+        }
+
+        /// <summary>
         /// 放进 N'…' 字面量的值：单引号成对。
         /// </summary>
         public static string GetSafeString(string s)
@@ -80,6 +88,18 @@ namespace BC.InterfaceLib.Repositories
         public string billno { get; set; }
         public string InvMode { get; set; }
         public bool IsInvQtyGroupByStock { get; set; }
+
+        /// <summary>
+        /// 店铺在平台上的每个商品，数量设为 StockIDs 各仓该货号尺码的库存合计；按仓同步时，指定了仓的商品只算那个仓。
+        /// </summary>
+        public override void Downd()
+        {
+            Wordbook.Query(@"UPDATE Platform_Item i SET i.Qty = (SELECT IFNULL(SUM(k.Qty), 0) FROM SD_Inv_Stock k JOIN SD_Mat_Material m ON m.MaterialID = k.MaterialID
+                WHERE k.CompanyID = @p0 AND m.MaterialCode = i.OuterId AND k.SizeID = i.SizeID AND FIND_IN_SET(k.StockID, @p1) > 0
+                  AND (@p2 = 0 OR IFNULL(i.StockID, '') = '' OR k.StockID = i.StockID))
+                WHERE i.Nick = @p3", CompanyID, string.Join(",", StockIDs ?? new string[0]), IsInvQtyGroupByStock, Nick);
+            Report(ShopName + "同步库存完成。");
+        }
     }
 
     public class UpdateItemCacheResponse : InventoryRepositories
@@ -90,18 +110,49 @@ namespace BC.InterfaceLib.Repositories
         }
 
         public bool isNearDay { get; set; }
+
+        /// <summary>
+        /// 店铺在平台上的商品写入商品缓存；isNearDay 时只取最近一天改过的。
+        /// </summary>
+        public override void Downd()
+        {
+            Wordbook.Query(@"INSERT INTO BC_Bas_MerchInfoCache (CompanyID, ShopID, NumIid, OuterId, SizeID, Qty, Modified)
+                SELECT @p0, @p1, i.NumIid, i.OuterId, i.SizeID, i.Qty, i.Modified FROM Platform_Item i
+                WHERE i.Nick = @p2 AND (@p3 = 0 OR i.Modified >= NOW() - INTERVAL 1 DAY)
+                ON DUPLICATE KEY UPDATE OuterId = VALUES(OuterId), SizeID = VALUES(SizeID), Qty = VALUES(Qty), Modified = VALUES(Modified)",
+                CompanyID, ShopID, Nick, isNearDay);
+            Report(ShopName + "商品缓存完成。");
+        }
     }
 
     public class AutoReSetStockResponse : AbsJobRepositories
     {
+        private readonly DataSet ds;
+
+        /// <summary>
+        /// ds：公司一行、参与调配的店铺（ShopID, SellCode, Ratio）、公司各货号尺码的库存（MaterialCode, SizeID, Qty）。
+        /// </summary>
         public AutoReSetStockResponse(DataSet ds, string companyId, BcDbHelper db)
         {
+            this.ds = ds;
             CompanyID = companyId;
         }
 
+        /// <summary>
+        /// 公司的库存按各店铺的比例（百分比，向下取整）分给店铺在平台上的商品。
+        /// </summary>
         public void SumOnlineAllQty(BcDbHelper db)
         {
-            throw new NotSupportedException("电商平台不可用");
+            foreach (DataRow shop in ds.Tables[1].Rows)
+            {
+                foreach (DataRow stock in ds.Tables[2].Rows)
+                {
+                    decimal qty = Math.Floor(Convert.ToDecimal(stock["Qty"]) * Convert.ToInt32(shop["Ratio"]) / 100);
+                    Wordbook.Query("UPDATE Platform_Item SET Qty = @p0 WHERE Nick = @p1 AND OuterId = @p2 AND SizeID = @p3",
+                        qty, shop["SellCode"].ToString(), stock["MaterialCode"].ToString(), stock["SizeID"].ToString());
+                }
+                Report(shop["ShopID"] + "自动调配库存完成。");
+            }
         }
 
         /// <summary>
@@ -131,7 +182,34 @@ namespace BC.InterfaceLib.Repositories
         }
     }
 
-    public class TmcRepositories : AbsJobRepositories
+    /// <summary>
+    /// 店铺在平台上的退款单（Platform_Refund）下载到 ERP（BC_Sal_Refund），每次记一行 BC_Log_Refund。
+    /// </summary>
+    public abstract class RefundRepositories : AbsJobRepositories
+    {
+        protected RefundRepositories()
+        {
+        }
+
+        protected RefundRepositories(string companyId, string nick, string shopId)
+        {
+            CompanyID = companyId;
+            Nick = nick;
+            ShopID = shopId;
+        }
+
+        public override void Downd()
+        {
+            Wordbook.Query(@"INSERT INTO BC_Sal_Refund (CompanyID, ShopID, RefundNo, Tid, Status, ModifyDTM)
+                SELECT @p0, @p1, r.RefundNo, r.Tid, r.Status, NOW() FROM Platform_Refund r WHERE r.Nick = @p2
+                ON DUPLICATE KEY UPDATE Tid = VALUES(Tid), Status = VALUES(Status), ModifyDTM = VALUES(ModifyDTM)", CompanyID, ShopID, Nick);
+            Wordbook.Query(@"INSERT INTO BC_Log_Refund (CompanyID, ShopID, RefundCount, AddDTM)
+                SELECT @p0, @p1, COUNT(*), NOW() FROM Platform_Refund r WHERE r.Nick = @p2", CompanyID, ShopID, Nick);
+            Report(ShopName + "退款下载完成。");
+        }
+    }
+
+    public class TmcRepositories : RefundRepositories
     {
         public TmcRepositories()
         {
@@ -147,40 +225,47 @@ namespace BC.InterfaceLib.Repositories
         }
     }
 
-    public class RefundShopNcRepositories : AbsJobRepositories
+    public class RefundShopNcRepositories : RefundRepositories
     {
-        public RefundShopNcRepositories(string companyId, string nick, string shopId) { CompanyID = companyId; Nick = nick; ShopID = shopId; }
+        public RefundShopNcRepositories(string companyId, string nick, string shopId) : base(companyId, nick, shopId) { }
     }
 
-    public class RefundigroubuyRepositories : AbsJobRepositories
+    public class RefundigroubuyRepositories : RefundRepositories
     {
-        public RefundigroubuyRepositories(string companyId, string nick, string shopId) { CompanyID = companyId; Nick = nick; ShopID = shopId; }
+        public RefundigroubuyRepositories(string companyId, string nick, string shopId) : base(companyId, nick, shopId) { }
     }
 
-    public class RefundBaoShenRepositories : AbsJobRepositories
+    public class RefundBaoShenRepositories : RefundRepositories
     {
-        public RefundBaoShenRepositories(string companyId, string nick, string shopId) { CompanyID = companyId; Nick = nick; ShopID = shopId; }
+        public RefundBaoShenRepositories(string companyId, string nick, string shopId) : base(companyId, nick, shopId) { }
     }
 
-    public class RefundFenQiLeRepositories : AbsJobRepositories
+    public class RefundFenQiLeRepositories : RefundRepositories
     {
-        public RefundFenQiLeRepositories(string companyId, string nick, string shopId) { CompanyID = companyId; Nick = nick; ShopID = shopId; }
+        public RefundFenQiLeRepositories(string companyId, string nick, string shopId) : base(companyId, nick, shopId) { }
     }
 
-    public class RefundJITRepositories : AbsJobRepositories
+    public class RefundJITRepositories : RefundRepositories
     {
-        public RefundJITRepositories(string companyId, string nick, string shopId) { CompanyID = companyId; Nick = nick; ShopID = shopId; }
+        public RefundJITRepositories(string companyId, string nick, string shopId) : base(companyId, nick, shopId) { }
     }
 
-    public class RefundJDRepositories : AbsJobRepositories
+    public class RefundJDRepositories : RefundRepositories
     {
     }
 
+    /// <summary>
+    /// 店铺在平台上的交易（Platform_Trade）下载为 ERP 订单，每笔只下一次；分页进度记在 BC_Log_SalDownd。
+    /// </summary>
     public class OrderRepositories : AbsJobRepositories
     {
+        private const int PageSize = 50;
+        private readonly CalculateBase calc;
+
         public OrderRepositories(string companyId, BcDbHelper db, CalculateBase calc)
         {
             CompanyID = companyId;
+            this.calc = calc;
         }
 
         public bool downdByPayOrder { get; set; }
@@ -212,12 +297,52 @@ namespace BC.InterfaceLib.Repositories
 
         public void DownLoad()
         {
-            throw new NotSupportedException("电商平台不可用");
+            Download(TradeStatus);
         }
 
         public void DownLoad_Amazon()
         {
-            throw new NotSupportedException("电商平台不可用");
+            Download(AmazonTradeStatusNet == null ? null : string.Join(",", AmazonTradeStatusNet));
+        }
+
+        /// <summary>
+        /// 时间窗内（按修改时间，或 downdByPayOrder 时按付款时间）、状态在 statuses（逗号分隔，空为全部）中的交易，从第 Index 页起下载。
+        /// </summary>
+        private void Download(string statuses)
+        {
+            string byTime = downdByPayOrder ? "PayTime" : "Modified";
+            DateTime start = downdByPayOrder ? downdByPayOrderS : DateTimeStart, end = downdByPayOrder ? downdByPayOrderE : DateTimeEnd;
+            DataTable trades = Wordbook.Query("SELECT * FROM Platform_Trade WHERE Nick = @p0 AND " + byTime + " BETWEEN @p1 AND @p2 AND (@p3 = '' OR FIND_IN_SET(Status, @p3) > 0) ORDER BY " + byTime + ", Tid",
+                Nick, start, end, statuses ?? string.Empty);
+            int page = Math.Max(Index, 1), pages = (trades.Rows.Count + PageSize - 1) / PageSize;
+            int saved = 0;
+            foreach (DataRow t in trades.Rows.Cast<DataRow>().Skip((page - 1) * PageSize))
+                if (Save(t)) saved++;
+            Wordbook.Query(@"INSERT INTO BC_Log_SalDownd (CompanyID, ShopID, OnlineType, Status, StartDTM, EndDTM, MinPageIndex, MaxPageIndex, PageSize, TotalCount, AddDTM)
+                VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, NOW())",
+                CompanyID, ShopID, OnlineType, TradeStatusLocal ?? string.Empty, start, end, page, Math.Max(pages, page), PageSize, trades.Rows.Count);
+            Report(ShopName + "下载订单" + saved + "张。");
+        }
+
+        private bool Save(DataRow t)
+        {
+            string tid = t["Tid"].ToString();
+            if (Wordbook.Query("SELECT 1 FROM BC_Sal_OrderMaster WHERE CompanyID = @p0 AND ShopID = @p1 AND ShopBillNo = @p2", CompanyID, ShopID, tid).Rows.Count > 0)
+                return false;
+            string billNo = (ShopID + "-" + tid);
+            if (billNo.Length > 40) billNo = billNo.Substring(0, 40);
+            object pay = t["PayAmount"] == DBNull.Value ? (object)DBNull.Value : calc.FormatResult(Convert.ToDecimal(t["PayAmount"]), calc.AmountDecimal, calc.RoundMethod);
+            string oper = EnumConverts.GetOperStatus(t["Status"].ToString());
+            Wordbook.Query(@"INSERT INTO BC_Sal_OrderMaster (CompanyID, BillNo, ShopID, ShopBillNo, BuyerCode, BillDate, OnlineType, SourceType, PayAmount, PayAmountBakUp,
+                OperStatus, ConsigneeName, Address, BuyerMobileTel, PersonnelID, ModifyDTM)
+                VALUES (@p0, @p1, @p2, @p3, @p4, NOW(), @p5, 0, @p6, @p6, @p7, @p8, @p9, @p10, @p11, NOW())",
+                CompanyID, billNo, ShopID, tid, t["BuyerNick"], OnlineType, pay, oper == string.Empty ? 0 : int.Parse(oper),
+                t["ReceiverName"], t["ReceiverAddress"], t["ReceiverMobile"], SystemUserID);
+            Wordbook.Query(@"INSERT INTO BC_Sal_OrderDetail (CompanyID, BillNo, Sequence, MaterialID, MaterialCode, Qty, Discount)
+                VALUES (@p0, @p1, 1, (SELECT m.MaterialID FROM SD_Mat_Material m WHERE m.MaterialCode = @p2), @p2, @p3, 1)", CompanyID, billNo, t["OuterId"], t["Qty"]);
+            Wordbook.Query(@"INSERT INTO BC_Sal_OrderSize (CompanyID, BillNo, Sequence, MaterialID, SizeID, Qty)
+                VALUES (@p0, @p1, 1, (SELECT m.MaterialID FROM SD_Mat_Material m WHERE m.MaterialCode = @p2), @p3, @p4)", CompanyID, billNo, t["OuterId"], t["SizeID"], t["Qty"]);
+            return true;
         }
     }
 

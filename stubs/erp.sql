@@ -241,7 +241,29 @@ CREATE TABLE Platform_Trade (
   Nick NVARCHAR(100) NOT NULL,
   Tid VARCHAR(100) NOT NULL,
   Status VARCHAR(40) NOT NULL,
+  BuyerNick NVARCHAR(100) NULL,
+  PayAmount DECIMAL(18,2) NULL,
+  Modified DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PayTime DATETIME NULL,
+  ReceiverName NVARCHAR(60) NULL,
+  ReceiverAddress NVARCHAR(250) NULL,
+  ReceiverMobile VARCHAR(30) NULL,
+  OuterId VARCHAR(40) NULL,
+  SizeID VARCHAR(20) NULL,
+  Qty INT NOT NULL DEFAULT 1,
   PRIMARY KEY (Nick, Tid)
+);
+
+-- 平台上的商品：OuterId 为货号；StockID 用于按仓同步库存。
+CREATE TABLE Platform_Item (
+  Nick NVARCHAR(100) NOT NULL,
+  NumIid VARCHAR(40) NOT NULL,
+  OuterId VARCHAR(40) NULL,
+  SizeID VARCHAR(20) NULL,
+  StockID VARCHAR(20) NULL,
+  Qty INT NOT NULL DEFAULT 0,
+  Modified DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (Nick, NumIid)
 );
 
 CREATE TABLE Platform_Refund (
@@ -261,6 +283,87 @@ CREATE TABLE Platform_Post (
   Action VARCHAR(40) NULL,
   Body NVARCHAR(2000) NULL,
   AddDTM DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+);
+
+-- 商品缓存
+CREATE TABLE BC_Bas_MerchInfoCache (
+  CompanyID VARCHAR(10) NOT NULL,
+  ShopID VARCHAR(20) NOT NULL,
+  NumIid VARCHAR(40) NOT NULL,
+  OuterId VARCHAR(40) NULL,
+  SizeID VARCHAR(20) NULL,
+  Qty INT NOT NULL DEFAULT 0,
+  Modified DATETIME NULL,
+  PRIMARY KEY (CompanyID, ShopID, NumIid)
+);
+
+-- 库存同步方案：方案的店铺、仓库、时间段与间隔
+CREATE TABLE BC_Inv_SyncPlan (
+  CompanyID VARCHAR(10) NOT NULL,
+  BillNo VARCHAR(40) NOT NULL,
+  ShopID VARCHAR(20) NOT NULL,
+  MatFilter NVARCHAR(500) NULL,
+  InvMode VARCHAR(10) NOT NULL DEFAULT '0',
+  InvTimeAction VARCHAR(1) NOT NULL DEFAULT '0',
+  InvBegin TIME NULL,
+  InvEnd TIME NULL,
+  `Interval` INT NOT NULL DEFAULT 10,
+  IsInvQtyGroupByStock TINYINT(1) NOT NULL DEFAULT 0,
+  AllowUsed TINYINT(1) NOT NULL DEFAULT 1,
+  PRIMARY KEY (CompanyID, BillNo)
+);
+
+CREATE TABLE BC_Inv_SyncPlanStock (
+  CompanyID VARCHAR(10) NOT NULL,
+  BillNo VARCHAR(40) NOT NULL,
+  StockID VARCHAR(20) NOT NULL
+);
+
+-- 店铺或方案最近一次同步库存的时间
+CREATE TABLE BC_Inv_UpdateTime (
+  CompanyID VARCHAR(10) NOT NULL,
+  ShopID VARCHAR(20) NOT NULL,
+  BillNo VARCHAR(40) NOT NULL DEFAULT '',
+  LastUpdateTime DATETIME NOT NULL,
+  PRIMARY KEY (CompanyID, ShopID, BillNo)
+);
+
+-- 自动调配库存：公司的库存按比例分给这些店铺
+CREATE TABLE BC_Inv_AutoResetShop (
+  CompanyID VARCHAR(10) NOT NULL,
+  ShopID VARCHAR(20) NOT NULL,
+  Ratio INT NOT NULL,
+  PRIMARY KEY (CompanyID, ShopID)
+);
+
+-- 下载到 ERP 的退款单，与各店铺下载退款的日志
+CREATE TABLE BC_Sal_Refund (
+  CompanyID VARCHAR(10) NOT NULL,
+  ShopID VARCHAR(20) NOT NULL,
+  RefundNo VARCHAR(40) NOT NULL,
+  Tid VARCHAR(100) NULL,
+  Status VARCHAR(40) NULL,
+  ModifyDTM DATETIME NULL,
+  PRIMARY KEY (CompanyID, ShopID, RefundNo)
+);
+
+CREATE TABLE BC_Log_Refund (
+  CompanyID VARCHAR(10) NOT NULL,
+  ShopID VARCHAR(20) NOT NULL,
+  RefundCount INT NOT NULL DEFAULT 0,
+  AddDTM DATETIME NOT NULL
+);
+
+-- 订单下载日志（BC_Log）
+CREATE TABLE BC_Log (
+  BC_Log_LogID CHAR(36) NOT NULL PRIMARY KEY,
+  Nick NVARCHAR(500) NULL,
+  ShopID VARCHAR(20) NULL,
+  CompanyID VARCHAR(20) NULL,
+  ModifyDTM DATETIME NULL,
+  Type INT NULL,
+  Msg NVARCHAR(3000) NULL,
+  IsAotuo TINYINT(1) NULL
 );
 
 -- 订单处理日志
@@ -300,11 +403,21 @@ CREATE TABLE BC_Sal_OrderDownd (
   BillNo VARCHAR(40) NULL
 );
 
--- 订单下载日志
+-- 订单分页下载的进度：每次下载一行
 CREATE TABLE BC_Log_SalDownd (
+  ID INT AUTO_INCREMENT PRIMARY KEY,
   CompanyID VARCHAR(10) NOT NULL,
   ShopID VARCHAR(20) NOT NULL,
-  AddDTM DATETIME NOT NULL
+  OnlineType VARCHAR(5) NULL,
+  Status VARCHAR(40) NOT NULL DEFAULT '',
+  StartDTM DATETIME NOT NULL,
+  EndDTM DATETIME NOT NULL,
+  MinPageIndex INT NOT NULL DEFAULT 1,
+  MaxPageIndex INT NOT NULL DEFAULT 1,
+  PageSize INT NOT NULL DEFAULT 50,
+  TotalCount INT NOT NULL DEFAULT 0,
+  SpanSeconds INT NOT NULL DEFAULT 300,
+  AddDTM DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
 );
 
 -- 提货单与待生成 POS 销售的提货单
@@ -738,6 +851,90 @@ BEGIN
   UPDATE BC_Sal_OrderMaster o JOIN tmp_BC_Log_AuditSal l ON l.CompanyID = o.CompanyID AND l.BillNo = o.BillNo
   SET o.AuditResult = l.AuditResult, o.Warning = l.Warning
   WHERE l.ErrorType <> 3;
+END //
+
+-- 可同步库存的店铺（没有方案的）与启用的方案；上次同步的时间加间隔（公司参数 0785 或方案的 Interval）未到的不列出。
+CREATE PROCEDURE spBC_Inv_UpdateRowShopGet()
+BEGIN
+  SELECT s.ShopName, s.CompanyID, NULL AS billno, s.ShopID, NULL AS MatFilter, s.SellCode, '0' AS InvMode, s.OnlineType,
+    '0' AS InvTimeAction, NULL AS InvBegin, NULL AS InvEnd, 0 AS `Interval`, FALSE AS IsInvQtyGroupByStock
+  FROM Bas_Shop s
+  LEFT JOIN BC_Inv_UpdateTime u ON u.CompanyID = s.CompanyID AND u.ShopID = s.ShopID AND u.BillNo = ''
+  WHERE s.AllowUsed = 1 AND s.CheckState = 1
+    AND NOT EXISTS (SELECT 1 FROM BC_Inv_SyncPlan p WHERE p.CompanyID = s.CompanyID AND p.ShopID = s.ShopID)
+    AND (u.LastUpdateTime IS NULL OR u.LastUpdateTime <= NOW() - INTERVAL IFNULL((SELECT d.SysParaValue FROM Sys_ParameterDetail d
+         WHERE d.CompanyID = s.CompanyID AND d.SysParaID = '0785' LIMIT 1), 10) MINUTE)
+  UNION ALL
+  SELECT s.ShopName, p.CompanyID, p.BillNo, p.ShopID, p.MatFilter, s.SellCode, p.InvMode, s.OnlineType,
+    p.InvTimeAction, p.InvBegin, p.InvEnd, p.`Interval`, p.IsInvQtyGroupByStock
+  FROM BC_Inv_SyncPlan p JOIN Bas_Shop s ON s.CompanyID = p.CompanyID AND s.ShopID = p.ShopID
+  LEFT JOIN BC_Inv_UpdateTime u ON u.CompanyID = p.CompanyID AND u.ShopID = p.ShopID AND u.BillNo = p.BillNo
+  WHERE p.AllowUsed = 1 AND (u.LastUpdateTime IS NULL OR u.LastUpdateTime <= NOW() - INTERVAL p.`Interval` MINUTE);
+END //
+
+-- 方案的仓库，没有方案时是店铺的仓库
+CREATE PROCEDURE spBC_Inv_UpdateRowGetStocks(IN CompanyID VARCHAR(10), IN ShopID VARCHAR(20), IN billno VARCHAR(40))
+BEGIN
+  DECLARE lastTime DATETIME;
+  SELECT u.LastUpdateTime INTO lastTime FROM BC_Inv_UpdateTime u WHERE u.CompanyID = CompanyID AND u.ShopID = ShopID AND u.BillNo = IFNULL(billno, '');
+  IF IFNULL(billno, '') = '' THEN
+    SELECT s.StockID, lastTime AS LastUpdateTime, 0 AS InvType FROM Bas_Shop s
+    WHERE s.CompanyID = CompanyID AND s.ShopID = ShopID AND IFNULL(s.StockID, '') <> '';
+  ELSE
+    SELECT k.StockID, lastTime AS LastUpdateTime, 0 AS InvType FROM BC_Inv_SyncPlanStock k WHERE k.CompanyID = CompanyID AND k.BillNo = billno;
+  END IF;
+END //
+
+CREATE PROCEDURE spBC_WriteUpdateTimeToDb(IN companyid VARCHAR(10), IN shopid VARCHAR(20), IN billno VARCHAR(40))
+BEGIN
+  INSERT INTO BC_Inv_UpdateTime (CompanyID, ShopID, BillNo, LastUpdateTime) VALUES (companyid, shopid, IFNULL(billno, ''), NOW())
+  ON DUPLICATE KEY UPDATE LastUpdateTime = NOW();
+END //
+
+-- 方案须存在、启用并有仓库
+CREATE PROCEDURE spBC_CheckProjectCandInv(IN CompanyID VARCHAR(10), IN billno VARCHAR(40))
+BEGIN
+  IF NOT EXISTS (SELECT 1 FROM BC_Inv_SyncPlan p WHERE p.CompanyID = CompanyID AND p.BillNo = billno AND p.AllowUsed = 1) THEN
+    SELECT '1' AS errorcode, CONCAT('方案', billno, '不存在或未启用！') AS errormsg;
+  ELSEIF NOT EXISTS (SELECT 1 FROM BC_Inv_SyncPlanStock k WHERE k.CompanyID = CompanyID AND k.BillNo = billno) THEN
+    SELECT '2' AS errorcode, CONCAT('方案', billno, '没有仓库！') AS errormsg;
+  ELSE
+    SELECT '0' AS errorcode, '' AS errormsg;
+  END IF;
+END //
+
+-- 可下载订单的店铺
+CREATE PROCEDURE spBC_OrderDataCenterUpdateRowGetShops()
+BEGIN
+  SELECT s.ShopName, s.CompanyID, s.SellCode, s.ShopID, s.OnlineType
+  FROM Bas_Shop s JOIN BC_Bas_Session sn ON sn.CompanyID = s.CompanyID AND sn.ShopID = s.ShopID
+  WHERE s.AllowUsed = 1 AND s.CheckState = 1;
+END //
+
+-- 店铺某状态最近一次分页下载的进度
+CREATE PROCEDURE spBC_GetSalDowndInfo(IN CompanyID VARCHAR(10), IN ShopID VARCHAR(20), IN OnlineType VARCHAR(5), IN status VARCHAR(40))
+BEGIN
+  SELECT l.MaxPageIndex, l.MinPageIndex, l.SpanSeconds, l.TotalCount, l.PageSize, l.StartDTM, l.EndDTM FROM BC_Log_SalDownd l
+  WHERE l.CompanyID = CompanyID AND l.ShopID = ShopID AND l.OnlineType = OnlineType AND l.Status = IFNULL(status, '')
+  ORDER BY l.ID DESC LIMIT 1;
+END //
+
+-- 自动调配库存的公司（作业设置 AutoReSetStock），以及各公司参与的店铺与库存
+CREATE PROCEDURE spBC_Inv_AutoResetUpdateRowShopGet()
+BEGIN
+  SELECT j.CompanyID AS companyid FROM BC_Bas_JobSetting j WHERE j.JobName = 'AutoReSetStock' AND j.IsRun = 1 AND j.CompanyID <> '';
+  SELECT r.CompanyID AS companyid, r.ShopID, s.SellCode, r.Ratio FROM BC_Inv_AutoResetShop r
+  JOIN Bas_Shop s ON s.CompanyID = r.CompanyID AND s.ShopID = r.ShopID;
+  SELECT k.CompanyID AS companyid, m.MaterialCode, k.SizeID, SUM(k.Qty) AS Qty FROM SD_Inv_Stock k
+  JOIN SD_Mat_Material m ON m.MaterialID = k.MaterialID GROUP BY k.CompanyID, m.MaterialCode, k.SizeID;
+END //
+
+-- 可下载退款的店铺
+CREATE PROCEDURE spBC_RefundGetShops()
+BEGIN
+  SELECT s.ShopName, s.CompanyID, s.SellCode, s.ShopID, s.OnlineType, sn.AppSecret
+  FROM Bas_Shop s JOIN BC_Bas_Session sn ON sn.CompanyID = s.CompanyID AND sn.ShopID = s.ShopID
+  WHERE s.AllowUsed = 1 AND s.CheckState = 1;
 END //
 
 DELIMITER ;

@@ -5,6 +5,7 @@ using System.Data;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using BC.InterfaceLib.Maths;
 using FrmBCApi.DBInfo;
 using FrmBCApi.Event;
@@ -215,13 +216,37 @@ namespace BC.InterfaceLib.Repositories
         {
         }
 
+        private readonly TmcSessionInfo session;
+        private readonly List<Top.Tmc.Message> messages;
+
         public TmcRepositories(TmcSessionInfo session, List<Top.Tmc.Message> messages)
         {
+            this.session = session;
+            this.messages = messages;
         }
 
+        /// <summary>
+        /// 一个卖家的一批消息：消息内容里的交易号（"tid"）对应的 ERP 订单，OperStatus 跟平台上交易的当前状态。
+        /// </summary>
         public void Commit()
         {
-            throw new NotSupportedException("淘宝消息服务不可用");
+            foreach (var m in messages)
+            {
+                try
+                {
+                    var tid = Regex.Match(m.Content ?? string.Empty, "\"tid\"\\s*:\\s*\"?([^\",}\\s]+)");
+                    if (!tid.Success) continue;
+                    string oper = Wordbook.Query("SELECT Status FROM Platform_Trade WHERE Nick = @p0 AND Tid = @p1", session.Nick, tid.Groups[1].Value)
+                        .Rows.Cast<DataRow>().Select(r => EnumConverts.GetOperStatus(r["Status"].ToString())).FirstOrDefault();
+                    if (string.IsNullOrEmpty(oper)) continue;
+                    Wordbook.Query("UPDATE BC_Sal_OrderMaster SET OperStatus = @p0, ModifyDTM = NOW() WHERE CompanyID = @p1 AND ShopID = @p2 AND ShopBillNo = @p3",
+                        int.Parse(oper), session.CompanyID, session.ShopID, tid.Groups[1].Value);
+                }
+                catch (Exception ex)
+                {
+                    if (CallBackException != null) CallBackException(this, ex.Message);
+                }
+            }
         }
     }
 

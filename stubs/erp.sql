@@ -275,6 +275,33 @@ CREATE TABLE Platform_Refund (
   PRIMARY KEY (Nick, RefundNo)
 );
 
+-- 淘宝开放平台：卖家的会话、开通消息服务的卖家、消息分组、排队的消息（queued、delivered、confirmed、failed）
+CREATE TABLE Platform_Seller (
+  Nick NVARCHAR(100) NOT NULL PRIMARY KEY,
+  SessionKey VARCHAR(200) NOT NULL
+);
+
+CREATE TABLE Platform_TmcUser (
+  AppKey VARCHAR(50) NOT NULL,
+  Nick NVARCHAR(100) NOT NULL,
+  PRIMARY KEY (AppKey, Nick)
+);
+
+CREATE TABLE Platform_TmcGroup (
+  AppKey VARCHAR(50) NOT NULL,
+  GroupName VARCHAR(50) NOT NULL,
+  Nick NVARCHAR(100) NOT NULL
+);
+
+CREATE TABLE Platform_TmcMessage (
+  ID INT AUTO_INCREMENT PRIMARY KEY,
+  AppKey VARCHAR(50) NOT NULL,
+  UserNick NVARCHAR(100) NOT NULL,
+  Topic VARCHAR(100) NULL,
+  Content NVARCHAR(2000) NULL,
+  Status VARCHAR(20) NOT NULL DEFAULT 'queued'
+);
+
 CREATE TABLE Platform_Post (
   ID INT AUTO_INCREMENT PRIMARY KEY,
   Nick NVARCHAR(100) NULL,

@@ -555,9 +555,15 @@ BEGIN
   INSERT INTO BC_Log_Order (CompanyID, UserID, BillNo, Msg, BillType, AddDTM) VALUES (CompanyID, UserID, BillNo, Msg, BillType, NOW());
 END //
 
+-- 按公司设置的定时作业的各公司设置
+CREATE PROCEDURE BC_JobCompanySettings(IN Job VARCHAR(50))
+BEGIN
+  SELECT j.CompanyID AS companyid, j.UserID, j.IsRun, j.MINUTE FROM BC_Bas_JobSetting j WHERE j.JobName = Job AND j.CompanyID <> '';
+END //
+
 CREATE PROCEDURE spBC_SalForAutoPosSettingPara()
 BEGIN
-  SELECT j.CompanyID AS companyid, j.UserID, j.IsRun, j.MINUTE FROM BC_Bas_JobSetting j WHERE j.JobName = 'SalForAutoPos' AND j.CompanyID <> '';
+  CALL BC_JobCompanySettings('SalForAutoPos');
 END //
 
 -- 已审核、未出库的代销订单
@@ -597,7 +603,7 @@ END //
 
 CREATE PROCEDURE spBC_AutoRetOrderToPosSaleSettingPara()
 BEGIN
-  SELECT j.CompanyID AS companyid, j.UserID, j.IsRun, j.MINUTE FROM BC_Bas_JobSetting j WHERE j.JobName = 'AutoRetOrderToPosSale' AND j.CompanyID <> '';
+  CALL BC_JobCompanySettings('AutoRetOrderToPosSale');
 END //
 
 -- 已审核、未入库的代销退货单
@@ -729,7 +735,7 @@ END //
 
 CREATE PROCEDURE spBC_SalOrderOtherPara()
 BEGIN
-  SELECT j.CompanyID AS companyid, j.IsRun, j.MINUTE FROM BC_Bas_JobSetting j WHERE j.JobName = 'SalOrderOther' AND j.CompanyID <> '';
+  CALL BC_JobCompanySettings('SalOrderOther');
 END //
 
 -- 自动合并订单：同店铺、同买家、同收货人与地址的未审核订单并入单号最小的一张，其余删除；并成的订单 SourceType 为 1。

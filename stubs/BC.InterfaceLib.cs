@@ -236,9 +236,8 @@ namespace BC.InterfaceLib.Repositories
                 {
                     var tid = Regex.Match(m.Content ?? string.Empty, "\"tid\"\\s*:\\s*\"?([^\",}\\s]+)");
                     if (!tid.Success) continue;
-                    string oper = Wordbook.Query("SELECT Status FROM Platform_Trade WHERE Nick = @p0 AND Tid = @p1", session.Nick, tid.Groups[1].Value)
-                        .Rows.Cast<DataRow>().Select(r => EnumConverts.GetOperStatus(r["Status"].ToString())).FirstOrDefault();
-                    if (string.IsNullOrEmpty(oper)) continue;
+                    string oper = EnumConverts.GetOperStatus(PlatformTrade.Status(session.Nick, tid.Groups[1].Value));
+                    if (oper == string.Empty) continue;
                     Wordbook.Query("UPDATE BC_Sal_OrderMaster SET OperStatus = @p0, ModifyDTM = NOW() WHERE CompanyID = @p1 AND ShopID = @p2 AND ShopBillNo = @p3",
                         int.Parse(oper), session.CompanyID, session.ShopID, tid.Groups[1].Value);
                 }
@@ -396,15 +395,14 @@ namespace BC.InterfaceLib.Repositories
                 DataTable order = Wordbook.Query("SELECT o.ShopBillNo, s.SellCode FROM BC_Sal_OrderMaster o LEFT JOIN Bas_Shop s ON s.CompanyID = o.CompanyID AND s.ShopID = o.ShopID WHERE o.CompanyID = @p0 AND o.BillNo = @p1", companyId, billNo);
                 if (order.Rows.Count == 0) continue;
                 string nick = order.Rows[0]["SellCode"].ToString(), tid = order.Rows[0]["ShopBillNo"].ToString();
-                DataTable trade = Wordbook.Query("SELECT Status FROM Platform_Trade WHERE Nick = @p0 AND Tid = @p1", nick, tid);
-                if (trade.Rows.Count == 0)
+                string status = PlatformTrade.Status(nick, tid);
+                if (status == null)
                 {
                     msgs.Add("线上订单[" + tid + "]不存在！");
                     continue;
                 }
                 Wordbook.Query("UPDATE BC_Sal_OrderDetail d SET d.RefundStatus = (SELECT r.Status FROM Platform_Refund r WHERE r.Nick = @p2 AND r.Tid = @p3 ORDER BY r.Modified DESC LIMIT 1) WHERE d.CompanyID = @p0 AND d.BillNo = @p1",
                     companyId, billNo, nick, tid);
-                string status = trade.Rows[0]["Status"].ToString();
                 if (status == "TRADE_CLOSED" || status == "TRADE_CLOSED_BY_TAOBAO")
                 {
                     Wordbook.Query("UPDATE BC_Sal_OrderMaster SET BillStatus = 8, ModifyDTM = NOW() WHERE CompanyID = @p0 AND BillNo = @p1", companyId, billNo);
@@ -440,7 +438,7 @@ namespace BC.InterfaceLib.Repositories
 
         public bool JdsTradeTracesPost(string shopBillNo, string orderIds, string action, string time, string operatorName, string remark, string nick)
         {
-            if (Wordbook.Query("SELECT 1 FROM Platform_Trade WHERE Nick = @p0 AND Tid = @p1", nick, shopBillNo).Rows.Count == 0) return false;
+            if (PlatformTrade.Status(nick, shopBillNo) == null) return false;
             Wordbook.Query("INSERT INTO Platform_Post (Nick, Kind, No, Action, Body) VALUES (@p0, 'trace', @p1, @p2, @p3)",
                 nick, shopBillNo, action, orderIds + ";" + time + ";" + operatorName + ";" + remark);
             return true;
@@ -448,16 +446,31 @@ namespace BC.InterfaceLib.Repositories
 
         public ExecuteState CheckedOrderStatus(string shopBillNo, string userId)
         {
-            DataTable trade = Wordbook.Query("SELECT Status FROM Platform_Trade WHERE Nick = @p0 AND Tid = @p1", sellCode, shopBillNo);
-            if (trade.Rows.Count == 0)
+            string status = PlatformTrade.Status(sellCode, shopBillNo);
+            if (status == null)
             {
                 Msg = "线上订单[" + shopBillNo + "]不存在！";
                 return ExecuteState.Failure;
             }
-            CurrentTranStates = new List<string> { trade.Rows[0]["Status"].ToString() };
+            CurrentTranStates = new List<string> { status };
             CurrentRefundStatus = Wordbook.Query("SELECT Status FROM Platform_Refund WHERE Nick = @p0 AND Tid = @p1", sellCode, shopBillNo)
                 .Rows.Cast<DataRow>().Select(r => r["Status"].ToString()).ToList();
             return ExecuteState.Success;
+        }
+    }
+
+    /// <summary>
+    /// 平台上的交易（Platform_Trade）。
+    /// </summary>
+    internal static class PlatformTrade
+    {
+        /// <summary>
+        /// 卖家的交易状态；平台上没有这笔交易时为 null。
+        /// </summary>
+        internal static string Status(string nick, string tid)
+        {
+            DataTable dt = Wordbook.Query("SELECT Status FROM Platform_Trade WHERE Nick = @p0 AND Tid = @p1", nick, tid);
+            return dt.Rows.Count == 0 ? null : dt.Rows[0]["Status"].ToString();
         }
     }
 

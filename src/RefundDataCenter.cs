@@ -115,7 +115,7 @@ namespace DordaNia
                     object obj = FacPUB.Wordbook.ExecuteScalar<object>(string.Format(sqlupd, SqlText(companyId)));
                     long dwMin = 0;
                     // A missing or unparsable BC053 value leaves 0, which falls back to 180.
-                    long.TryParse(obj.ToString(), out dwMin);
+                    long.TryParse(Convert.ToString(obj), out dwMin);
                     if (dwMin <= 0)
                     {
                         dwMin = 180;

@@ -177,16 +177,18 @@ namespace DordaNia.Tests
             Assert.Equal(6, ItemQty("n1"));
         }
 
-        // J8: 店铺在平台上的退款下载到 ERP 且只一次，并记一行 BC_Log_Refund；距上次不到 BC053 秒的店铺等下一次。
+        // J8: 店铺在平台上的退款下载到 ERP 且只一次，并记一行 BC_Log_Refund；距上次不到 BC053 秒的店铺等下一次，
+        // 公司没有 BC053 时按 180 秒，排在它后面的店铺照常下载。
         [Fact]
         public void RefundsLandOnceAndRecentShopsWait()
         {
             Setup();
+            Shop("C0", "SH9", 0, "r9");
             Shop("C1", "SH0", 0, "r0");
             Shop("C1", "SH14", 14, "r14");
             Param("C1", null, "BC053", "600");
-            ErpDb.Exec("INSERT INTO BC_Log_Refund (CompanyID, ShopID, AddDTM) VALUES ('C1', 'SH14', @p0)", DateTime.Now.AddSeconds(-60));
-            ErpDb.Exec("INSERT INTO Platform_Refund (Nick, RefundNo, Tid, Status) VALUES ('r0', 'RF1', 'T1', 'WAIT_SELLER_AGREE'), ('r14', 'RF2', 'T2', 'WAIT_SELLER_AGREE')");
+            ErpDb.Exec("INSERT INTO BC_Log_Refund (CompanyID, ShopID, AddDTM) VALUES ('C1', 'SH14', @p0), ('C0', 'SH9', @p1)", DateTime.Now.AddSeconds(-60), DateTime.Now.AddSeconds(-300));
+            ErpDb.Exec("INSERT INTO Platform_Refund (Nick, RefundNo, Tid, Status) VALUES ('r0', 'RF1', 'T1', 'WAIT_SELLER_AGREE'), ('r14', 'RF2', 'T2', 'WAIT_SELLER_AGREE'), ('r9', 'RF0', 'T0', 'WAIT_SELLER_AGREE')");
 
             ErpDb.RunWorker(new RefundDataCenter(), () =>
             {
@@ -194,7 +196,7 @@ namespace DordaNia.Tests
                 Thread.Sleep(5000);
             });
 
-            Assert.Equal("RF1", ErpDb.Scalar("SELECT GROUP_CONCAT(RefundNo) FROM BC_Sal_Refund"));
+            Assert.Equal("RF0,RF1", ErpDb.Scalar("SELECT GROUP_CONCAT(RefundNo ORDER BY RefundNo) FROM BC_Sal_Refund"));
             Assert.Equal(1, Convert.ToInt32(ErpDb.Scalar("SELECT COUNT(*) FROM BC_Log_Refund WHERE ShopID = 'SH0'")));
         }
     }

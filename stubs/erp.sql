@@ -716,8 +716,11 @@ BEGIN
     EXECUTE IMMEDIATE LEFT(rest, pos - 1);
     SET rest = SUBSTRING(rest, pos);
   END WHILE;
+  -- 只拆订单现在还有的明细行；同一张单被两处同时拆时，后到的等前一次提交，再无行可拆就不建单。
+  START TRANSACTION;
   SELECT MIN(r.BillNo) INTO billno FROM tmp_TempRightOrder r
-  WHERE r.CompanyID = CompanyID AND r.Sequence NOT IN (SELECT l.Sequence FROM tmp_TempLeftOrder l);
+  JOIN BC_Sal_OrderDetail d ON d.CompanyID = r.CompanyID AND d.BillNo = r.BillNo AND d.Sequence = r.Sequence
+  WHERE r.CompanyID = CompanyID AND r.Sequence NOT IN (SELECT l.Sequence FROM tmp_TempLeftOrder l) FOR UPDATE;
   IF billno IS NOT NULL THEN
     SET RetBillNo = CONCAT(billno, '-', 1 + (SELECT COUNT(*) FROM BC_Sal_OrderMaster o WHERE o.CompanyID = CompanyID AND o.BillNo LIKE CONCAT(billno, '-%')));
     CREATE TEMPORARY TABLE split_master AS SELECT * FROM BC_Sal_OrderMaster o WHERE o.CompanyID = CompanyID AND o.BillNo = billno;
@@ -731,6 +734,7 @@ BEGIN
       AND s.Sequence NOT IN (SELECT l.Sequence FROM tmp_TempLeftOrder l);
     SET RetVal = 0;
   END IF;
+  COMMIT;
 END //
 
 CREATE PROCEDURE spBC_SalOrderOtherPara()

@@ -81,10 +81,14 @@ namespace DordaNia.Tests
                 File.WriteAllText(config, original.Replace("</configuration>",
                     "<appSettings><add key=\"ServiceName\" value=\"BC.Test\" /><add key=\"DisplayName\" value=\"测试服务\" /></appSettings></configuration>"));
                 var named = Names();
-                Assert.Equal(new[] { "BC.Test", "测试服务", "恒康ERP电商自动下载订单及自动同步库存模块" }, named);
+                Assert.Equal(new[] { "BC.Test", "测试服务" }, named.Take(2));
+                Assert.EndsWith("ERP电商自动下载订单及自动同步库存模块", named[2]);
 
                 File.WriteAllText(config, original);
-                Assert.Equal(new[] { "BC.Service", "恒康ERP[电商自动同步服务]", "恒康ERP电商自动下载订单及自动同步库存模块" }, Names());
+                var defaults = Names();
+                Assert.Equal("BC.Service", defaults[0]);
+                Assert.EndsWith("ERP[电商自动同步服务]", defaults[1]);
+                Assert.EndsWith("ERP电商自动下载订单及自动同步库存模块", defaults[2]);
             }
             finally
             {

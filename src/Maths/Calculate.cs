@@ -54,11 +54,11 @@ namespace DordaNia.Maths
                     // non-zero, e.g. 3.0001 becomes 4.
                     if (Convert.ToDecimal(iTmp2.Substring(1, 10)) > 0)
                     {
-                        result = Convert.ToDouble(iTmp) + 1;
+                        result = (Convert.ToDouble(iTmp) + 1) * symbol;
                     }
                     else
                     {
-                        result = Convert.ToDouble(iTmp);
+                        result = Convert.ToDouble(iTmp) * symbol;
                     }
                 }
                 else
@@ -161,11 +161,11 @@ namespace DordaNia.Maths
                 {
                     if (Convert.ToDecimal(iTmp2.Substring(1, 10)) > 0)
                     {
-                        result = Convert.ToDouble(iTmp) + 1;
+                        return (Convert.ToDouble(iTmp) + 1) * symbol;
                     }
                     else
                     {
-                        result = Convert.ToDouble(iTmp);
+                        return Convert.ToDouble(iTmp) * symbol;
                     }
                 }
 
@@ -262,11 +262,11 @@ namespace DordaNia.Maths
                 {
                     if (Convert.ToDecimal(iTmp2.Substring(1, 10)) > 0)
                     {
-                        result = Convert.ToDecimal(iTmp) + 1;
+                        result = (Convert.ToDecimal(iTmp) + 1) * symbol;
                     }
                     else
                     {
-                        result = Convert.ToDecimal(iTmp);
+                        result = Convert.ToDecimal(iTmp) * symbol;
                     }
                 }
                 else
@@ -364,11 +364,11 @@ namespace DordaNia.Maths
                 {
                     if (Convert.ToDecimal(iTmp2.Substring(1, 10)) > 0)
                     {
-                        result = Convert.ToDecimal(iTmp) + 1;
+                        return (Convert.ToDecimal(iTmp) + 1) * symbol;
                     }
                     else
                     {
-                        result = Convert.ToDecimal(iTmp);
+                        return Convert.ToDecimal(iTmp) * symbol;
                     }
                 }
                 string strTmp1 = string.Empty;
@@ -437,8 +437,7 @@ namespace DordaNia.Maths
         private string _companyid;
 
         /// <summary>
-        /// Falls back to the default when no row matches or the value is not an integer; TryParse
-        /// sets the out value to 0 on failure, so a non-integer value gives 0, not the default.
+        /// Falls back to the default when no row matches or the value is not an integer.
         /// </summary>
         private int GetValue(DataTable dt, string where, int defaultvalue)
         {
@@ -446,7 +445,7 @@ namespace DordaNia.Maths
             if (rows.Length == 0) return defaultvalue;
             string val = rows[0]["SysParaValue"].ToString();
             int result = defaultvalue;
-            int.TryParse(val, out result);
+            if (!int.TryParse(val, out result)) result = defaultvalue;
             return result;
         }
 

@@ -715,7 +715,9 @@ EXEC @return_value = spBC_AudiBitByService
                 {
                     string BillNo= bbbb["billno"].ToString();
                     string filter = string.Format(" billno='{0}' ", SqlText(BillNo));
-                    DataRow[] drstocks= dticlist.Select(filter);
+                    // A failed check comes back as a one-column message table without billno; its
+                    // message then applies to every bill of the group.
+                    DataRow[] drstocks= dticlist.Columns.Contains("billno") ? dticlist.Select(filter) : dticlist.Select();
                     // A bill with no result rows has no stock issue, so it keeps its current
                     // state.
                     if (drstocks == null || drstocks.Length == 0) continue;
@@ -762,9 +764,9 @@ EXEC @return_value = spBC_AudiBitByService
 
 
                 // These Sys_ParameterDetail lookups are per-company switches. ExecuteScalar
-                // returns null when a row is missing, and the ToString calls on those results need
-                // a value to exist. SysParaID '0789' controls the payment-amount comparison: "0"
-                // turns it off, "2" only warns, and any other value rejects.
+                // returns null when a row is missing, which Convert.ToString reads as "". SysParaID
+                // '0789' controls the payment-amount comparison: "0" turns it off, "2" only warns,
+                // and any other value rejects.
                 string getnoUpReportcompany = @"select d.SysParaValue from Sys_ParameterDetail d
                         where d.SysParaID = '0789' and d.CompanyID = '" + SqlText(companyid) + "'";
 
@@ -781,7 +783,7 @@ EXEC @return_value = spBC_AudiBitByService
                 string CancalPresent = @" SELECT d.SysParaValue FROM dbo.Sys_ParameterDetail d WHERE d.CompanyID='{0}' AND d.SysParaCode='BC054'";
                 var notCheckDiscountObject = DBHelper.ExecuteScalar<object>(string.Format(CancalPresent, SqlText(companyid)));
                 // BC054 = "1" turns off all three discount checks in the detail loop.
-                var notCheckDiscount = notCheckDiscountObject.ToString() == "1";
+                var notCheckDiscount = Convert.ToString(notCheckDiscountObject) == "1";
                 bool isActivityRule = false;
 
                 DataRow[] rows = GetAllRows;
@@ -834,7 +836,7 @@ EXEC @return_value = spBC_AudiBitByService
                         where d.SysParaCode='BC019' and d.CompanyID = '{0}'
                         ";
 
-                string isCheckInvNegativeVal = DBHelper.ExecuteScalar<object>(string.Format(isCheckInvNegative, SqlText(companyid))).ToString();
+                string isCheckInvNegativeVal = Convert.ToString(DBHelper.ExecuteScalar<object>(string.Format(isCheckInvNegative, SqlText(companyid))));
 
 
                 int increment = 1;
@@ -846,7 +848,7 @@ EXEC @return_value = spBC_AudiBitByService
 
                 scorersalcheck = string.Format(scorersalcheck, SqlText(companyid), "BC082");
 
-                string isrefundtoapply = DBHelper.ExecuteScalar<object>(scorersalcheck).ToString();
+                string isrefundtoapply = Convert.ToString(DBHelper.ExecuteScalar<object>(scorersalcheck));
 
                 // The stock check runs for the whole batch before the per-order loop. The loop
                 // then skips any row it already marked with ErrorType 2.
@@ -1322,7 +1324,7 @@ EXEC @return_value = spBC_AudiBitByService
                         if (row["TranType"].ToString() == "7")
                         {
                             // BC026 = "1" adds a warning for TranType "7" orders.
-                            if (SysIsNotMsgIsc.ToString() == "1")
+                            if (Convert.ToString(SysIsNotMsgIsc) == "1")
                             {
                                 row["ErrorType"] = 1;
                                 Warning += ";货到付款订单!";
@@ -1539,7 +1541,7 @@ EXEC @return_value = spBC_AudiBitByService
                             }
                         }
                         //进行价格不是否一致的警告
-                        if (IscheckpricestatusObject.ToString() == "1")
+                        if (Convert.ToString(IscheckpricestatusObject) == "1")
                         {
                             // BC051 = "1" warns when the online and ERP retail prices differ, with
                             // NULL prices counted as 0.
@@ -1583,14 +1585,14 @@ EXEC @return_value = spBC_AudiBitByService
                         object payamountbakup_i = row["PayAmountBakUp"];
                         //检查支付金额是否一致 
                         string theSourceType = row["SourceType"].ToString();
-                        if (noUpReportcompany.ToString() != "0")
+                        if (Convert.ToString(noUpReportcompany) != "0")
                         {
                             //拉单的
                             if (theSourceType == "0" || theSourceType == "5")
                             {
                                 // For source types "0" and "5", a non-return order with no
-                                // PayAmountBakUp is rejected. A return order with no backup would
-                                // fail at Convert.ToDecimal, and the outer catch then rejects it.
+                                // PayAmountBakUp is rejected. A return order with no backup has
+                                // nothing to compare with and skips the amount check.
                                 if (!IsReturnOrder)
                                 {
                                     if (payamountbakup_i == DBNull.Value)
@@ -1602,9 +1604,9 @@ EXEC @return_value = spBC_AudiBitByService
                                     }
                                 }
 
-                                if (oldpaymount != Convert.ToDecimal(payamountbakup_i))
+                                if (payamountbakup_i != DBNull.Value && oldpaymount != Convert.ToDecimal(payamountbakup_i))
                                 {
-                                    if (noUpReportcompany.ToString() == "2")
+                                    if (Convert.ToString(noUpReportcompany) == "2")
                                     {
                                         row["ErrorType"] = 1;
                                         Warning = Warning + ";订单结算金额与网上订单的实付金额不一样！" +
@@ -2037,23 +2039,23 @@ EXEC @return_value = spBC_AudiBitByService
                 var AuditResult = row["AuditResult"].ToString();
                 var ErrorType = row["ErrorType"].ToString();
                 var Warning = row["Warning"].ToString();
-                if (AuditResult != null && AuditResult != "")
-                {
-                    // Quotes are doubled before the value is cut to 1000 characters, to match the
-                    // nvarchar(1000) columns. A cut can split a doubled quote.
-                    AuditResult = AuditResult.Replace("'", "''");
-                }
                 if (AuditResult != null && AuditResult.Length > 1000)
                 {
+                    // The value is cut to 1000 characters, to match the nvarchar(1000) columns,
+                    // before its quotes are doubled, so a cut never splits a doubled quote.
                     AuditResult = AuditResult.Substring(0, 1000);
                 }
-                if (Warning != null && Warning != "")
+                if (AuditResult != null && AuditResult != "")
                 {
-                    Warning = Warning.Replace("'", "''");
+                    AuditResult = AuditResult.Replace("'", "''");
                 }
                 if (Warning != null && Warning.Length > 1000)
                 {
                     Warning = Warning.Substring(0, 1000);
+                }
+                if (Warning != null && Warning != "")
+                {
+                    Warning = Warning.Replace("'", "''");
                 }
 
                 var modifydtm = row["ModifyDTM"].ToString();

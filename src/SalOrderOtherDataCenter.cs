@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 using BC.SDKLog;
 using FacPUB;
@@ -13,6 +14,7 @@ namespace DordaNia
     public class SalOrderOtherDataCenter : AbsDataCenter
     {
         private Thread _main = null;
+        private static Dictionary<string, DateTime> LastModifys = new Dictionary<string, DateTime>();
 
         public SalOrderOtherDataCenter()
         {
@@ -67,32 +69,31 @@ namespace DordaNia
                 foreach (DataRow dr in dtPara.Rows)
                 {
                     bool IsRun = Convert.ToBoolean(dr["IsRun"]);
-                    // A disabled row returns from the whole routine, so the companies after it are
-                    // not processed on this pass.
+                    // A disabled row is skipped; the companies after it are still processed.
                     if (IsRun == false)
                     {
                         if (!allwayDo)
                         {
                             System.Threading.Thread.Sleep(TimeSpan.FromSeconds(10));
                         }
-                        return;
+                        continue;
                     }
                     string companyid = dr["companyid"].ToString();
 
                     if (!allwayDo)
                     {
                         int Minute = Convert.ToInt32(dr["MINUTE"]);
-                        // Every company shares one LastModify, so after the first company resets
-                        // it the later ones see zero elapsed time.
-                        if (DateTime.Now.Subtract(LastModify).TotalMinutes >= Minute)
+                        // Each company keeps its own last run time, and one not run yet is due; a
+                        // company whose interval has not elapsed is skipped on this pass.
+                        DateTime companyModify;
+                        LastModifys.TryGetValue(companyid, out companyModify);
+                        if (DateTime.Now.Subtract(companyModify).TotalMinutes >= Minute)
                         {
-                            LastModify = DateTime.Now;
+                            LastModify = LastModifys[companyid] = DateTime.Now;
                         }
                         else
                         {
-                            // When the interval has not elapsed it sleeps a full MINUTE and then
-                            // still runs, instead of skipping.
-                            System.Threading.Thread.Sleep(TimeSpan.FromMinutes(Minute));
+                            continue;
                         }
                         if (IsDbaActive())
                         {

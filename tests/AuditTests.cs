@@ -77,13 +77,13 @@ namespace DordaNia.Tests
                 Assert.True(ErpDb.Until(() => billNos.All(b => Log(b) != ""), 60), string.Join(",", billNos.Where(b => Log(b) == ""))));
         }
 
-        // J9: 一轮先合并订单、设默认物流与仓库，再审核：完整已付款的订单审核生效并回传淘宝轨迹，缺字段的被拒并记原因。
+        // J9: 一轮先合并订单（停用的公司之后的公司照常）、设默认物流与仓库，再审核：完整已付款的订单审核生效并回传淘宝轨迹，缺字段的被拒并记原因。
         [Fact]
         public void OnePassMergesAssignsAndAuditsTheRuleOrders()
         {
             Setup();
             Company("C1", "1", 0);
-            ErpDb.Exec("INSERT INTO BC_Bas_JobSetting (JobName, CompanyID, IsRun) VALUES ('SalOrderOther', 'C1', 1)");
+            ErpDb.Exec("INSERT INTO BC_Bas_JobSetting (JobName, CompanyID, IsRun) VALUES ('SalOrderOther', 'C0', 0), ('SalOrderOther', 'C1', 1)");
             ErpDb.Exec("INSERT INTO BC_Bas_ExpressArea (CompanyID, Province, VendCustID) VALUES ('C1', NULL, 'EX9')");
             ErpDb.Exec("INSERT INTO BC_Bas_StockRuleSetting (CompanyID, RuleID, StockID) VALUES ('C1', 'R1', 'W1')");
             ErpDb.Exec("INSERT INTO Platform_Trade (Nick, Tid, Status) VALUES ('C1nick0', 'T1', 'WAIT_SELLER_SEND_GOODS')");
@@ -103,7 +103,8 @@ namespace DordaNia.Tests
             Assert.Equal(";审核成功!", ErpDb.Scalar("SELECT Msg FROM BC_Log_Order WHERE BillNo = 'A1'"));
         }
 
-        // 审核的各项检查：未付款、货号与货品 ID 不符、折扣、实付金额（0789 关/警告/拒绝）、收款、库存不足（拒绝或警告）、状态已变，以及生效退货单回传宝胜退款状态。
+        // 审核的各项检查：未付款、货号与货品 ID 不符、折扣、实付金额（0789 关/警告/拒绝）、收款、库存不足（拒绝或警告）、库存检核出错、状态已变，以及生效退货单回传宝胜退款状态；
+        // 公司没有审核参数时照常审核。
         [Fact]
         public void AuditChecksRejectWarnOrPass()
         {
@@ -111,6 +112,10 @@ namespace DordaNia.Tests
             Company("C2", "1", 0, 1, 13);
             Company("C3", "2", 0);
             Company("C4", "0", 0);
+            Company("C5", "1", 0);
+            ErpDb.Exec("DELETE FROM Sys_ParameterDetail WHERE CompanyID = 'C5'");
+            Company("C6", "1", 0);
+            ErpDb.Exec("INSERT INTO Sys_ParameterDetail (CompanyID, SysParaCode, SysParaValue) VALUES ('C6', 'WF_StockWarn', 'warn-and-pass')");
             ErpDb.Exec("INSERT INTO Sys_ParameterDetail (CompanyID, SysParaCode, SysParaValue) VALUES ('C3', 'WF_StockWarn', '1')");
             ErpDb.Exec("INSERT INTO Platform_Trade (Nick, Tid, Status) VALUES ('C2nick0', 'T21', 'WAIT_BUYER_PAY'), ('C2nick1', 'T28', 'TRADE_CLOSED')");
             ErpDb.Exec("INSERT INTO Platform_Refund (Nick, RefundNo, Status) VALUES ('C2nick13', 'RN1', 'WAIT_SELLER_AGREE')");
@@ -128,8 +133,10 @@ namespace DordaNia.Tests
             Order("C3", "PAYWARN", "PayAmountBakUp", 90m);
             Order("C3", "SHORTWARN", "d.MaterialID", "M3", "d.MaterialCode", "X3", "d.Qty", 5);
             Order("C4", "PAYOFF", "PayAmountBakUp", 90m);
+            Order("C5", "NOPARAM");
+            Order("C6", "CHECKFAIL");
 
-            RunUntilLogged("UNPAID", "MISMATCH", "DISCOUNT0", "PRESENT", "PAYDIFF", "RECEIPT", "SHORT", "CHANGED", "RETURN", "PAYWARN", "SHORTWARN", "PAYOFF");
+            RunUntilLogged("UNPAID", "MISMATCH", "DISCOUNT0", "PRESENT", "PAYDIFF", "RECEIPT", "SHORT", "CHANGED", "RETURN", "PAYWARN", "SHORTWARN", "PAYOFF", "NOPARAM", "CHECKFAIL");
 
             Assert.Equal("2|;没有付款的订单不能送审!|", Log("UNPAID"));
             Assert.Equal("2|;货号[X2]和货品ID[M1]对应的货号不匹配!|", Log("MISMATCH"));
@@ -145,6 +152,24 @@ namespace DordaNia.Tests
             Assert.Equal("3|;审核成功!|;订单结算金额与网上订单的实付金额不一样！线上实付金额为:90.00;当前系统结算金额为:100.00", Log("PAYWARN"));
             Assert.Equal("3|;审核成功!|库存不足!;尺码：S1;库存:1", Log("SHORTWARN"));
             Assert.Equal("3|;审核成功!|", Log("PAYOFF"));
+            Assert.Equal("3|;审核成功!|", Log("NOPARAM"));
+            Assert.StartsWith("2|;Data too long for column 'ParamValue'", Log("CHECKFAIL"));
+        }
+
+        // 合并与默认物流的线程：每家到期的公司在同一轮里都运行，不因前面的公司而等上一个间隔。
+        [Fact]
+        public void MergeThreadRunsEveryDueCompanyInOnePass()
+        {
+            Setup();
+            ErpDb.Exec("INSERT INTO BC_Bas_JobSetting (JobName, CompanyID, IsRun, MINUTE) VALUES ('SalOrderOther', 'C1', 1, 60), ('SalOrderOther', 'C2', 1, 60)");
+            foreach (var c in new[] { "C1", "C2" })
+            {
+                Order(c, c + "-1", "BuyerCode", "B1");
+                Order(c, c + "-2", "BuyerCode", "B1");
+            }
+
+            ErpDb.RunWorker(new SalOrderOtherDataCenter(), () =>
+                Assert.True(ErpDb.Until(() => Convert.ToInt32(ErpDb.Scalar("SELECT COUNT(*) FROM BC_Sal_OrderMaster")) == 2)));
         }
     }
 }

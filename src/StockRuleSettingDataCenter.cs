@@ -116,26 +116,23 @@ namespace DordaNia
                         {
                             Loger.WriteLog(ex);
                         }
-                        finally
-                        {
-                            try
-                            {
-                                DateTime nowTime = DateTime.Now;
-                                // The cleanup and its ten-minute sleep run inside the per-company
-                                // loop, so during hour 3 each company processed adds another
-                                // ten-minute pause.
-                                if (nowTime.Hour == 3)
-                                {
-                                    Wordbook.ExecutSql("execute spBC_LogClearSalStockRule");
-                                    System.Threading.Thread.Sleep(TimeSpan.FromMinutes(10));
-                                }
-                            }
-                            catch (Exception ex)
-                            {
+                    }
 
-                                Loger.WriteLog(ex);
-                            }
+                    try
+                    {
+                        DateTime nowTime = DateTime.Now;
+                        // The cleanup and its ten-minute sleep run once a pass, after every
+                        // company, not once per company.
+                        if (nowTime.Hour == 3)
+                        {
+                            Wordbook.ExecutSql("execute spBC_LogClearSalStockRule");
+                            System.Threading.Thread.Sleep(TimeSpan.FromMinutes(10));
                         }
+                    }
+                    catch (Exception ex)
+                    {
+
+                        Loger.WriteLog(ex);
                     }
 
                     System.Threading.Thread.Sleep(TimeSpan.FromSeconds(5));
@@ -259,10 +256,9 @@ namespace DordaNia
                                     string materialid = drbillSize["MaterialID"].ToString();
                                     string sizeid = drbillSize["SizeID"].ToString();
                                     int qty = Convert.ToInt32(drbillSize["Qty"]);
-                                    // MaterialID and SizeID are put into the filter unescaped; a
-                                    // value containing a quote makes Select throw, and the outer
-                                    // catch then skips this order's commit.
-                                    var rInv = invTable.Select(string.Format("MaterialID='{0}' and SizeID='{1}'", materialid, sizeid));
+                                    // Quotes in MaterialID and SizeID are doubled so the filter
+                                    // stays valid.
+                                    var rInv = invTable.Select(string.Format("MaterialID='{0}' and SizeID='{1}'", materialid.Replace("'", "''"), sizeid.Replace("'", "''")));
                                     if (rInv == null || rInv.Length == 0)
                                     {
                                         errormsg = "没有库存记录！";

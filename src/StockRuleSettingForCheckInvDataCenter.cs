@@ -107,22 +107,21 @@ namespace DordaNia
                         {
                             Loger.WriteLog(ex);
                         }
-                        finally
+                    }
+
+                    // The log clean-up and its pause run once a pass, not once per company.
+                    try
+                    {
+                        //晚上三点删除 销售订单日志  
+                        if (DateTime.Now.Hour == 3)
                         {
-                            try
-                            {
-                                //晚上三点删除 销售订单日志  
-                                if (DateTime.Now.Hour == 3)
-                                {
-                                    Wordbook.ExecutSql("execute spBC_LogClearSalStockRule");
-                                    Thread.Sleep(TimeSpan.FromMinutes(10));
-                                }
-                            }
-                            catch (Exception ex)
-                            {
-                                Loger.WriteLog(ex);
-                            }
+                            Wordbook.ExecutSql("execute spBC_LogClearSalStockRule");
+                            Thread.Sleep(TimeSpan.FromMinutes(10));
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        Loger.WriteLog(ex);
                     }
 
 
@@ -252,14 +251,15 @@ namespace DordaNia
                                 errormsg = CheckBillInvByStocks(ruleid, dtorder, dr, errormsg, companyid, billno, currentstockids, StocksInv, ref sizessum);
                             }
 
-                            // Inventory is saved whenever any warehouse returned stock, even when
-                            // assignment failed, so the result and message on dr are always
-                            // recorded.
+                            // Inventory is saved whenever any warehouse returned stock; the order is
+                            // saved in any case, even when assignment failed, so the result and
+                            // message on dr are always recorded.
+                            DataTable invTable = null;
                             if (StocksInv != null && StocksInv.Count > 0)
                             {
                                 // The first warehouse table supplies the schema; all inventory
                                 // tables share the StockID column added during the check.
-                                DataTable invTable = StocksInv.FirstOrDefault().Value.Clone();
+                                invTable = StocksInv.FirstOrDefault().Value.Clone();
                                 foreach (var dtvalue in StocksInv)
                                 {
                                     foreach (DataRow drtemp in dtvalue.Value.Rows)
@@ -267,9 +267,8 @@ namespace DordaNia
                                         invTable.ImportRow(drtemp);
                                     }
                                 }
-
-                                PostEditBillAndSaveLog(dtorder, dr, sizessum, invTable);
                             }
+                            PostEditBillAndSaveLog(dtorder, dr, sizessum, invTable);
                         }
                         catch (Exception exx)
                         {
@@ -750,7 +749,7 @@ namespace DordaNia
                     var qty = Convert.ToInt32(drowsize["Qty"]);
                     // Every summed size must have a stock row with at least the ordered quantity;
                     // the first missing or short size rejects this warehouse.
-                    var rows = invTemp.Select(string.Format("MaterialID='{0}' and SizeID='{1}'", materialid, sizeid));
+                    var rows = invTemp.Select(string.Format("MaterialID='{0}' and SizeID='{1}'", SqlEscape(materialid), SqlEscape(sizeid)));
                     if (rows == null || rows.Length == 0)
                     {
                         haserror = true;

@@ -61,7 +61,7 @@ namespace DordaNia.Tests
             Assert.Equal("W2", StockOf("O1"));
         }
 
-        // 没有候选仓、哪里都没库存的订单不分仓；BC064 允许时拆出新单；合并订单和只有一行的订单不拆，原因记在订单日志。
+        // 没有候选仓、哪里都没库存的订单不分仓，原因记在分仓日志；BC064 允许时拆出新单；合并订单和只有一行的订单不拆，原因记在订单日志。
         [Fact]
         public void ShortOrdersAreSplitOrRefusedWithTheReason()
         {
@@ -85,7 +85,7 @@ namespace DordaNia.Tests
             Assert.Equal("合并的订单，不能拆单！", Log("O5"));
             Assert.EndsWith("明细只有一行，不能拆分！", Log("O6"));
             foreach (var billNo in new[] { "O2", "O3", "O5", "O6" }) Assert.True(StockOf(billNo) is DBNull, billNo);
-            Assert.Equal("", Log("O2"));
+            Assert.Equal("该订单找不到相关的仓库列表！", Log("O2"));
             Assert.StartsWith("查不到库存！", Log("O3"));
         }
     }

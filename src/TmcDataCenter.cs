@@ -28,9 +28,8 @@ namespace DordaNia
         }
         private void CommitData()
         {
-            // Holding the Messages lock for the whole drain and commit blocks the push handler, so
-            // no message can be enqueued while shops are processing a batch.
-            lock (Messages)
+            // The queue is drained under the Messages lock one item at a time; the shops' commit
+            // below runs outside it, so the push handler can go on enqueuing.
             {
                 object item = null;
                 List<Message> Temp = new List<Message>();
@@ -275,9 +274,10 @@ namespace DordaNia
         }
         public override void Stop()
         {
-            // Only the commit thread is aborted; the connected TmcClients are left as they are.
+            // The commit thread is aborted and the connected TmcClients are closed.
             MuilMsg.Abort();
             MuilMsg = null;
+            foreach (TmcClient tc in Current) tc.Close();
         }
         public override void Start(ref DataCenterPara IsRund)
         {
@@ -332,8 +332,8 @@ namespace DordaNia
                 {
                     try
                     {
-                        // Lock order here is Messages then AllUsers, the same as in CommitData, so
-                        // the two paths cannot deadlock on each other.
+                        // Lock order here is Messages then AllUsers; CommitData never holds both at
+                        // once, so the two paths cannot deadlock on each other.
                         lock (Messages)
                         {
                             lock (AllUsers)

@@ -208,11 +208,12 @@ namespace Top.Tmc
     }
 
     /// <summary>
-    /// 消息服务客户端：Connect 后在后台线程里把本应用排队的消息逐条交给 OnMessage。
+    /// 消息服务客户端：Connect 后在后台线程里把本应用排队的消息逐条交给 OnMessage，Close 后停止。
     /// </summary>
     public class TmcClient
     {
         private readonly string appKey;
+        private volatile bool closed;
 
         public TmcClient(string appKey, string appSecret, string groupName)
         {
@@ -228,9 +229,14 @@ namespace Top.Tmc
             thread.Start();
         }
 
+        public void Close()
+        {
+            closed = true;
+        }
+
         private void Deliver()
         {
-            while (true)
+            while (!closed)
             {
                 try
                 {

@@ -1,11 +1,13 @@
 using System;
+using System.Threading;
 using Xunit;
 
 namespace DordaNia.Tests
 {
     public class TmcTests
     {
-        // J7: 会话有效的淘宝店铺开通消息服务、按公司代码分组并连接；它的消息确认后在 20 秒一批里提交到 ERP 订单；不认识的卖家的消息失败；会话被拒的店铺不参与。
+        // J7: 会话有效的淘宝店铺开通消息服务、按公司代码分组并连接；它的消息确认后在 20 秒一批里提交到 ERP 订单；不认识的卖家的消息失败；会话被拒的店铺不参与；
+        // 停止后连接关闭，不再收消息。
         [Fact]
         public void MessagesOfKnownSellersAreConfirmedAndCommitted()
         {
@@ -25,6 +27,9 @@ namespace DordaNia.Tests
             Assert.Equal("confirmed,failed", ErpDb.Scalar("SELECT GROUP_CONCAT(Status ORDER BY ID) FROM Platform_TmcMessage"));
             Assert.Equal("K1|t1", ErpDb.Scalar("SELECT GROUP_CONCAT(CONCAT(AppKey, '|', Nick)) FROM Platform_TmcUser"));
             Assert.Equal("CC1|t1", ErpDb.Scalar("SELECT GROUP_CONCAT(CONCAT(GroupName, '|', Nick)) FROM Platform_TmcGroup"));
+            ErpDb.Exec("INSERT INTO Platform_TmcMessage (AppKey, UserNick, Topic, Content) VALUES ('K1', 't1', 'taobao_trade_TradeClose', '{\"tid\":\"T1\"}')");
+            Thread.Sleep(3000);
+            Assert.Equal("queued", ErpDb.Scalar("SELECT Status FROM Platform_TmcMessage ORDER BY ID DESC LIMIT 1"));
         }
     }
 }

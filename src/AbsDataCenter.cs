@@ -37,9 +37,10 @@ namespace DordaNia
             if (!string.IsNullOrWhiteSpace(DataSource))
             {
                 // A DataSource like "host,1433" splits into host and port; without a comma the SQL
-                // Server default 1433 is assumed.
+                // Server default 1433 is assumed. A protocol prefix ("tcp:") and an instance name
+                // ("\SQLEXPRESS") are not part of the host.
                 ss = DataSource.Split(new char[] { ',' });
-                if (ss.Length > 0) { ip = ss[0]; }
+                if (ss.Length > 0) { ip = ss[0].Split(':').Last().Split('\\')[0]; }
                 if (ss.Length > 1) { port = ss[1]; }
                 else
                 {

@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.ServiceProcess;
 using System.Text;
 using System.Threading;
@@ -67,6 +69,24 @@ namespace DordaNia.Tests
                 Assert.True(WaitFor(() => TodayLog().Substring(before).Contains("Service Stop"), 30));
                 // 作业线程在 catch 里最长睡 1 分钟，线程中止要等它睡完，进程才退出。
                 Assert.True(p.WaitForExit(90000));
+            }
+        }
+
+        // 启动时的数据库探测：数据源带协议前缀和实例名时，探测其主机与端口。
+        [Fact]
+        public void StartProbeReachesTheHostOfAPrefixedDataSource()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                AbsDataCenter.TestDBService(@"Data Source=tcp:127.0.0.1\ERP," + port + ";Initial Catalog=erp;User ID=erp;Password=erp;Connect Timeout=1");
+                Assert.True(listener.Pending());
+            }
+            finally
+            {
+                listener.Stop();
             }
         }
 

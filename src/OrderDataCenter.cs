@@ -47,7 +47,6 @@ namespace DordaNia
 
 
         private Thread _main = null;
-        private int SplitHours = 1;
         public OrderDataCenter(string onlinetypeFilter)
         {
             OnlineTypeFilter = onlinetypeFilter;
@@ -327,13 +326,13 @@ namespace DordaNia
 
                             if (dtuser == null || dtuser.Rows.Count == 0)
                             {
+                                // An operator with no user row counts as not configured, so the
+                                // shop is rejected later.
+                                systemUserID = "";
                                 continue;
                             }
                             else
                             {
-                                // If the user row is missing, systemUserCode stays empty while
-                                // systemUserID is still set, so the download goes ahead with an
-                                // empty code.
                                 systemUserCode = dtuser.Rows[0]["UserCode"].ToString();
                             }
                         }
@@ -557,11 +556,11 @@ INSERT INTO [BC_Log]
             }
             else
             {
-                // SplitHours is an instance field shared by all worker threads, so concurrent
-                // shops with different BC036 values overwrite each other's setting.
+                // SplitHours is local, so worker threads downloading shops of companies with
+                // different BC036 values at once each keep their own.
                 float days = InintOrderParas(CompanyID); //默认下载订单时间
                                                          //系统设置
-                SplitHours = InintOrderSplitHours(CompanyID); //根据设置的分批次下载
+                int SplitHours = InintOrderSplitHours(CompanyID); //根据设置的分批次下载
                 var endTime = DateTime.Now;
                 if (IsSetdowndByPayOrderByDate)
                 {

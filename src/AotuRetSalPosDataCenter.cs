@@ -252,10 +252,9 @@ namespace DordaNia
                 if (string.IsNullOrWhiteSpace(msg)) return;
                 Wordbook.ExecutSql(string.Format(strsql, SqlText(companyID), SqlText(userid), SqlText(billno), msg.Replace("'", "''"), billtype));
             }
-            catch (Exception )
+            catch (Exception ex)
             {
-
-
+                Loger.WriteLog(ex);
             }
         }
         #endregion

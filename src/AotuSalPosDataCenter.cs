@@ -252,13 +252,14 @@ namespace DordaNia
             try
             {
                 string sql = " execute spBC_WriteOrderLog '{0}','{1}','{2}','{3}',{4}";
-                // An empty message writes nothing; failures are swallowed so that logging can
-                // never break shipping.
+                // An empty message writes nothing; failures only go to the file log so that
+                // logging can never break shipping.
                 if (!string.IsNullOrWhiteSpace(msg))
                 Wordbook.ExecutSql(string.Format(sql, (companyID ?? string.Empty).Replace("'", "''"), (userid ?? string.Empty).Replace("'", "''"), (billno ?? string.Empty).Replace("'", "''"), msg.Replace("'", "''"), billtype));
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Loger.WriteLog(ex);
             }
         }
 

@@ -72,14 +72,17 @@ namespace DordaNia
                     lock (Msgs) {
                         AotuoClearLog();
                         // The file is reopened for each message and appended by seeking to the
-                        // end; the lock keeps writes from different threads in order.
-                        FileStream fs = new FileStream(Path, FileMode.OpenOrCreate, FileAccess.Write);
-                        StreamWriter m_streamWriter = new StreamWriter(fs);
-                        m_streamWriter.BaseStream.Seek(0, SeekOrigin.End);
-                        m_streamWriter.WriteLine(Msg);
-                        m_streamWriter.Flush();
-                        m_streamWriter.Close();
-                        fs.Close();
+                        // end; the lock keeps writes from different threads in order. The using
+                        // blocks close the file also when a write fails.
+                        using (FileStream fs = new FileStream(Path, FileMode.OpenOrCreate, FileAccess.Write))
+                        using (StreamWriter m_streamWriter = new StreamWriter(fs))
+                        {
+                            m_streamWriter.BaseStream.Seek(0, SeekOrigin.End);
+                            m_streamWriter.WriteLine(Msg);
+                            m_streamWriter.Flush();
+                            m_streamWriter.Close();
+                            fs.Close();
+                        }
                     }
                 }
             }
@@ -201,6 +204,7 @@ namespace DordaNia
         public void Dispose()
         {
             Loger.Zero();
+            GC.SuppressFinalize(this);
         }
         #endregion
     }

@@ -80,8 +80,6 @@ namespace DordaNia
                             m_streamWriter.BaseStream.Seek(0, SeekOrigin.End);
                             m_streamWriter.WriteLine(Msg);
                             m_streamWriter.Flush();
-                            m_streamWriter.Close();
-                            fs.Close();
                         }
                     }
                 }

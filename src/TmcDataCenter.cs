@@ -65,10 +65,10 @@ namespace DordaNia
                     {
                         List<TmcSessionInfo> users = null;
                         // AllUsers is replaced as a whole in UpdateConnect, so it is read under
-                        // its own lock; ToArray takes a snapshot before filtering.
-                        lock (AllUsers)
+                        // its own lock; ToArray takes a snapshot before filtering, and the commits
+                        // below run outside the lock, so the push handler is not held up.
+                        lock (AllUsers) users = AllUsers.ToArray().Where(s => s.Nick == item2.Key).ToList();
                         {
-                            users = AllUsers.ToArray().Where(s => s.Nick == item2.Key).ToList();
                             // The continue only skips to the next nick group; messages for a nick
                             // with no loaded session are dropped, since they were already
                             // dequeued.

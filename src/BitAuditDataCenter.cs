@@ -655,7 +655,7 @@ EXEC @return_value = spBC_AudiBitByService
                     // ErrorType codes used throughout: 0 means not yet judged, 1 means warning
                     // only, 2 means rejected, and 3 means approved. Each failing check appends a
                     // ";"-prefixed text to AuditResult.
-                    row["ErrorType"] = 2;
+                    row["ErrorType"] = ErrorType.Error;
                     AuditResult += ";" + errormsg;
                     row["AuditResult"] = AuditResult;
                     return false;
@@ -666,7 +666,7 @@ EXEC @return_value = spBC_AudiBitByService
                 // (ErrorType 1).
                 if (!string.IsNullOrWhiteSpace(errormsg))
                 {
-                    row["ErrorType"] = 1;
+                    row["ErrorType"] = ErrorType.Warning;
                     Warning += errormsg;
                     row["Warning"] = Warning;
                 }
@@ -798,7 +798,7 @@ EXEC @return_value = spBC_AudiBitByService
                         // Results are reset before checking, because the same DataRow objects are
                         // reused and later written to the batch log.
                         row["AuditResult"] = string.Empty;
-                        row["ErrorType"] = 0;
+                        row["ErrorType"] = ErrorType.IsTrue;
                         row["Warning"] = string.Empty;
                     }
                 }
@@ -898,7 +898,7 @@ EXEC @return_value = spBC_AudiBitByService
 
                         if (saletype == "1" && existReturn)
                         {
-                            row["ErrorType"] = 2;
+                            row["ErrorType"] = ErrorType.Error;
                             AuditResult += ";退换货订单审核时，退货仓不能为空!";
                             row["AuditResult"] = AuditResult;
                             continue;
@@ -909,7 +909,7 @@ EXEC @return_value = spBC_AudiBitByService
                         // checks are run for it.
                         int errortype = Convert.ToInt32(row["ErrorType"]);
 
-                        if (errortype == 2)
+                        if (errortype == ErrorType.Error)
                         {
                             continue;
                         }
@@ -927,7 +927,7 @@ EXEC @return_value = spBC_AudiBitByService
                         if (!isActivityRule)
                             if (billstatus != "0")
                             {
-                                row["ErrorType"] = 2;
+                                row["ErrorType"] = ErrorType.Error;
                                 AuditResult += ";批量审核只能选择未送审的订单!";
                                 row["AuditResult"] = AuditResult;
                                 continue;
@@ -936,7 +936,7 @@ EXEC @return_value = spBC_AudiBitByService
                         bool islock = FacPUB.PUBPublic.ConvertToBool(row["IsLock"]);
                         if (islock)
                         {
-                            row["ErrorType"] = 2;
+                            row["ErrorType"] = ErrorType.Error;
                             AuditResult += ";该单据已被挂起，不能审核!";
                             row["AuditResult"] = AuditResult;
                             continue;
@@ -946,7 +946,7 @@ EXEC @return_value = spBC_AudiBitByService
                         bool isSendEdiLock = FacPUB.PUBPublic.ConvertToBool(row["SendEdiLock"]);
                         if (isSendEdiLock)
                         {
-                            row["ErrorType"] = 2;
+                            row["ErrorType"] = ErrorType.Error;
                             AuditResult += ";该订单正在发送给第三方物流，请稍后尝试审核!";
                             row["AuditResult"] = AuditResult;
                             continue;
@@ -956,7 +956,7 @@ EXEC @return_value = spBC_AudiBitByService
                         if (row["SaleType"].ToString() == "1")
                             if (string.IsNullOrWhiteSpace(ReturnStockID_d))
                             {
-                                row["ErrorType"] = 2;
+                                row["ErrorType"] = ErrorType.Error;
                                 AuditResult += ";退货仓不能为空!";
                                 row["AuditResult"] = AuditResult;
                                 continue;
@@ -964,7 +964,7 @@ EXEC @return_value = spBC_AudiBitByService
                         string StockID_d = row["StockID"].ToString();
                         if (string.IsNullOrWhiteSpace(StockID_d))
                         {
-                            row["ErrorType"] = 2;
+                            row["ErrorType"] = ErrorType.Error;
                             AuditResult += ";出库仓不能为空!";
                             row["AuditResult"] = AuditResult;
                             continue;
@@ -972,7 +972,7 @@ EXEC @return_value = spBC_AudiBitByService
                         string PersonnelID = row["PersonnelID"].ToString();
                         if (string.IsNullOrWhiteSpace(PersonnelID))
                         {
-                            row["ErrorType"] = 2;
+                            row["ErrorType"] = ErrorType.Error;
                             AuditResult += ";营业员不能为空!";
                             row["AuditResult"] = AuditResult;
                             continue;
@@ -980,7 +980,7 @@ EXEC @return_value = spBC_AudiBitByService
 
                         if (string.IsNullOrWhiteSpace(billno))
                         {
-                            row["ErrorType"] = 2;
+                            row["ErrorType"] = ErrorType.Error;
                             AuditResult += ";订单号不能为空!";
                             row["AuditResult"] = AuditResult;
                             continue;
@@ -988,21 +988,21 @@ EXEC @return_value = spBC_AudiBitByService
 
                         if (string.IsNullOrWhiteSpace(row["BillDate"].ToString()))
                         {
-                            row["ErrorType"] = 2;
+                            row["ErrorType"] = ErrorType.Error;
                             AuditResult += ";开单日期不能为空!";
                             row["AuditResult"] = AuditResult;
                             continue;
                         }
                         if (string.IsNullOrWhiteSpace(row["VendCustID"].ToString()))
                         {
-                            row["ErrorType"] = 2;
+                            row["ErrorType"] = ErrorType.Error;
                             AuditResult += "物流公司不能为空！";
                             row["AuditResult"] = AuditResult;
                             continue;
                         }
                         if (string.IsNullOrWhiteSpace(row["ConsigneeName"].ToString()))
                         {
-                            row["ErrorType"] = 2;
+                            row["ErrorType"] = ErrorType.Error;
                             AuditResult += ";收货人姓名不能为空!";
                             row["AuditResult"] = AuditResult;
                             continue;
@@ -1011,7 +1011,7 @@ EXEC @return_value = spBC_AudiBitByService
                         if (string.IsNullOrWhiteSpace(row["BuyerTel"].ToString())
                             && string.IsNullOrWhiteSpace(row["BuyerMobileTel"].ToString()))
                         {
-                            row["ErrorType"] = 2;
+                            row["ErrorType"] = ErrorType.Error;
                             AuditResult += ";买家座机和买家手机不能同时为空!";
                             row["AuditResult"] = AuditResult;
                             continue;
@@ -1022,7 +1022,7 @@ EXEC @return_value = spBC_AudiBitByService
 
                             if (string.IsNullOrWhiteSpace(row["Province"].ToString()))
                             {
-                                row["ErrorType"] = 2;
+                                row["ErrorType"] = ErrorType.Error;
                                 AuditResult += ";省不能为空！";
                                 row["AuditResult"] = AuditResult;
                                 continue;
@@ -1030,7 +1030,7 @@ EXEC @return_value = spBC_AudiBitByService
                             }
                             if (string.IsNullOrWhiteSpace(row["City"].ToString()))
                             {
-                                row["ErrorType"] = 2;
+                                row["ErrorType"] = ErrorType.Error;
                                 AuditResult += ";城市不能为空！";
                                 row["AuditResult"] = AuditResult;
                                 continue;
@@ -1044,7 +1044,7 @@ EXEC @return_value = spBC_AudiBitByService
                                 // allows 500 characters.
                                 if (System.Text.Encoding.Unicode.GetByteCount(remark) > 1000)
                                 {
-                                    row["ErrorType"] = 2;
+                                    row["ErrorType"] = ErrorType.Error;
                                     AuditResult += ";备注最大字节长度不能超过1000!";
                                     row["AuditResult"] = AuditResult;
                                     continue;
@@ -1064,7 +1064,7 @@ EXEC @return_value = spBC_AudiBitByService
                             {
                                 if (string.IsNullOrWhiteSpace(dtorder.Rows[0]["O2OShopID"].ToString()))
                                 {
-                                    row["ErrorType"] = 2;
+                                    row["ErrorType"] = ErrorType.Error;
                                     AuditResult += ";配送店铺不能为空！";
                                     row["AuditResult"] = AuditResult;
                                     continue;
@@ -1075,21 +1075,21 @@ EXEC @return_value = spBC_AudiBitByService
 
                         if (string.IsNullOrWhiteSpace(row["Address"].ToString()))
                         {
-                            row["ErrorType"] = 2;
+                            row["ErrorType"] = ErrorType.Error;
                             AuditResult += ";详细地址不能为空！";
                             row["AuditResult"] = AuditResult;
                             continue;
                         }
                         if (string.IsNullOrWhiteSpace(row["SendContact_ID"].ToString()))
                         {
-                            row["ErrorType"] = 2;
+                            row["ErrorType"] = ErrorType.Error;
                             AuditResult += ";卖家发货地址不能为空！";
                             row["AuditResult"] = AuditResult;
                             continue;
                         }
                         if (string.IsNullOrWhiteSpace(row["CancelContact_ID"].ToString()))
                         {
-                            row["ErrorType"] = 2;
+                            row["ErrorType"] = ErrorType.Error;
                             AuditResult += ";卖家退货地址不能为空！";
                             row["AuditResult"] = AuditResult;
                             continue;
@@ -1151,7 +1151,7 @@ EXEC @return_value = spBC_AudiBitByService
                                     string actmsg = dt_checkActi.Rows[0]["msg"].ToString();
                                     if (code != "0")
                                     {
-                                        row["ErrorType"] = 2;
+                                        row["ErrorType"] = ErrorType.Error;
                                         AuditResult += ";" + actmsg;
                                         row["AuditResult"] = AuditResult;
                                         continue;
@@ -1160,7 +1160,7 @@ EXEC @return_value = spBC_AudiBitByService
                             }
                             catch (Exception exactions)
                             {
-                                row["ErrorType"] = 2;
+                                row["ErrorType"] = ErrorType.Error;
                                 AuditResult += ";检查限购活动出现异常！" + exactions.Message;
                                 row["AuditResult"] = AuditResult;
                                 continue;
@@ -1181,7 +1181,7 @@ EXEC @return_value = spBC_AudiBitByService
                                 ccc.Add(cc["billno"].ToString());
                             }
                             string otherbills = String.Join(",", ccc);
-                            row["ErrorType"] = 1;
+                            row["ErrorType"] = ErrorType.Warning;
                             Warning += ";当前买家还有其它单据未审核" + otherbills;
                             row["Warning"] = Warning;
                         }
@@ -1248,7 +1248,7 @@ EXEC @return_value = spBC_AudiBitByService
 
                                             if (!string.IsNullOrWhiteSpace(errormsg))
                                             {
-                                                row["ErrorType"] = 1;
+                                                row["ErrorType"] = ErrorType.Warning;
                                                 Warning = Warning + ";" + errormsg;
                                                 row["Warning"] = Warning;
                                             }
@@ -1282,7 +1282,7 @@ EXEC @return_value = spBC_AudiBitByService
 
                                             if (isError)
                                             {
-                                                row["ErrorType"] = 2;
+                                                row["ErrorType"] = ErrorType.Error;
                                                 AuditResult += sberr.ToString();
                                                 row["AuditResult"] = AuditResult;
                                                 continue;
@@ -1299,7 +1299,7 @@ EXEC @return_value = spBC_AudiBitByService
                             isreturned = CheckIsRefund(getOrders, noworktypestr, refandstatus, OnlineType) > 0;
                             if (isreturned)
                             {
-                                row["ErrorType"] = 1;
+                                row["ErrorType"] = ErrorType.Warning;
                                 Warning = Warning + ";出现退款!";
                                 row["Warning"] = Warning;
                                 //处理特殊分单逻辑
@@ -1313,7 +1313,7 @@ EXEC @return_value = spBC_AudiBitByService
 
                                     if (!string.IsNullOrWhiteSpace(errormsg))
                                     {
-                                        row["ErrorType"] = 1;
+                                        row["ErrorType"] = ErrorType.Warning;
                                         Warning = Warning + ";" + errormsg;
                                         row["Warning"] = Warning;
                                     }
@@ -1326,7 +1326,7 @@ EXEC @return_value = spBC_AudiBitByService
                             // BC026 = "1" adds a warning for TranType "7" orders.
                             if (Convert.ToString(SysIsNotMsgIsc) == "1")
                             {
-                                row["ErrorType"] = 1;
+                                row["ErrorType"] = ErrorType.Warning;
                                 Warning += ";货到付款订单!";
                                 row["Warning"] = Warning;
                             }
@@ -1341,7 +1341,7 @@ EXEC @return_value = spBC_AudiBitByService
                             string MaterialID = odrow_1.Field<string>("MaterialID");
                             if (string.IsNullOrWhiteSpace(MaterialID))
                             {
-                                row["ErrorType"] = 2;
+                                row["ErrorType"] = ErrorType.Error;
                                 AuditResult += ";订单明细货品内码不能为空!";
                                 row["AuditResult"] = AuditResult;
                                 // Each detail check stops at the first bad line with break. The
@@ -1359,7 +1359,7 @@ EXEC @return_value = spBC_AudiBitByService
                                 {
                                     if (string.IsNullOrWhiteSpace(odrow_1["OrderRefundFlgID"].ToString()))
                                     {
-                                        row["ErrorType"] = 2;
+                                        row["ErrorType"] = ErrorType.Error;
                                         AuditResult += ";退款订单明细必须填写退款原因!";
                                         row["AuditResult"] = AuditResult;
                                         break;
@@ -1368,7 +1368,7 @@ EXEC @return_value = spBC_AudiBitByService
                             }
                             if (string.IsNullOrWhiteSpace(odrow_1["MaterialCode"].ToString()))
                             {
-                                row["ErrorType"] = 2;
+                                row["ErrorType"] = ErrorType.Error;
                                 AuditResult += ";订单明细货品代码不能为空!";
                                 row["AuditResult"] = AuditResult;
                                 break;
@@ -1376,7 +1376,7 @@ EXEC @return_value = spBC_AudiBitByService
 
                             if (string.IsNullOrWhiteSpace(odrow_1["MaterialShortName"].ToString()))
                             {
-                                row["ErrorType"] = 2;
+                                row["ErrorType"] = ErrorType.Error;
                                 AuditResult += ";订单明细货品名称不能为空!";
                                 row["AuditResult"] = AuditResult;
                                 break;
@@ -1407,7 +1407,7 @@ EXEC @return_value = spBC_AudiBitByService
                                     if (checkdt.Rows[0]["MaterialCode"].ToString().Trim() != theMaterialCode)
                                     {
                                         string msg = string.Format("货号[{0}]和货品ID[{1}]对应的货号不匹配!", theMaterialCode, theMaterialID);
-                                        row["ErrorType"] = 2;
+                                        row["ErrorType"] = ErrorType.Error;
                                         AuditResult += ";" + msg;
                                         row["AuditResult"] = AuditResult;
                                         break;
@@ -1416,7 +1416,7 @@ EXEC @return_value = spBC_AudiBitByService
                                 else
                                 {
                                     string msg = "[" + theMaterialID + "] 货品ID不存在!";
-                                    row["ErrorType"] = 2;
+                                    row["ErrorType"] = ErrorType.Error;
                                     AuditResult += ";" + msg;
                                     row["AuditResult"] = AuditResult;
                                     break;
@@ -1425,7 +1425,7 @@ EXEC @return_value = spBC_AudiBitByService
                             else
                             {
                                 string msg = "[" + theMaterialCode + "] 货号不存在！";
-                                row["ErrorType"] = 2;
+                                row["ErrorType"] = ErrorType.Error;
                                 AuditResult += ";" + msg;
                                 row["AuditResult"] = AuditResult;
                                 break;
@@ -1438,7 +1438,7 @@ EXEC @return_value = spBC_AudiBitByService
                             decimal orderqty = Convert.ToDecimal(orderqtyObj);
                             if (orderqty == 0)
                             {
-                                row["ErrorType"] = 2;
+                                row["ErrorType"] = ErrorType.Error;
                                 AuditResult += ";货品数量不能为0!";
                                 row["AuditResult"] = AuditResult;
                                 break;
@@ -1490,7 +1490,7 @@ EXEC @return_value = spBC_AudiBitByService
                                 //非退货订单折扣为0的时候判断赠品
                                 if (Discount == 0 && !PresentGood && !notCheckDiscount)
                                 {
-                                    row["ErrorType"] = 2;
+                                    row["ErrorType"] = ErrorType.Error;
                                     AuditResult += ";折扣不能为0!";
                                     row["AuditResult"] = AuditResult;
                                     break;
@@ -1502,7 +1502,7 @@ EXEC @return_value = spBC_AudiBitByService
                             {
                                 if (Discount <= 0 && !notCheckDiscount)
                                 {
-                                    row["ErrorType"] = 2;
+                                    row["ErrorType"] = ErrorType.Error;
                                     AuditResult += ";折扣不能小于等于0!";
                                     row["AuditResult"] = AuditResult;
                                     break;
@@ -1512,7 +1512,7 @@ EXEC @return_value = spBC_AudiBitByService
                             {
                                 if (Discount < 0 && !notCheckDiscount)
                                 {
-                                    row["ErrorType"] = 2;
+                                    row["ErrorType"] = ErrorType.Error;
                                     AuditResult += ";折扣不能小于0!";
                                     row["AuditResult"] = AuditResult;
                                     break;
@@ -1523,7 +1523,7 @@ EXEC @return_value = spBC_AudiBitByService
                             {
                                 if (orderqty > 0)
                                 {
-                                    row["ErrorType"] = 2;
+                                    row["ErrorType"] = ErrorType.Error;
                                     AuditResult += ";订单退货有来源单的换货明细的数量不能大于0!";
                                     row["AuditResult"] = AuditResult;
                                     break;
@@ -1533,7 +1533,7 @@ EXEC @return_value = spBC_AudiBitByService
                             {
                                 if (orderqty < 0)
                                 {
-                                    row["ErrorType"] = 2;
+                                    row["ErrorType"] = ErrorType.Error;
                                     AuditResult += ";来源单的明细的数量不能小于0!";
                                     row["AuditResult"] = AuditResult;
                                     break;
@@ -1548,12 +1548,12 @@ EXEC @return_value = spBC_AudiBitByService
                             var disagree = getOrders.Select(" ISNULL(RetailPrice,0)<>ISNULL(ErpRetailPrice,0)");
                             if (disagree != null && disagree.Length > 0)
                             {
-                                row["ErrorType"] = 1;
+                                row["ErrorType"] = ErrorType.Warning;
                                 Warning += ";该订单线上线下价格不一致!";
                                 row["Warning"] = Warning;
                             }
                         }
-                        if (Convert.ToInt32(row["ErrorType"]) == 2) continue;
+                        if (Convert.ToInt32(row["ErrorType"]) == ErrorType.Error) continue;
 
                         //检查并对线上数据进行无货品ID 判断............
                         string getsizeSql = @"       
@@ -1574,7 +1574,7 @@ EXEC @return_value = spBC_AudiBitByService
                         if (ismaterialIDnull)
                         {
 
-                            row["ErrorType"] = 2;
+                            row["ErrorType"] = ErrorType.Error;
                             AuditResult += ";尺码明细里的货品内码不能为空!";
                             row["AuditResult"] = AuditResult;
                             continue;
@@ -1597,7 +1597,7 @@ EXEC @return_value = spBC_AudiBitByService
                                 {
                                     if (payamountbakup_i == DBNull.Value)
                                     {
-                                        row["ErrorType"] = 2;
+                                        row["ErrorType"] = ErrorType.Error;
                                         AuditResult += ";由于该订单数据已久，请重新下载或检查订单!";
                                         row["AuditResult"] = AuditResult;
                                         continue;
@@ -1608,14 +1608,14 @@ EXEC @return_value = spBC_AudiBitByService
                                 {
                                     if (Convert.ToString(noUpReportcompany) == "2")
                                     {
-                                        row["ErrorType"] = 1;
+                                        row["ErrorType"] = ErrorType.Warning;
                                         Warning = Warning + ";订单结算金额与网上订单的实付金额不一样！" +
                                             "线上实付金额为:" + DisplayNum(Convert.ToDecimal(payamountbakup_i), 2) + ";当前系统结算金额为:" + DisplayNum(oldpaymount, 2);
                                         row["Warning"] = Warning;
                                     }
                                     else
                                     {
-                                        row["ErrorType"] = 2;
+                                        row["ErrorType"] = ErrorType.Error;
                                         AuditResult += "订单结算金额与网上订单的实付金额不一样！请检查订单结算金额是否等于" + DisplayNum(Convert.ToDecimal(payamountbakup_i), 2);
                                         row["AuditResult"] = AuditResult;
                                         continue;
@@ -1647,7 +1647,7 @@ EXEC @return_value = spBC_AudiBitByService
                                 }
                                 if (isPay)
                                 {
-                                    row["ErrorType"] = 2;
+                                    row["ErrorType"] = ErrorType.Error;
                                     AuditResult += ";没有付款的订单不能送审!";
                                     row["AuditResult"] = AuditResult;
                                     continue;
@@ -1660,7 +1660,7 @@ EXEC @return_value = spBC_AudiBitByService
                                         row["OperStatus"].ToString() == "2"
                                         )
                                 {
-                                    row["ErrorType"] = 2;
+                                    row["ErrorType"] = ErrorType.Error;
                                     AuditResult += ";没有付款的订单不能送审!";
                                     row["AuditResult"] = AuditResult;
                                     continue;
@@ -1674,7 +1674,7 @@ EXEC @return_value = spBC_AudiBitByService
                                         row["OperStatus"].ToString() == "2"
                                         )
                             {
-                                row["ErrorType"] = 2;
+                                row["ErrorType"] = ErrorType.Error;
                                 AuditResult += ";没有付款的订单不能送审!";
                                 row["AuditResult"] = AuditResult;
                                 continue;
@@ -1701,7 +1701,7 @@ EXEC @return_value = spBC_AudiBitByService
                             {
                                 errormsg = string.Format("{0}必须等于{1}!", "结算金额", "收款信息金额");
 
-                                row["ErrorType"] = 2;
+                                row["ErrorType"] = ErrorType.Error;
                                 AuditResult = AuditResult + ";" + errormsg;
                                 row["AuditResult"] = AuditResult;
                                 continue;
@@ -1715,7 +1715,7 @@ EXEC @return_value = spBC_AudiBitByService
                         // was deleted or changed since it was fetched is not approved.
                         if (getbillstatus == null || getbillstatus == DBNull.Value)
                         {
-                            row["ErrorType"] = 2;
+                            row["ErrorType"] = ErrorType.Error;
                             AuditResult += ";该订单不存在,可能被删除!";
                             row["AuditResult"] = AuditResult;
                             continue;
@@ -1723,7 +1723,7 @@ EXEC @return_value = spBC_AudiBitByService
 
                         if (getbillstatus.ToString() != row["BillStatus"].ToString())
                         {
-                            row["ErrorType"] = 2;
+                            row["ErrorType"] = ErrorType.Error;
                             AuditResult += ";订单状态已经发生变化,不能审核!";
                             row["AuditResult"] = AuditResult;
                             continue;
@@ -1734,9 +1734,9 @@ EXEC @return_value = spBC_AudiBitByService
                         if (yigunoInv)
                         {
                             string ss = row["ErrorType"].ToString();
-                            if (ss == (1).ToString())
+                            if (ss == ErrorType.Warning.ToString())
                             {
-                                row["ErrorType"] = 2;
+                                row["ErrorType"] = ErrorType.Error;
                                 AuditResult += ";警告的订单不审核!";
                                 row["AuditResult"] = AuditResult;
                                 continue;
@@ -1761,13 +1761,13 @@ EXEC @return_value = spBC_AudiBitByService
                         // after the loop.
                         if (dt_audit != null && dt_audit.Tables.Count > 0 && dt_audit.Tables[0].Rows.Count == 0)
                         {
-                            row["ErrorType"] = 3;
+                            row["ErrorType"] = ErrorType.AuditSuccess;
                             AuditResult += ";审核成功!";
                             row["AuditResult"] = AuditResult;
                         }
                         else
                         {
-                            row["ErrorType"] = 2;
+                            row["ErrorType"] = ErrorType.Error;
                             AuditResult = AuditResult + ";审核失败!" + dt_audit.Tables[0].Rows[0]["Msg"].ToString();
                             row["AuditResult"] = AuditResult;
                         }
@@ -1796,14 +1796,14 @@ EXEC @return_value = spBC_AudiBitByService
                                 //检查是否出现预警
                                 if (!string.IsNullOrWhiteSpace(warmsg))
                                 {
-                                    row["ErrorType"] = 1;
+                                    row["ErrorType"] = ErrorType.Warning;
                                     Warning = Warning + warmsg;
                                     row["Warning"] = Warning;
                                 }
                             }
                             catch (Exception ex)
                             {
-                                row["ErrorType"] = 2;
+                                row["ErrorType"] = ErrorType.Error;
                                 // This overwrites AuditResult instead of appending to it.
                                 row["AuditResult"] = "执行批量审核的时候出现异常-->audit:" + ex.ToString();
                             }
@@ -1811,7 +1811,7 @@ EXEC @return_value = spBC_AudiBitByService
                     }
                     catch (Exception exx)
                     {
-                        row["ErrorType"] = 2;
+                        row["ErrorType"] = ErrorType.Error;
                         row["AuditResult"] = "执行批量审核的时候出现异常-->audit:" + exx.Message;
                         Loger.WriteLog(exx);
                     }
@@ -1831,7 +1831,7 @@ EXEC @return_value = spBC_AudiBitByService
                 WriteAuditBitSalLog("1", userid, dtls);
 
                 string msg_m = "";
-                var faiDatas = GetAllRows.Where(e => e["ErrorType"].ToString() == (2).ToString());
+                var faiDatas = GetAllRows.Where(e => e["ErrorType"].ToString() == ErrorType.Error.ToString());
                 if (faiDatas.Count() > 0)
                 {
                     msg_m = "存在审核失败的订单，详情查看列表[审核结果]。";

@@ -691,7 +691,7 @@ EXEC @return_value = spBC_AudiBitByService
                 shopid =  c["shopid"].ToString(),
                 stockid = c["stockid"].ToString() ,
                 saletype =  c["saletype"].ToString(),
-            }).Select(x1 => x1).ToList();
+            }).ToList();
 
             foreach (var bill in bills)
             {
@@ -711,9 +711,9 @@ EXEC @return_value = spBC_AudiBitByService
                     continue;
                 }
                 DataTable dticlist = CheckBillDataForBitResult.Tables[0];
-                foreach (var bbbb in bill)
+                foreach (var billRow in bill)
                 {
-                    string BillNo= bbbb["billno"].ToString();
+                    string BillNo= billRow["billno"].ToString();
                     string filter = string.Format(" billno='{0}' ", SqlText(BillNo));
                     // A failed check comes back as a one-column message table without billno; its
                     // message then applies to every bill of the group.
@@ -728,7 +728,7 @@ EXEC @return_value = spBC_AudiBitByService
                     {
                         oneds.Tables[0].ImportRow(ndr);
                     }
-                    var rtn = CheckStockSingle(bbbb, noInv, companyid, oneds);
+                    var rtn = CheckStockSingle(billRow, noInv, companyid, oneds);
                     oneds.Clear();
                     oneds = null;
                 }
@@ -853,9 +853,8 @@ EXEC @return_value = spBC_AudiBitByService
                 // The stock check runs for the whole batch before the per-order loop. The loop
                 // then skips any row it already marked with ErrorType 2.
                 CheckStockBit(false, rows);
-                foreach (var odrow in rows)
+                foreach (DataRow row in rows)
                 {
-                    DataRow row = odrow;
 
                     try
                     {
@@ -1175,12 +1174,12 @@ EXEC @return_value = spBC_AudiBitByService
                         if (tempdt != null && tempdt.Rows.Count > 0)
                         {
 
-                            var ccc = new List<string>();
-                            foreach (DataRow cc in tempdt.Rows)
+                            var otherBillNos = new List<string>();
+                            foreach (DataRow other in tempdt.Rows)
                             {
-                                ccc.Add(cc["billno"].ToString());
+                                otherBillNos.Add(other["billno"].ToString());
                             }
-                            string otherbills = String.Join(",", ccc);
+                            string otherbills = String.Join(",", otherBillNos);
                             row["ErrorType"] = ErrorType.Warning;
                             Warning += ";当前买家还有其它单据未审核" + otherbills;
                             row["Warning"] = Warning;
@@ -1335,10 +1334,9 @@ EXEC @return_value = spBC_AudiBitByService
 
                         string currentordsaletype = row["SaleType"].ToString();
 
-                        foreach (var od in getOrders.Rows)
+                        foreach (DataRow odrow in getOrders.Rows)
                         {
-                            DataRow odrow_1 = (DataRow)od;
-                            string MaterialID = odrow_1.Field<string>("MaterialID");
+                            string MaterialID = odrow.Field<string>("MaterialID");
                             if (string.IsNullOrWhiteSpace(MaterialID))
                             {
                                 row["ErrorType"] = ErrorType.Error;
@@ -1355,9 +1353,9 @@ EXEC @return_value = spBC_AudiBitByService
                                 // BC019 = "1" requires a refund reason on non-present lines of
                                 // sale type "1" orders.
                                 if (isCheckInvNegativeVal == "1")
-                                if (odrow_1["IsPresentGood"].ToString() != "True")
+                                if (odrow["IsPresentGood"].ToString() != "True")
                                 {
-                                    if (string.IsNullOrWhiteSpace(odrow_1["OrderRefundFlgID"].ToString()))
+                                    if (string.IsNullOrWhiteSpace(odrow["OrderRefundFlgID"].ToString()))
                                     {
                                         row["ErrorType"] = ErrorType.Error;
                                         AuditResult += ";退款订单明细必须填写退款原因!";
@@ -1366,7 +1364,7 @@ EXEC @return_value = spBC_AudiBitByService
                                     }
                                 }
                             }
-                            if (string.IsNullOrWhiteSpace(odrow_1["MaterialCode"].ToString()))
+                            if (string.IsNullOrWhiteSpace(odrow["MaterialCode"].ToString()))
                             {
                                 row["ErrorType"] = ErrorType.Error;
                                 AuditResult += ";订单明细货品代码不能为空!";
@@ -1374,7 +1372,7 @@ EXEC @return_value = spBC_AudiBitByService
                                 break;
                             }
 
-                            if (string.IsNullOrWhiteSpace(odrow_1["MaterialShortName"].ToString()))
+                            if (string.IsNullOrWhiteSpace(odrow["MaterialShortName"].ToString()))
                             {
                                 row["ErrorType"] = ErrorType.Error;
                                 AuditResult += ";订单明细货品名称不能为空!";
@@ -1384,9 +1382,9 @@ EXEC @return_value = spBC_AudiBitByService
 
 
                             //只需要检查货号和ID是否对应正确！
-                            string theMaterialCode = odrow_1["MaterialCode"].ToString().Trim();
+                            string theMaterialCode = odrow["MaterialCode"].ToString().Trim();
                             //判断货品ID是否在货品资料里存在 Begin!
-                            string theMaterialID = odrow_1["MaterialID"].ToString().Trim();
+                            string theMaterialID = odrow["MaterialID"].ToString().Trim();
                             List<string> where = new List<string>()
                                             {
                                             " and (MaterialCode = '" + FacPUB.FacPublic.ReplaceStr(theMaterialCode) + "')"
@@ -1432,7 +1430,7 @@ EXEC @return_value = spBC_AudiBitByService
                             }
 
                             //判断货号是不是在货品表里存在 END
-                            object orderqtyObj = odrow_1["Qty"];
+                            object orderqtyObj = odrow["Qty"];
                             // A DBNull quantity is treated as 0 and rejected like 0.
                             if (orderqtyObj == DBNull.Value) orderqtyObj = 0;
                             decimal orderqty = Convert.ToDecimal(orderqtyObj);
@@ -1446,9 +1444,9 @@ EXEC @return_value = spBC_AudiBitByService
 
 
                             bool PresentGood = false;
-                            if (odrow_1["IsPresentGood"] != DBNull.Value)
+                            if (odrow["IsPresentGood"] != DBNull.Value)
                             {
-                                PresentGood = Convert.ToBoolean(odrow_1["IsPresentGood"]);
+                                PresentGood = Convert.ToBoolean(odrow["IsPresentGood"]);
                             }
 
                             if (!IsReturnOrder)
@@ -1480,9 +1478,9 @@ EXEC @return_value = spBC_AudiBitByService
                             }
 
                             decimal Discount = 0.0M;
-                            if (odrow_1["Discount"] != DBNull.Value)
+                            if (odrow["Discount"] != DBNull.Value)
                             {
-                                Discount = Convert.ToDecimal(odrow_1["Discount"]);
+                                Discount = Convert.ToDecimal(odrow["Discount"]);
                             }
                             if (!IsReturnOrder)
 
@@ -1519,7 +1517,7 @@ EXEC @return_value = spBC_AudiBitByService
                                 }
                             }
                             //退货订单有些单据存在来源单情况
-                            if (!string.IsNullOrWhiteSpace(odrow_1.Field<string>("SourceBillNo")))
+                            if (!string.IsNullOrWhiteSpace(odrow.Field<string>("SourceBillNo")))
                             {
                                 if (orderqty > 0)
                                 {
@@ -1561,10 +1559,9 @@ EXEC @return_value = spBC_AudiBitByService
                                where d.companyid='{1}' and d.BillNo='{0}'";
                         DataTable getorderSizes = DBHelper.ExecutQuery(string.Format(getsizeSql, SqlText(billno), SqlText(companyid)));
                         bool ismaterialIDnull = false;
-                        foreach (var od in getorderSizes.Rows)
+                        foreach (DataRow odrow in getorderSizes.Rows)
                         {
-                            DataRow odrow_1 = (DataRow)od;
-                            string MaterialID = odrow_1.Field<string>("MaterialID");
+                            string MaterialID = odrow.Field<string>("MaterialID");
                             if (string.IsNullOrWhiteSpace(MaterialID))
                             {
                                 ismaterialIDnull = true;
@@ -1687,7 +1684,7 @@ EXEC @return_value = spBC_AudiBitByService
                         if (receiptdt != null && receiptdt.Rows.Count > 0)
                         {
                             decimal totalpayamount = 0;
-                            decimal osample = 0;
+                            decimal orderPayAmount = 0;
                             string sum = string.Empty;
                             // Compute returns DBNull when there are no rows, and its ToString is
                             // empty, so the total stays 0.
@@ -1696,8 +1693,8 @@ EXEC @return_value = spBC_AudiBitByService
                             {
                                 totalpayamount = Convert.ToDecimal(sum);
                             }
-                            osample = Convert.ToDecimal(row["PayAmount"].ToString());
-                            if (totalpayamount != osample)
+                            orderPayAmount = Convert.ToDecimal(row["PayAmount"].ToString());
+                            if (totalpayamount != orderPayAmount)
                             {
                                 errormsg = string.Format("{0}必须等于{1}!", "结算金额", "收款信息金额");
 
@@ -1822,9 +1819,8 @@ EXEC @return_value = spBC_AudiBitByService
 
                 //记录批日志
                 DataTable dtls = rows[0].Table.Clone();
-                foreach (var rowinvc in rows)
+                foreach (DataRow row in rows)
                 {
-                    DataRow row = rowinvc;
                     dtls.ImportRow(row);
                 }
 
@@ -1926,16 +1922,16 @@ EXEC @return_value = spBC_AudiBitByService
                 }
                 OrderBaoShenAPI BaoSheng = new OrderBaoShenAPI(companyid, SellCode, ShopID);
                 //循环传输
-                foreach (var bbbbs in orders)
+                foreach (var refundGroup in orders)
                 {
-                    if (string.IsNullOrWhiteSpace(bbbbs.Key))
+                    if (string.IsNullOrWhiteSpace(refundGroup.Key))
                     {
                         //不允许空
                         continue;
                     }
                     decimal amounts = 0;
                     List<RefundItem> refunds = new List<RefundItem>();
-                    foreach (DataRow dr1 in bbbbs)
+                    foreach (DataRow dr1 in refundGroup)
                     {
                         object payamout = dr1["PayAmount"];
                         if (payamout != DBNull.Value)
@@ -1967,7 +1963,7 @@ EXEC @return_value = spBC_AudiBitByService
                     {
                         amounts = Math.Abs(amounts),
                         refundStatus = RefundStatus,
-                        refundNo = bbbbs.Key,//退单号
+                        refundNo = refundGroup.Key,//退单号
                         refundItems = refunds.ToArray(),
                         memo = "由示例科技:" + username + ",修改状态。修改时间:" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
                     });
@@ -2103,11 +2099,11 @@ EXEC @return_value = spBC_AudiBitByService
 
                     PUBEspecial.PostImportData(saveScripts, " execute spBC_UpdateNotAuditReason ");
                 }
-                catch (Exception cc)
+                catch (Exception ex)
                 {
                     // A logging failure is only reported here and does not undo any approvals.
-                    Loger.WriteLog(cc);
-                    Console.WriteLine(cc.Message + cc.StackTrace);
+                    Loger.WriteLog(ex);
+                    Console.WriteLine(ex.Message + ex.StackTrace);
                 }
             }
 

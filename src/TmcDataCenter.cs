@@ -30,62 +30,58 @@ namespace DordaNia
         {
             // The queue is drained under the Messages lock one item at a time; the shops' commit
             // below runs outside it, so the push handler can go on enqueuing.
+            object item = null;
+            List<Message> Temp = new List<Message>();
+            do
             {
-                object item = null;
-                List<Message> Temp = new List<Message>();
-                do
+                // The loop ends only when the queue is empty; an item that is not MessageArgs
+                // is still removed and simply skipped.
+                item = null;
+                if (Messages.Count > 0)
                 {
-                    // The loop ends only when the queue is empty; an item that is not MessageArgs
-                    // is still removed and simply skipped.
-                    item = null;
-                    if (Messages.Count > 0)
+                    // Queue is not thread-safe, so Count and Dequeue are checked again under
+                    // the lock before removing an item.
+                    lock (Messages)
                     {
-                        // Queue is not thread-safe, so Count and Dequeue are checked again under
-                        // the lock before removing an item.
-                        lock (Messages)
+                        if (Messages.Count > 0)
                         {
-                            if (Messages.Count > 0)
-                            {
-                                item = Messages.Dequeue();
-                                MessageArgs mess = item as MessageArgs;
-                                if (mess != null)
-                                    Temp.Add(mess.Message);
-                            }
+                            item = Messages.Dequeue();
+                            MessageArgs mess = item as MessageArgs;
+                            if (mess != null)
+                                Temp.Add(mess.Message);
                         }
                     }
-                } while (item != null);
-                if (Temp.Count > 0)
+                }
+            } while (item != null);
+            if (Temp.Count > 0)
+            {
+                // Messages are grouped by seller nick so each shop's TmcRepositories receives
+                // only its own messages in one batch.
+                var byNick = from m in Temp
+                             group m by m.UserNick into x1
+                             select x1;
+                foreach (var nickMessages in byNick)
                 {
-                    // Messages are grouped by seller nick so each shop's TmcRepositories receives
-                    // only its own messages in one batch.
-                    var tems = from c3 in Temp
-                               group c3 by c3.UserNick into x1
-                               select x1;
-                    foreach (var item2 in tems)
+                    List<TmcSessionInfo> users = null;
+                    // AllUsers is replaced as a whole in UpdateConnect, so it is read under
+                    // its own lock; ToArray takes a snapshot before filtering, and the commits
+                    // below run outside the lock, so the push handler is not held up.
+                    lock (AllUsers) users = AllUsers.ToArray().Where(s => s.Nick == nickMessages.Key).ToList();
+                    // The continue only skips to the next nick group; messages for a nick
+                    // with no loaded session are dropped, since they were already
+                    // dequeued.
+                    if (users.Count == 0)
                     {
-                        List<TmcSessionInfo> users = null;
-                        // AllUsers is replaced as a whole in UpdateConnect, so it is read under
-                        // its own lock; ToArray takes a snapshot before filtering, and the commits
-                        // below run outside the lock, so the push handler is not held up.
-                        lock (AllUsers) users = AllUsers.ToArray().Where(s => s.Nick == item2.Key).ToList();
-                        {
-                            // The continue only skips to the next nick group; messages for a nick
-                            // with no loaded session are dropped, since they were already
-                            // dequeued.
-                            if (users.Count == 0)
-                            {
-                                Console.WriteLine(item2.Key + "，授权信息获取不到！");
-                                continue;
-                            }
-                            // Several sessions can share one nick, and each gets its own commit
-                            // with the same message list.
-                            foreach (var itemUser in users)
-                            {
-                                TmcRepositories rep = new TmcRepositories(itemUser, item2.ToList());
-                                rep.CallBackException = new Action<object, string>(CallBackException);
-                                rep.Commit();
-                            }
-                        }
+                        Console.WriteLine(nickMessages.Key + "，授权信息获取不到！");
+                        continue;
+                    }
+                    // Several sessions can share one nick, and each gets its own commit
+                    // with the same message list.
+                    foreach (var itemUser in users)
+                    {
+                        TmcRepositories rep = new TmcRepositories(itemUser, nickMessages.ToList());
+                        rep.CallBackException = new Action<object, string>(CallBackException);
+                        rep.Commit();
                     }
                 }
             }
@@ -204,15 +200,15 @@ namespace DordaNia
             List<TmcGroup> SelfTmc = new List<TmcGroup>();
             // Groups are listed per app key, because group names are scoped to the application
             // that owns them.
-            var Organize2 = from m in user
-                            group m by new { m.Appkey } into x1
-                            select x1;
-            foreach (var one2 in Organize2)
+            var Apps = from m in user
+                       group m by new { m.Appkey } into x1
+                       select x1;
+            foreach (var app in Apps)
             {
                 try
                 {
-                    string strgs = string.Join(",", (from c in one2 select c.CompanyCode).Distinct().ToArray());
-                    TmcSessionInfo o = one2.FirstOrDefault();
+                    string strgs = string.Join(",", (from c in app select c.CompanyCode).Distinct().ToArray());
+                    TmcSessionInfo o = app.FirstOrDefault();
                     ITopClient client = new DefaultTopClient(o.APIUrl, o.Appkey, o.AppSecret);
                     int SearchIndex = 1;
                     int PageSize = 20;
@@ -231,8 +227,8 @@ namespace DordaNia
                         SelfTmc.AddRange(response.Groups);
                         // Page count is rounded up, e.g. 41 groups at 20 per page gives 3 pages;
                         // with 0 results the loop stops after page 1.
-                        var ZhangCount = (int)Math.Ceiling((((float)response.TotalResults) / ((float)PageSize)));
-                        if (SearchIndex < ZhangCount)
+                        var PageCount = (int)Math.Ceiling((((float)response.TotalResults) / ((float)PageSize)));
+                        if (SearchIndex < PageCount)
                         {
                             SearchIndex++;
                         }
@@ -251,10 +247,10 @@ namespace DordaNia
             {
                 // A session is added only if no fetched group with its company code already lists
                 // its nick.
-                var six = from c in SelfTmc
-                          where c.Name == Session.CompanyCode && c.Users != null && c.Users.Where(f => f == Session.Nick).Count() > 0
-                          select c;
-                if (six.Count() == 0)
+                var joined = from c in SelfTmc
+                             where c.Name == Session.CompanyCode && c.Users != null && c.Users.Where(f => f == Session.Nick).Count() > 0
+                             select c;
+                if (joined.Count() == 0)
                 {
                     ITopClient client = new DefaultTopClient(Session.APIUrl, Session.Appkey, Session.AppSecret);
                     TmcGroupAddRequest addReq = new TmcGroupAddRequest();
@@ -294,9 +290,8 @@ namespace DordaNia
         {
             // Iterating a copy lets sessions whose token fails the seller call be removed from the
             // list itself.
-            foreach (var item in user.ToArray())
+            foreach (var one in user.ToArray())
             {
-                TmcSessionInfo one = item;
                 ITopClient client = new DefaultTopClient(one.APIUrl, one.Appkey, one.AppSecret);
                 UserSellerGetRequest req = new UserSellerGetRequest();
                 req.Fields = "nick,user_id";
@@ -306,9 +301,8 @@ namespace DordaNia
                     user.Remove(one);
                 }
             }
-            foreach (var item in user)
+            foreach (var one in user)
             {
-                TmcSessionInfo one = item;
                 CheckTopUser(one);
             }
             // Sessions still lacking a TopUser after the check are left out of grouping, the

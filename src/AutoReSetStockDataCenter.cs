@@ -112,12 +112,12 @@ namespace DordaNia
 
                 // The helper is obtained per company so each sync runs through the shared ERP
                 // connection.
-                BcDbHelper sq = FrmBC.ErpDB.ErpAllInOneHelper.Instance();
-                 AutoReSetStockResponse resAutoReSet = new AutoReSetStockResponse(dsSource,comid, sq);
+                BcDbHelper dbHelper = FrmBC.ErpDB.ErpAllInOneHelper.Instance();
+                 AutoReSetStockResponse resAutoReSet = new AutoReSetStockResponse(dsSource,comid, dbHelper);
                  resAutoReSet.IsWindowsService = true;
                  resAutoReSet.CallBack = (o, f) => { Console.WriteLine(f.Msg); };
                 //自动调配
-                  resAutoReSet.SumOnlineAllQty(sq);
+                  resAutoReSet.SumOnlineAllQty(dbHelper);
                   if (dsSource != null) { dsSource.Clear(); dsSource = null; }
                   resAutoReSet = null;
             }

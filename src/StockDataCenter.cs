@@ -191,10 +191,10 @@ namespace DordaNia
                         Loger.WriteQueueLog(ShopName + "，该店铺没有查找到相应的参数配置！");
                         continue;
                     }
-                    foreach (DataRow rr in dtshopconfig.Rows)
+                    foreach (DataRow configRow in dtshopconfig.Rows)
                     {
-                        string SysParaID = rr.Field<string>("SysParaID");
-                        string SysParaValue = rr["SysParaValue"].ToString();
+                        string SysParaID = configRow.Field<string>("SysParaID");
+                        string SysParaValue = configRow["SysParaValue"].ToString();
                         // Only the auto-sync flag and interval parameters are read; the other
                         // selected IDs, including the user type code, are ignored here.
                         if (SysParaID == ISAUTOSTOCKCODE) {

@@ -85,8 +85,7 @@ namespace FrmBC.ErpDB
         public static BcDbHelper Instance()
         {
             ErpDBRequest req = new ErpDBRequest();
-            ErpDbHelper sth = Instance<ErpDbHelper>(req);
-            return sth;
+            return Instance<ErpDbHelper>(req);
         }
     }
 

@@ -69,18 +69,16 @@ namespace DordaNia
                 }
                 lock (Msgs)
                 {
-                    lock (Msgs) {
-                        AotuoClearLog();
-                        // The file is reopened for each message and appended by seeking to the
-                        // end; the lock keeps writes from different threads in order. The using
-                        // blocks close the file also when a write fails.
-                        using (FileStream fs = new FileStream(Path, FileMode.OpenOrCreate, FileAccess.Write))
-                        using (StreamWriter m_streamWriter = new StreamWriter(fs))
-                        {
-                            m_streamWriter.BaseStream.Seek(0, SeekOrigin.End);
-                            m_streamWriter.WriteLine(Msg);
-                            m_streamWriter.Flush();
-                        }
+                    AotuoClearLog();
+                    // The file is reopened for each message and appended by seeking to the
+                    // end; the lock keeps writes from different threads in order. The using
+                    // blocks close the file also when a write fails.
+                    using (FileStream fs = new FileStream(Path, FileMode.OpenOrCreate, FileAccess.Write))
+                    using (StreamWriter m_streamWriter = new StreamWriter(fs))
+                    {
+                        m_streamWriter.BaseStream.Seek(0, SeekOrigin.End);
+                        m_streamWriter.WriteLine(Msg);
+                        m_streamWriter.Flush();
                     }
                 }
             }

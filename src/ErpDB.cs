@@ -1,7 +1,0 @@
-using System.Windows.Forms;
-using BC.SDKLog;
-using FacPUB;
-
-namespace DordaNia
-{
-}

@@ -77,7 +77,7 @@ namespace DordaNia.Tests
                 Assert.True(ErpDb.Until(() => billNos.All(b => Log(b) != ""), 60), string.Join(",", billNos.Where(b => Log(b) == ""))));
         }
 
-        // J9: 一轮先合并订单（停用的公司之后的公司照常）、设默认物流与仓库，再审核：完整已付款的订单审核生效并回传淘宝轨迹，缺字段的被拒并记原因。
+        // 一轮先合并订单（停用的公司之后的公司照常）、设默认物流与仓库，再审核：完整已付款的订单审核生效并回传淘宝轨迹，缺字段的被拒并记原因。
         [Fact]
         public void OnePassMergesAssignsAndAuditsTheRuleOrders()
         {

@@ -41,7 +41,7 @@ namespace DordaNia.Tests
             });
         }
 
-        // J13: 代销订单出库到 POS；库存不足的失败并记原因；IsRun 关闭的公司不处理；公司等 MINUTE 间隔再跑。
+        // 代销订单出库到 POS；库存不足的失败并记原因；IsRun 关闭的公司不处理；公司等 MINUTE 间隔再跑。
         [Fact]
         public void ConsignmentOrdersAreShippedToPos()
         {
@@ -63,7 +63,7 @@ namespace DordaNia.Tests
             Assert.Equal("", Logs("A3") + Logs("A4"));
         }
 
-        // J14: 代销退货入库到 POS；原订单未出库的失败并记原因；IsRun 关闭的公司不处理；公司等 MINUTE 间隔再跑。
+        // 代销退货入库到 POS；原订单未出库的失败并记原因；IsRun 关闭的公司不处理；公司等 MINUTE 间隔再跑。
         [Fact]
         public void ConsignmentReturnsAreReceivedIntoPos()
         {

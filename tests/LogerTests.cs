@@ -15,7 +15,7 @@ namespace DordaNia.Tests
             return path;
         }
 
-        // J17: 当日日志；超过 MoveDays 的移入 BCLogs；BCLogs 中超过 DeleteDays 的删除。
+        // 当日日志；超过 MoveDays 的移入 BCLogs；BCLogs 中超过 DeleteDays 的删除。
         [Fact]
         public void WriteLogKeepsDayFileMovesOldOnesAndDeletesExpired()
         {
@@ -30,10 +30,10 @@ namespace DordaNia.Tests
             try
             {
                 Loger.LastCheck = DateTime.Now.AddMinutes(-2);
-                Loger.WriteLog("J17 日志行");
+                Loger.WriteLog("当日日志行");
 
                 var today = Path.Combine(dir, "DordaNiaLog" + DateTime.Now.ToString("yyyyMMdd") + ".log");
-                Assert.Contains("J17 日志行", File.ReadAllText(today));
+                Assert.Contains("当日日志行", File.ReadAllText(today));
                 Assert.False(File.Exists(old));
                 Assert.Single(Directory.GetFiles(bak, "DordaNiaLog20000101_*"));
                 Assert.True(File.Exists(young));

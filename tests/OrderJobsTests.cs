@@ -6,7 +6,7 @@ namespace DordaNia.Tests
 {
     public class OrderJobsTests
     {
-        // J10: 下载的订单批量转换为网单，按 MINUTE 间隔运行。
+        // 下载的订单批量转换为网单，按 MINUTE 间隔运行。
         [Fact]
         public void DownloadedOrdersAreConvertedOnTheInterval()
         {
@@ -25,7 +25,7 @@ namespace DordaNia.Tests
             Assert.Equal(1, Convert.ToInt32(ErpDb.Scalar("SELECT COUNT(*) FROM BC_Sal_OrderMaster")));
         }
 
-        // J16: 生效的退换货订单去掉规则 2 的标签并重建标签名；查询库连不上的公司退回主库。
+        // 生效的退换货订单去掉规则 2 的标签并重建标签名；查询库连不上的公司退回主库。
         [Fact]
         public void ReturnOrderLabelsAreRefreshedThroughTheMainDatabase()
         {

@@ -61,7 +61,7 @@ namespace DordaNia.Tests
             ErpDb.Exec("INSERT INTO Sys_User (UserID, UserCode) VALUES ('U1', 'u1')");
         }
 
-        // J1: 店铺在平台上的商品数量跟随其仓库的 ERP 库存；另一个平台类型的店铺、时间段外的方案、没开自动同步的公司不动。
+        // 店铺在平台上的商品数量跟随其仓库的 ERP 库存；另一个平台类型的店铺、时间段外的方案、没开自动同步的公司不动。
         [Fact]
         public void StockPushFollowsTheShopWarehouses()
         {
@@ -84,7 +84,7 @@ namespace DordaNia.Tests
             Assert.Equal(0, ItemQty("n4") + ItemQty("n5") + ItemQty("n9"));
         }
 
-        // J2: 按 BC016 天、BC036 小时分段回看，窗口内的平台交易下载为订单且只下一次，窗口外的不下；每个店铺记一行 BC_Log。
+        // 按 BC016 天、BC036 小时分段回看，窗口内的平台交易下载为订单且只下一次，窗口外的不下；每个店铺记一行 BC_Log。
         [Fact]
         public void OrdersInsideTheLookBackWindowAreDownloadedOnce()
         {
@@ -103,7 +103,7 @@ namespace DordaNia.Tests
             Assert.Equal("订单下载success", ErpDb.Scalar("SELECT MIN(Msg) FROM BC_Log WHERE CompanyID = 'C1' AND Nick = 'n0' AND Type = 1 AND IsAotuo = 1"));
         }
 
-        // J3: 待发货下载从保存的分页进度接着下：没下完的窗口先下完，只下待发货的交易。
+        // 待发货下载从保存的分页进度接着下：没下完的窗口先下完，只下待发货的交易。
         [Fact]
         public void WaitSendDownloadResumesFromTheSavedPage()
         {
@@ -122,7 +122,7 @@ namespace DordaNia.Tests
             Assert.Equal("W1", Orders());
         }
 
-        // J4: 按付款日期下载用参数 2007 的区间：区间内付款的交易下载，区间外的不下。
+        // 按付款日期下载用参数 2007 的区间：区间内付款的交易下载，区间外的不下。
         [Fact]
         public void PaidDateDownloadUsesParameter2007()
         {
@@ -140,7 +140,7 @@ namespace DordaNia.Tests
             Assert.Equal("P1", Orders());
         }
 
-        // J5: 最近商品缓存：新店铺缓存全部商品，已缓存过的店铺只缓存最近一天改过的。
+        // 最近商品缓存：新店铺缓存全部商品，已缓存过的店铺只缓存最近一天改过的。
         [Fact]
         public void ItemCacheTakesAllItemsOfANewShopAndRecentOnesOfAKnownShop()
         {
@@ -159,7 +159,7 @@ namespace DordaNia.Tests
             Assert.Equal("a-new,a-old,b-new,b0", ErpDb.Scalar("SELECT GROUP_CONCAT(NumIid ORDER BY NumIid) FROM BC_Bas_MerchInfoCache"));
         }
 
-        // J6: 自动调配：公司的库存按比例分到各店铺的平台商品。
+        // 自动调配：公司的库存按比例分到各店铺的平台商品。
         [Fact]
         public void AutoResetSpreadsTheCompanyStockOverItsShops()
         {
@@ -177,7 +177,7 @@ namespace DordaNia.Tests
             Assert.Equal(6, ItemQty("n1"));
         }
 
-        // J8: 店铺在平台上的退款下载到 ERP 且只一次，并记一行 BC_Log_Refund；距上次不到 BC053 秒的店铺等下一次，
+        // 店铺在平台上的退款下载到 ERP 且只一次，并记一行 BC_Log_Refund；距上次不到 BC053 秒的店铺等下一次，
         // 公司没有 BC053 时按 180 秒，排在它后面的店铺照常下载。
         [Fact]
         public void RefundsLandOnceAndRecentShopsWait()

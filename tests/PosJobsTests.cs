@@ -6,7 +6,7 @@ namespace DordaNia.Tests
 {
     public class PosJobsTests
     {
-        // J15: 提货单生成 POS 销售单并记下 OutBillNo；失败的保持 isCreate 0，原因写入 Remark。
+        // 提货单生成 POS 销售单并记下 OutBillNo；失败的保持 isCreate 0，原因写入 Remark。
         [Fact]
         public void PickUpsBecomePosSalesAndFailuresKeepTheirReason()
         {
@@ -26,7 +26,7 @@ namespace DordaNia.Tests
             Assert.Contains("网单不存在", (string)ErpDb.Scalar("SELECT Remark FROM SD_Inv_PickUp_ToCreatePos WHERE BillNo = 'PK2'"));
         }
 
-        // J11: 自动冲账把网单收款冲抵到 POS 销售单，过程推进 LastUpdateDTM，所以一个间隔只跑一次。
+        // 自动冲账把网单收款冲抵到 POS 销售单，过程推进 LastUpdateDTM，所以一个间隔只跑一次。
         [Fact]
         public void PaymentOffsetRunsOnceAnInterval()
         {

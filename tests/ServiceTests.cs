@@ -32,7 +32,7 @@ namespace DordaNia.Tests
             return done();
         }
 
-        // J0: mono-service 启动服务，OnStart 写日志并启动各作业线程，作业用 ERP 库；SIGTERM 经 OnStop 停止。
+        // mono-service 启动服务，OnStart 写日志并启动各作业线程，作业用 ERP 库；SIGTERM 经 OnStop 停止。
         [Fact]
         public void ServiceStartsWorkersOnTheDatabaseAndStopsOnSigterm()
         {
@@ -90,7 +90,7 @@ namespace DordaNia.Tests
             }
         }
 
-        // J18: 安装程序的服务名称取自 exe 配置的 appSettings，缺省时用默认值。
+        // 安装程序的服务名称取自 exe 配置的 appSettings，缺省时用默认值。
         [Fact]
         public void InstallerNamesComeFromAppSettingsElseDefaults()
         {

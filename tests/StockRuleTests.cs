@@ -47,7 +47,7 @@ namespace DordaNia.Tests
             ErpDb.RunWorker(new StockRuleSettingForCheckInvDataCenter(), () => Assert.True(ErpDb.Until(done)));
         }
 
-        // J12: 第一个仓不够、第二个仓够的订单分到第二个仓。
+        // 第一个仓不够、第二个仓够的订单分到第二个仓。
         [Fact]
         public void OrderGoesToTheFirstWarehouseThatCoversIt()
         {

@@ -6,7 +6,7 @@ namespace DordaNia.Tests
 {
     public class TmcTests
     {
-        // J7: 会话有效的淘宝店铺开通消息服务、按公司代码分组并连接；它的消息确认后在 20 秒一批里提交到 ERP 订单；不认识的卖家的消息失败；会话被拒的店铺不参与；
+        // 会话有效的淘宝店铺开通消息服务、按公司代码分组并连接；它的消息确认后在 20 秒一批里提交到 ERP 订单；不认识的卖家的消息失败；会话被拒的店铺不参与；
         // 停止后连接关闭，不再收消息。
         [Fact]
         public void MessagesOfKnownSellersAreConfirmedAndCommitted()
